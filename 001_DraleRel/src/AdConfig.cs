@@ -1,0 +1,10 @@
+namespace DraleRel
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public sealed class AdConfig
+    {
+
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Windows.Foundation;
+using Windows.Foundation.Metadata;
+using DraleRel.Components;
+using DraleRel.shared.Controllers;
+using System.Threading.Tasks;
+using DraleRel.utils;
+using DraleRel.Webview;
+using DraleRel.progressive_ad;
+
+namespace DraleRel
+{
+    /// <summary>
+    /// Process-wide factory holding one shared AdService under the fixed namespace; every overload
+    /// ends in the two-argument GetInstance.
+    /// </summary>
+    internal sealed class AdFactory2 : IAdFactoryClass
+    {
+        static AdService s_instance;
+        private const string k_sdkNamespace = "DraleRel";
+
+        private static string[] validPluginNames = { "unity", "marmalade" };
+
+        /// <summary>
+        /// Create instance of DraleRel.
+        /// </summary>
+        /// <param name="appID">Zenteza APP ID</param>
+        /// <param name="placements">List of placements. e.g. ("first_placement", "second_placement") </param>
+        /// <returns>Instance of Ad Factory class</returns>
+        [Deprecated("This API is deprecated. Just call GetInstance(appID)", DeprecationType.Deprecate, 100990976u)]
+        public static AdService GetInstance(string appID, params string[] placements)
+        {
+            return GetInstance(appID, new InitConfig(), placements);
+        }
+
+        /// <summary>
+        /// Create instance of DraleRel.
+        /// </summary>
+        /// <param name="appID">Zenteza APP ID</param>
+        /// <returns></returns>
+        public static AdService GetInstance(string appID)
+        {
+            return GetInstance(appID, new InitConfig());
+        }
+
+        /// <summary>
+        /// Create instance of DraleRel.
+        /// </summary>
+        /// <param name="appID">Zenteza APP ID</param>
+        /// <param name="config">SDK initialization parameters</param>
+        /// <param name="placements">Unsupported</param>
+        /// <returns></returns>
+        [Deprecated("This API is deprecated. Just call GetInstance(appID, config)", DeprecationType.Deprecate, 100990976u)]
+        public static AdService GetInstance(string appID, InitConfig config, params string[] placements)
+        {
+            return GetInstance(appID, config);
+        }
+
+        /// <summary>
+        /// Create instance of DraleRel.
+        /// </summary>
+        /// <param name="appID">Zenteza APP ID</param>
+        /// <param name="config">SDK initialization parameters</param>
+        /// <returns></returns>
+        [DefaultOverload]
+        public static AdService GetInstance(string appID, InitConfig config)
+        {
+            // Reading Application.Current throws outside a XAML app, and that is turned into
+            // NotSupportedException before any state is touched.
+            try
+            {
+                //Check XAML environment
+                var windows = Windows.UI.Xaml.Application.Current;
+            }
+            catch (Exception)
+            {
+                throw new NotSupportedException("DraleRel does not support environments that does not provide XAML framework");
+            }
+            var cfg = config == null ? new InitConfig() : config;
+            // An endpoint missing its scheme or host falls back to the default address, so a
+            // relative Uri is never used.
+            var endPoint = (cfg.ApiEndpoint == null || string.IsNullOrEmpty(cfg.ApiEndpoint.Scheme) || string.IsNullOrEmpty(cfg.ApiEndpoint.Host)) ? new Uri("https://ads.api.example") : cfg.ApiEndpoint;
+
+            var sEndPoint = endPoint.OriginalString;
+            // The trimmed ID is what gets stored and compared, so " abc " and "abc" count as the
+            // same app on later calls.
+            var sAppID = String.IsNullOrEmpty(appID) ? "zentezaTest" : appID.Trim();
+
+            //SetupMiniumDiskSpaceRequirements
+            SetupMiniumDiskSpaceRequirements(cfg);
+
+            // Only the first successful call configures the environment; the checks below must
+            // finish before s_instance is assigned, or a failure would leave a half-built
+            // instance.
+            if (s_instance == null)
+            {
+                //InstanceManager.Environemnt will be initialized when calling RegisterNameSpace.
+                InstanceManager.RegisterNameSpace(k_sdkNamespace, new StandardEnvironment());
+                // A cleanup request left by an earlier run forces a clean start even if the caller
+                // did not ask for one.
+                cfg.CleanStart = cfg.CleanStart || InstanceManager.Environemnt[k_sdkNamespace].NeedCleanup;
+                if (cfg.CleanStart)
+                {
+                    InstanceManager.Environemnt[k_sdkNamespace].IsFatal = true;
+                }
+
+                // Only the listed plugin names are recorded; any other name is silently ignored.
+                if (cfg.PluginName != null && validPluginNames.Contains(cfg.PluginName))
+                {
+                    InstanceManager.Environemnt[k_sdkNamespace].PluginName = String.Format("{0}/{1}", cfg.PluginName, cfg.PluginVersion);
+                }
+
+                InstanceManager.Environemnt[k_sdkNamespace].NetworkManager = new NetworkManager(k_sdkNamespace, true);
+                InstanceManager.Environemnt[k_sdkNamespace].EndPoint = sEndPoint;
+                InstanceManager.Environemnt[k_sdkNamespace].DeviceId.PublisherId = sAppID;
+
+                InstanceManager.Environemnt[k_sdkNamespace].PreviousUIController = new PreviousUIController(k_sdkNamespace);
+
+                DeviceInfo.s_disableAshwidTracking = cfg.DisableAshwidTracking;
+
+                s_instance = new AdService(k_sdkNamespace);
+            }
+            else
+            {
+                // Later calls must use the same trimmed app ID and endpoint string; a different
+                // config has no effect, because only the ID and endpoint are compared.
+                if (!sAppID.Equals(InstanceManager.Environemnt[k_sdkNamespace].DeviceId.PublisherId)
+                    || !sEndPoint.Equals(InstanceManager.Environemnt[k_sdkNamespace].EndPoint))
+                {
+                    throw new InvalidOperationException("DraleRel already initialized with different AppID and/or EndPoint.");
+                }
+                //Do nothing here and return s_instance
+            }
+            return s_instance;
+        }
+
+        static void SetupMiniumDiskSpaceRequirements(InitConfig cfg)
+        {
+            // Only values that are set override the controller limits; unset ones keep their
+            // current values.
+            if (cfg.MinimumDiskSpaceForInit.HasValue)
+            {
+                LowDiskSpaceController.MinimumDiskSpaceForInit = cfg.MinimumDiskSpaceForInit.Value;
+            }
+            if (cfg.MinimumDiskSpaceForAd.HasValue)
+            {
+                LowDiskSpaceController.MinimumDiskSpaceForAd = cfg.MinimumDiskSpaceForAd.Value;
+            }
+        }
+
+        /// <summary>
+        /// Returns how many subfolders could not be deleted; 0 means everything was removed.
+        /// GetFolderAsync throws when the namespace folder is missing, so the null check does not
+        /// cover that case.
+        /// </summary>
+        internal static async Task<int> ClearZentezaData(string nameSpace)
+        {
+            int fileNotDeleted = 0;
+            var tmp = await Windows.Storage.ApplicationData.Current.LocalFolder.GetFolderAsync( nameSpace );
+            if( tmp != null )
+            {
+                Windows.Storage.StorageFolder cach = null;
+                try
+                {
+                    // The nested cache folder is optional, so a failed lookup is ignored.
+                    cach = await tmp.GetFolderAsync( nameSpace );
+                }
+                catch{}
+
+                if( cach != null )
+                {
+                    await cach.DeleteAsync();
+                }
+
+                // Listed after the cache delete, so the folder that was just removed does not show
+                // up again.
+                var assetsDir = await tmp.GetFoldersAsync();
+
+                foreach( var dir in assetsDir )
+                {
+                    try
+                    {
+                        await dir.DeleteAsync();
+                    }
+                    catch
+                    {
+                        ++fileNotDeleted;
+                    }
+                }
+            }
+            return fileNotDeleted;
+        }
+
+        /// <summary>
+        /// Drops the singleton so the next GetInstance rebuilds it. Every environment is cleared,
+        /// not only the given namespace, and only that namespace's database is disposed.
+        /// </summary>
+        internal static void DisposeInstance(string nameSpace = k_sdkNamespace)
+        {
+            if (s_instance != null) {
+                s_instance = null;
+            }
+
+            if (InstanceManager.Environemnt.ContainsKey(nameSpace))
+            {
+                InstanceManager.Environemnt[nameSpace].DbInstance.Dispose();
+            }
+
+            InstanceManager.Environemnt.Clear();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+#pragma warning disable 108 // new keyword hiding
+#pragma warning disable 114 // new keyword hiding
+namespace DraleRel
+{
+    /// <summary>
+    /// Two outcomes only; a reader seeing any other serialized value has no member to map it to.
+    /// </summary>
+    [global::System.Runtime.Serialization.DataContract(Name="NetworkResultStatus")]
+    internal enum NetworkResultStatus
+    {
+        [global::System.Runtime.Serialization.EnumMember(Value="1")]
+        DONE = 1,
+        [global::System.Runtime.Serialization.EnumMember(Value="2")]
+        ERROR = 2,
+    }
+}
+#pragma warning restore 108
+#pragma warning restore 114

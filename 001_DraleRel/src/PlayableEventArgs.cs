@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DraleRel
+{
+    internal sealed partial class PlayableEventArgs : IAdPlayableEventArgsClass
+    {
+        public PlayableEventArgs([In] bool adPlayable, [In] string placement)
+        {
+            this.AdPlayable = adPlayable;
+            this.Placement = placement;
+        }
+
+        public override string ToString()
+        {
+            // Used for logging; Placement may print empty when it is null.
+            return String.Format("AdPlayableEventArgs Placement: {0}; Playable: {1}", Placement, AdPlayable);
+        }
+    }
+}
