@@ -3,7 +3,7 @@ using Windows.UI.Xaml;
 
 namespace DraleRel
 {
-    internal sealed partial class AdConfig2 : IAdConfigClass
+    public sealed partial class AdConfig : IAdConfigClass
     {
         /// <summary>
         /// Not copied by Clone, so a clone's Extra stays null.
@@ -16,9 +16,9 @@ namespace DraleRel
         /// Shallow copy: AdContainer is shared by reference with the source config, and Extra is
         /// left out.
         /// </summary>
-        public AdConfig2 Clone()
+        public AdConfig Clone()
         {
-            var cl = new AdConfig2();
+            var cl = new AdConfig();
             cl.AdContainer = this.AdContainer;
             cl.Incentivized = this.Incentivized;
             cl.Orientation = this.Orientation;

@@ -3,22 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using Windows.Foundation;
 using Windows.Foundation.Metadata;
-using DraleRel.Components;
 using DraleRel.shared.Controllers;
 using System.Threading.Tasks;
 using DraleRel.utils;
-using DraleRel.Webview;
-using DraleRel.progressive_ad;
 
 namespace DraleRel
 {
     /// <summary>
-    /// Process-wide factory holding one shared AdService under the fixed namespace; every overload
+    /// Process-wide factory holding one shared ZentezaAd under the fixed namespace; every overload
     /// ends in the two-argument GetInstance.
     /// </summary>
-    internal sealed class AdFactory2 : IAdFactoryClass
+    public sealed class AdFactory : IAdFactoryClass
     {
-        static AdService s_instance;
+        static ZentezaAd s_instance;
         private const string k_sdkNamespace = "DraleRel";
 
         private static string[] validPluginNames = { "unity", "marmalade" };
@@ -30,9 +27,9 @@ namespace DraleRel
         /// <param name="placements">List of placements. e.g. ("first_placement", "second_placement") </param>
         /// <returns>Instance of Ad Factory class</returns>
         [Deprecated("This API is deprecated. Just call GetInstance(appID)", DeprecationType.Deprecate, 100990976u)]
-        public static AdService GetInstance(string appID, params string[] placements)
+        public static ZentezaAd GetInstance(string appID, params string[] placements)
         {
-            return GetInstance(appID, new InitConfig(), placements);
+            return GetInstance(appID, new DraleRelConfig(), placements);
         }
 
         /// <summary>
@@ -40,9 +37,9 @@ namespace DraleRel
         /// </summary>
         /// <param name="appID">Zenteza APP ID</param>
         /// <returns></returns>
-        public static AdService GetInstance(string appID)
+        public static ZentezaAd GetInstance(string appID)
         {
-            return GetInstance(appID, new InitConfig());
+            return GetInstance(appID, new DraleRelConfig());
         }
 
         /// <summary>
@@ -53,7 +50,7 @@ namespace DraleRel
         /// <param name="placements">Unsupported</param>
         /// <returns></returns>
         [Deprecated("This API is deprecated. Just call GetInstance(appID, config)", DeprecationType.Deprecate, 100990976u)]
-        public static AdService GetInstance(string appID, InitConfig config, params string[] placements)
+        public static ZentezaAd GetInstance(string appID, DraleRelConfig config, params string[] placements)
         {
             return GetInstance(appID, config);
         }
@@ -65,7 +62,7 @@ namespace DraleRel
         /// <param name="config">SDK initialization parameters</param>
         /// <returns></returns>
         [DefaultOverload]
-        public static AdService GetInstance(string appID, InitConfig config)
+        public static ZentezaAd GetInstance(string appID, DraleRelConfig config)
         {
             // Reading Application.Current throws outside a XAML app, and that is turned into
             // NotSupportedException before any state is touched.
@@ -78,7 +75,7 @@ namespace DraleRel
             {
                 throw new NotSupportedException("DraleRel does not support environments that does not provide XAML framework");
             }
-            var cfg = config == null ? new InitConfig() : config;
+            var cfg = config == null ? new DraleRelConfig() : config;
             // An endpoint missing its scheme or host falls back to the default address, so a
             // relative Uri is never used.
             var endPoint = (cfg.ApiEndpoint == null || string.IsNullOrEmpty(cfg.ApiEndpoint.Scheme) || string.IsNullOrEmpty(cfg.ApiEndpoint.Host)) ? new Uri("https://ads.api.example") : cfg.ApiEndpoint;
@@ -120,7 +117,7 @@ namespace DraleRel
 
                 DeviceInfo.s_disableAshwidTracking = cfg.DisableAshwidTracking;
 
-                s_instance = new AdService(k_sdkNamespace);
+                s_instance = new ZentezaAd(k_sdkNamespace);
             }
             else
             {
@@ -136,7 +133,7 @@ namespace DraleRel
             return s_instance;
         }
 
-        static void SetupMiniumDiskSpaceRequirements(InitConfig cfg)
+        static void SetupMiniumDiskSpaceRequirements(DraleRelConfig cfg)
         {
             // Only values that are set override the controller limits; unset ones keep their
             // current values.

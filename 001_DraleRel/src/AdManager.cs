@@ -89,7 +89,7 @@ namespace DraleRel
 		{
 		        add
 		        {
-		                return EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>>
+		                EventRegistrationTokenTable<EventHandler<AdAvailaibilityEvent>>
 		                .GetOrCreateEventRegistrationTokenTable(ref this.adAvailabilityHandlers).AddEventHandler(value);
 		        }
 		        remove

@@ -37,21 +37,15 @@ using Windows.UI.Xaml.Shapes;
 using DraleRel.shared;
 using DraleRel.shared.Controllers;
 using DraleRel.shared.Models;
-using DraleRel.shared.Models.AssetManager;
-using DraleRel.shared.Models.Authentication;
 using DraleRel.shared.Models.Compliance;
-using DraleRel.shared.Models.Controllers;
-using DraleRel.shared.Models.Interfaces;
-using DraleRel.shared.Models.Managers;
 using DraleRel.shared.server;
-using DraleRel.shared.server.requests;
 using DraleRel.utils;
 using DraleRel.shared.Views;
 using DraleRel.adplay;
 
 namespace DraleRel
 {
-	internal sealed class AdService : IZentezaAdClass
+	public sealed partial class ZentezaAd : IZentezaAdClass
 	{
 		NetworkManager netManager;
 
@@ -125,10 +119,10 @@ namespace DraleRel
 		internal class PlayableAd
 		{
 			ConcurrentDictionary<string, bool?> m_adPlayable;
-			AdService parent;
+			ZentezaAd parent;
 			object objectLock = new object();
 
-			public PlayableAd(AdService parent, string[] placements)
+			public PlayableAd(ZentezaAd parent, string[] placements)
 			{
 				this.parent = parent;
 				m_adPlayable = new ConcurrentDictionary<string, bool?>();
@@ -205,6 +199,34 @@ namespace DraleRel
 		PlayableAd m_adPlayable = null;
 		private string m_lastConfigResponse = null;
 
+		internal ZentezaAd(string ns)
+		{
+			m_ns = ns;
+			Log = InstanceManager.Environemnt[m_ns].GetLogger<ZentezaAd>();
+			netManager = InstanceManager.Environemnt[m_ns].NetworkManager;
+
+			nsNewRequest = GetCustomNameSpaceForDb(m_ns, k_newNamespacePostFix);
+			nsConfig = GetCustomNameSpaceForDb(m_ns, k_configNamespacePostFix);
+			nsTPAT = GetCustomNameSpaceForDb(m_ns, k_tpatNamespacePostFix);
+			nsRequestStreamingAd = GetCustomNameSpaceForDb(m_ns, k_requestStreamingNamespacePostFix);
+			nsReportAd = GetCustomNameSpaceForDb(m_ns, k_reportAdNamespacePostFix);
+			nsSessionStart = GetCustomNameSpaceForDb(m_ns, k_sessionStartPostFix);
+			nsSessionEnd = GetCustomNameSpaceForDb(m_ns, k_sessionEndPostFix);
+
+			SessionToAd = new ConcurrentDictionary<string, adSessionInfo>();
+			m_isPlaying = new ConcurrentDictionary<string, AdDisplayMode>();
+			m_adPlayers = new ConcurrentDictionary<string, DraleRel.adplay.AdViewContainer>();
+			m_ready = new TaskCompletionSource<bool>();
+
+			netManager.RequestComplete += NetManager_RequestComplete;
+			InstanceManager.Environemnt[m_ns].Suspending += DraleRel_Suspending;
+			InstanceManager.Environemnt[m_ns].Resuming += DraleRel_Resuming;
+			Application.Current.UnhandledException += Global_UnhandledException;
+			TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+
+			Task.Run(() => StartInitializationAsync());
+		}
+
 		internal bool IsPlaying(string placement)
 		{
 			return placement != null &&
@@ -224,13 +246,13 @@ namespace DraleRel
 			}
 		}
 
-		public event EventHandler<DiagnosticLogEvent2> Diagnostic
+		public event EventHandler<DiagnosticLogEvent> Diagnostic
 		{
 			add
 			{
 				lock(objectLock)
 				{
-					return InstanceManager.Environemnt[m_ns].Diagnostic.AddEventHandler(value);
+					InstanceManager.Environemnt[m_ns].Diagnostic.AddEventHandler(value);
 				}
 			}
 			remove
@@ -244,13 +266,13 @@ namespace DraleRel
 
 		#region Event Handlers
 
-		public event EventHandler<PlayableEventArgs> OnAdPlayableChanged;
+		public event EventHandler<AdPlayableEventArgs> OnAdPlayableChanged;
 
-		public event EventHandler<AdEventArgs2> OnAdStart;
+		public event EventHandler<AdEventArgs> OnAdStart;
 
-		public event EventHandler<AdEndEventArgs2> OnAdEnd;
+		public event EventHandler<AdEndEventArgs> OnAdEnd;
 
-		public event EventHandler<InitCompletedEventArgs> OnInitCompleted;
+		public event EventHandler<ConfigEventArgs> OnInitCompleted;
 
 		#endregion // Event Handlers
 
@@ -444,7 +466,7 @@ namespace DraleRel
 
 				m_ready.TrySetResult(false);
 
-                OnInitCompleted?.Invoke(this, new InitCompletedEventArgs("There is not enough file system space on this device to initialize DraleRel."));
+                OnInitCompleted?.Invoke(this, new ConfigEventArgs("There is not enough file system space on this device to initialize DraleRel."));
 				return;
 			}
 
@@ -667,7 +689,7 @@ namespace DraleRel
             });
 		}
 
-		public IAsyncOperation<string> PlayAdAsync(AdConfig2 config, string placement)
+		public IAsyncOperation<string> PlayAdAsync(AdConfig config, string placement)
 		{
 			try
 			{
@@ -680,7 +702,7 @@ namespace DraleRel
 			}
 		}
 
-		public IAsyncOperation<string> PlayAdAsync(AdConfig2 config)
+		public IAsyncOperation<string> PlayAdAsync(AdConfig config)
 		{
 			try
 			{
@@ -704,7 +726,7 @@ namespace DraleRel
 			}
 		}
 
-		async Task<string> playAdAsync(AdConfig2 config, string placement)
+		async Task<string> playAdAsync(AdConfig config, string placement)
 		{
 			await m_ready.Task;
 
@@ -765,7 +787,7 @@ namespace DraleRel
             {
                 if(config == null)
                 {
-                    config = new AdConfig2();
+                    config = new AdConfig();
                 }
 
                 if(InstanceManager.Environemnt[m_ns].Config.Placements != null)
@@ -782,7 +804,7 @@ namespace DraleRel
 
                 InstanceManager.Environemnt[m_ns].GDPRManager.CheckWatchForTimeout();
 
-                DisplayOrientations curOrienation = DisplayOrientations.None, origOrienation = DisplayOrientations.None;
+                Windows.Graphics.Display.DisplayOrientations curOrienation = Windows.Graphics.Display.DisplayOrientations.None, origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
 
                 DraleRel.adplay.IAdViewPlay player = null;
 
@@ -994,7 +1016,7 @@ namespace DraleRel
                     if(sharedConfig.EnableStreaming && 
                        sharedConfig.StreamingBufferWait.TotalMilliseconds > 0 &&
                        sharedConfig.StreamingReplyWait.TotalMilliseconds > 0 &&
-                       (InstanceManager.Environemnt[m_ns].DeviceInfo.ConnectionType == DraleRel.utils.NetworkInformation.ConnectionType.WIFI ||
+                       (InstanceManager.Environemnt[m_ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
                         sharedConfig.StreamingConnection != ConfigConnectionType.WIFI))
                     {
                         var req = InstanceManager.Environemnt[m_ns].NetworkRequest;
@@ -1187,7 +1209,7 @@ namespace DraleRel
 			}
 		}
 
-		void SetupSoundBasedOnPublisherRequest(AdConfig2 config, AdBundle ad)
+		void SetupSoundBasedOnPublisherRequest(AdConfig config, AdBundle ad)
 		{
 			try
 			{
@@ -1321,7 +1343,7 @@ namespace DraleRel
 						{
 							try
 							{
-								onAdStart(this, new AdEventArgs2(adid, placement));
+								onAdStart(this, new AdEventArgs(adid, placement));
 							}
 							catch(Exception ex)
 							{
@@ -1376,7 +1398,7 @@ namespace DraleRel
 							{
 								try
 								{
-									onAdEnd(this, new AdEndEventArgs2(adid, ctaClicked, placement, session.IsCompletedView, watched, CalculateMSFTNotify(session)));
+									onAdEnd(this, new AdEndEventArgs(adid, ctaClicked, placement, session.IsCompletedView, watched, CalculateMSFTNotify(session)));
 								}
 								catch(Exception ex)
 								{
@@ -1592,7 +1614,7 @@ namespace DraleRel
 
 								if(todel != null)
 								{
-									todel(this, new InitCompletedEventArgs("Failed apply remote config"));
+									todel(this, new ConfigEventArgs("Failed apply remote config"));
 								}
 							}
 							catch(Exception ex3)
@@ -1635,7 +1657,7 @@ namespace DraleRel
 
 										if(todel != null)
 										{
-											todel(this, new InitCompletedEventArgs("Failed applying cached remote config"));
+											todel(this, new ConfigEventArgs("Failed applying cached remote config"));
 										}
 									}
 									catch(Exception ex3)
@@ -1661,7 +1683,7 @@ namespace DraleRel
 								{
 									m_ready.TrySetResult(false);
 
-									todel(this, new InitCompletedEventArgs("400 - bad request - " + e.Data));
+									todel(this, new ConfigEventArgs("400 - bad request - " + e.Data));
 								}
 								catch(Exception ex3)
 								{
@@ -1972,7 +1994,7 @@ namespace DraleRel
 
 					if(!appliedPreviousConfigs)
 					{
-						EventHandler<InitCompletedEventArgs> todel2 = OnInitCompleted;
+						EventHandler<ConfigEventArgs> todel2 = OnInitCompleted;
 
 						// m_ready is only completed inside this branch, so with no OnInitCompleted
 						// subscriber the first successful apply does not complete it here.
@@ -1984,7 +2006,7 @@ namespace DraleRel
 							{
 								m_ready.TrySetResult(true);
 
-								todel2(this, new InitCompletedEventArgs(true, placementListConfig));
+								todel2(this, new ConfigEventArgs(true, placementListConfig));
 							}
 							catch(Exception ex3)
 							{

@@ -3,13 +3,14 @@ namespace DraleRel
     /// <summary>
     /// Explicit values let these enums be passed around as plain ints.
     /// </summary>
-    enum ConsentStatus : int
+    public enum ConsentStatus : int
     {
         ZentezaConsentAccepted = 0x00000001,
-        ZentezaConsentDenied = 0x00000002
+        ZentezaConsentDenied = 0x00000002,
+        ZentezaDeniedByTimeout = 0x00000003
     }
 
-    enum OrientationSetting : int
+    public enum OrientationSetting : int
     {
         Portrait = 0x00000000,
         Landscape = 0x00000001,
@@ -34,13 +35,23 @@ namespace DraleRel
     {
         Custom = 0x00000000,
         FullScreen = 0x00000001,
-        None = 0x00000002
+        None = 0x00000002,
+        FlexView = 0x00000003
+    }
+
+    /// <summary>
+    /// Ad types whose names are compared as strings.
+    /// </summary>
+    enum ZentezaAdProviderNames : int
+    {
+        zenteza_local = 0x00000000,
+        zenteza_streaming = 0x00000001
     }
 
     /// <summary>
     /// Ordered from least to most severe, so levels can be compared numerically.
     /// </summary>
-    enum LogLevel : int
+    public enum LogLevel : int
     {
         Trace = 0x00000000,
         Debug = 0x00000001,

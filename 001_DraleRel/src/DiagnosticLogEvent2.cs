@@ -5,8 +5,13 @@ using DraleRel.shared.Models;
 
 namespace DraleRel
 {
-    internal sealed partial class DiagnosticLogEvent2 : IDiagnosticLogEventClass
+    public sealed partial class DiagnosticLogEvent : IDiagnosticLogEventClass
     {
+        public Exception Exception { get; internal set; }
+        public LogLevel Level { get; internal set; }
+        public string Message { get; internal set; }
+        public Type Type { get; internal set; }
+
         /// <summary>
         /// Produces one line in the form: time, level, type name, message, then any exception
         /// message and stack trace.

@@ -9,12 +9,26 @@ namespace DraleRel
     public sealed partial class DraleRelConfig : global::DraleRel.IDraleRelConfigClass, global::Windows.Foundation.IStringable
     {
         // Constructors
-        public extern DraleRelConfig();
+        public DraleRelConfig()
+        {
+        }
         /// <summary>
         /// Activatable with a public parameterless constructor, so apps can create it directly from
         /// XAML or code.
         /// </summary>
-        extern string global::Windows.Foundation.IStringable.ToString();
+        string global::Windows.Foundation.IStringable.ToString()
+        {
+            return GetType().FullName;
+        }
+
+        // Properties
+        public global::System.Uri ApiEndpoint { get; set; }
+        public bool CleanStart { get; set; }
+        public bool DisableAshwidTracking { get; set; }
+        public ulong? MinimumDiskSpaceForInit { get; set; }
+        public ulong? MinimumDiskSpaceForAd { get; set; }
+        public string PluginName { get; set; }
+        public string PluginVersion { get; set; }
     }
 }
 #pragma warning restore 108

@@ -12,7 +12,7 @@ namespace DraleRel
     internal interface IEnvironment
     {
         //system suspending event
-        EventRegistrationTokenTable<System.EventHandler<DiagnosticLogEvent2>> Diagnostic { get; }
+        EventRegistrationTokenTable<System.EventHandler<DiagnosticLogEvent>> Diagnostic { get; }
         /// <summary>
         /// Suspend and resume events let components save state or pause work with the app
         /// lifecycle.

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DraleRel.utils;
-using DraleRel.functional;
 using System.Net;
 using System.IO;
 using System.IO.Compression;

@@ -3,7 +3,7 @@
 namespace DraleRel
 {
     /// <summary>
-    /// Two outcomes only; a reader seeing any other serialized value has no member to map it to.
+    /// Three outcomes only; a reader seeing any other serialized value has no member to map it to.
     /// </summary>
     [global::System.Runtime.Serialization.DataContract(Name="NetworkResultStatus")]
     internal enum NetworkResultStatus
@@ -12,6 +12,8 @@ namespace DraleRel
         DONE = 1,
         [global::System.Runtime.Serialization.EnumMember(Value="2")]
         ERROR = 2,
+        [global::System.Runtime.Serialization.EnumMember(Value="3")]
+        FAILED = 3,
     }
 }
 #pragma warning restore 108

@@ -4,8 +4,12 @@ using Windows.Foundation.Metadata;
 
 namespace DraleRel
 {
-    internal sealed partial class PlacementConfig : IAdPlacementConfigClass
+    public sealed partial class PlacementConfig : IAdPlacementConfigClass
     {
+        public string ReferenceId { get; private set; }
+        public bool IsAutoCached { get; private set; }
+        public bool IsIncentivized { get; private set; }
+
         /// <summary>
         /// Immutable-by-construction placement settings; values are stored as given, with no check
         /// on a null reference ID.

@@ -3,9 +3,12 @@ using System.Runtime.InteropServices;
 
 namespace DraleRel
 {
-    internal sealed partial class PlayableEventArgs : IAdPlayableEventArgsClass
+    public sealed partial class AdPlayableEventArgs : IAdPlayableEventArgsClass
     {
-        public PlayableEventArgs([In] bool adPlayable, [In] string placement)
+        public bool AdPlayable { get; private set; }
+        public string Placement { get; private set; }
+
+        public AdPlayableEventArgs([In] bool adPlayable, [In] string placement)
         {
             this.AdPlayable = adPlayable;
             this.Placement = placement;

@@ -18,7 +18,7 @@ namespace DraleRel
     class StandardEnvironment : IEnvironment, ILogConsumer
     {
         IDiagnosticLog log;
-        public EventRegistrationTokenTable<EventHandler<DiagnosticLogEvent2>> Diagnostic { get; } = new EventRegistrationTokenTable<EventHandler<DiagnosticLogEvent2>>();
+        public EventRegistrationTokenTable<EventHandler<DiagnosticLogEvent>> Diagnostic { get; } = new EventRegistrationTokenTable<EventHandler<DiagnosticLogEvent>>();
         public string NameSpace { get; set; }
         NetworkManager networkManager;
         PreviousUIController m_previousUIController = null;
@@ -506,7 +506,7 @@ namespace DraleRel
                             message = string.Format(message, args);
                         }
                     }
-                    DiagnosticLogEvent2 diag = new DiagnosticLogEvent2()
+                    DiagnosticLogEvent diag = new DiagnosticLogEvent()
                     {
                         Exception = ex,
                         Message = message,
@@ -519,7 +519,7 @@ namespace DraleRel
                 {
                     try
                     {
-                        DiagnosticLogEvent2 diag = new DiagnosticLogEvent2()
+                        DiagnosticLogEvent diag = new DiagnosticLogEvent()
                         {
                             Exception = ex,
                             Message = "Log Consumer error",

@@ -11,10 +11,10 @@ using Windows.UI.Xaml;
 
 namespace DraleRel.UI
 {
-    sealed partial class ZentezaAdControl2 : UserControl, IZentezaAdControlClass
+    sealed partial class ZentezaAdControl : UserControl, IZentezaAdControlClass
     {
-        private AdConfig2 m_config = new AdConfig2();
-        private AdService m_zenteza_ad;
+        private AdConfig m_config = new AdConfig();
+        private ZentezaAd m_zenteza_ad;
 
         private string targetPlacement = "";
         private string playingPlacement = "";
@@ -23,7 +23,7 @@ namespace DraleRel.UI
         private TaskCompletionSource<bool> initCompleted = new TaskCompletionSource<bool>();
         private UIElement m_originalContent;
 
-        public ZentezaAdControl2() : base()
+        public ZentezaAdControl() : base()
         {
 
         }
@@ -32,7 +32,7 @@ namespace DraleRel.UI
         /// Detaches the container and the service handlers so the service no longer calls back into
         /// this control.
         /// </summary>
-        ~ZentezaAdControl2()
+        ~ZentezaAdControl()
         {
             if(m_config != null)
             {
@@ -60,14 +60,14 @@ namespace DraleRel.UI
             }
         }
 
-        public event EventHandler<PlayableEventArgs> OnAdPlayableChanged;
-        public event EventHandler<AdEventArgs2> OnAdStart;
-        public event EventHandler<AdEndEventArgs2> OnAdEnd;
-        public event EventHandler<AdViewEventArgs2> OnVideoView;
-        public event EventHandler<InitCompletedEventArgs> OnInitCompleted;
-        public event EventHandler<DiagnosticLogEvent2> Diagnostic;
+        public event EventHandler<AdPlayableEventArgs> OnAdPlayableChanged;
+        public event EventHandler<AdEventArgs> OnAdStart;
+        public event EventHandler<AdEndEventArgs> OnAdEnd;
+        public event EventHandler<AdViewEventArgs> OnVideoView;
+        public event EventHandler<ConfigEventArgs> OnInitCompleted;
+        public event EventHandler<DiagnosticLogEvent> Diagnostic;
 
-        public AdConfig2 AdConfig
+        public AdConfig AdConfig
         {
             get
             {
@@ -241,7 +241,7 @@ namespace DraleRel.UI
                 // when several setters and calls reach initSdk together.
                 if (m_zenteza_ad == null)
                 {
-                    var startOptions = new InitConfig()
+                    var startOptions = new DraleRelConfig()
                     {
                         CleanStart = CleanStart
                     };
@@ -256,7 +256,7 @@ namespace DraleRel.UI
                     {
                         startOptions.ApiEndpoint = null;
                     }
-                    m_zenteza_ad = AdFactory2.GetInstance(AppID, startOptions);
+                    m_zenteza_ad = AdFactory.GetInstance(AppID, startOptions);
 
                     m_zenteza_ad.OnAdPlayableChanged += M_zenteza_ad_OnAdPlayableChanged;
                     m_zenteza_ad.OnAdStart += M_zenteza_ad_OnAdStart;
@@ -332,7 +332,7 @@ namespace DraleRel.UI
             return await m_zenteza_ad.PlayAdAsync(m_config, targetPlacement);
         }
 
-        private void M_zenteza_ad_OnAdPlayableChanged(object sender, PlayableEventArgs e)
+        private void M_zenteza_ad_OnAdPlayableChanged(object sender, AdPlayableEventArgs e)
         {
             try
             {
@@ -345,7 +345,7 @@ namespace DraleRel.UI
             catch (Exception) { }
         }
 
-        private void M_zenteza_ad_OnAdStart(object sender, AdEventArgs2 e)
+        private void M_zenteza_ad_OnAdStart(object sender, AdEventArgs e)
         {
             try
             {
@@ -363,7 +363,7 @@ namespace DraleRel.UI
             catch (Exception) { }
         }
 
-        private void M_zenteza_ad_OnAdEnd(object sender, AdEndEventArgs2 e)
+        private void M_zenteza_ad_OnAdEnd(object sender, AdEndEventArgs e)
         {
             // End events for any placement other than the one that started are ignored. Content
             // and state are left unchanged.
@@ -405,7 +405,7 @@ namespace DraleRel.UI
             }
         }
 
-        private void M_zenteza_ad_OnInitCompleted(object sender, InitCompletedEventArgs e)
+        private void M_zenteza_ad_OnInitCompleted(object sender, ConfigEventArgs e)
         {
             try
             {
@@ -420,7 +420,7 @@ namespace DraleRel.UI
             catch (Exception) { }
         }
 
-        private void M_zenteza_ad_Diagnostic(object sender, DiagnosticLogEvent2 e)
+        private void M_zenteza_ad_Diagnostic(object sender, DiagnosticLogEvent e)
         {
             try
             {

@@ -19,7 +19,7 @@ namespace DraleRel.adplay
 
         public BidirectionAPIMediator APIMediator { get; }
 
-        public AdConfig2 AdConfig { get; set; }
+        public AdConfig AdConfig { get; set; }
 
         public UIElement PublisherView { get; set; }
     }

@@ -200,7 +200,7 @@ namespace DraleRel.adplay {
         #endregion
 
         #region public Methods implementation
-        public async Task Initialize(AdConfig2 config, Windows.UI.Xaml.UIElement publisherView, string placement) {
+        public async Task Initialize(AdConfig config, Windows.UI.Xaml.UIElement publisherView, string placement) {
             adContext = new AdContext(this.ns);
             Placement = placement;
             adContext.APIMediator.SDKInterface = this;

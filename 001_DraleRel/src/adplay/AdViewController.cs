@@ -5,8 +5,6 @@ namespace DraleRel.adplay
 
 	using DraleRel;
 	using DraleRel.utils;
-	using ZentezaQT;
-	using DraleRel.network;
 
 	using Windows.UI.Xaml;
 	using Windows.UI.Xaml.Media.Imaging;

@@ -7,7 +7,6 @@ namespace DraleRel.adplay
 	using System.Collections.Generic;
 
 	using DraleRel;
-	using ZentezaQT;
 	using DraleRel.utils;
 
 	using Windows.Foundation;

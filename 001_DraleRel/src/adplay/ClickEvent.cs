@@ -2,9 +2,7 @@ namespace DraleRel.adplay
 {
 	using System;
 
-	using ZentezaQT;
 	using DraleRel.utils;
-	using DraleRel.ui;
 
 	using Windows.UI.Xaml;
 	using Windows.UI.Xaml.Controls;
@@ -29,7 +27,6 @@ namespace DraleRel.adplay
 
 	using Windows.UI.Xaml.Media.Imaging;
 	using Windows.UI.Popups;
-	using DraleRel.network;
 
     using Windows.Data.Xml.Dom;
 

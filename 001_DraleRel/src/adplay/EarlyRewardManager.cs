@@ -168,10 +168,7 @@ namespace DraleRel.adplay
             request.RetryPeriod = InstanceManager.Environemnt[m_nameSpace].DelayForSoftError;
             // Needs a session set through SetSession first.
             request.Group = m_nameSpace + "_" + m_session.Placement + "_sdk_report_ad";
-            {
-                StringWriter stringWriter = MiscUtils.CreateAdEarlyRewardData(m_log, m_session, m_nameSpace);
-                request.Data = stringWriter;
-            }
+            request.Data = MiscUtils.CreateAdEarlyRewardData(m_log, m_session, m_nameSpace);
             // The flag is set before the request is awaited, so the monitoring check stops later
             // calls even if the send fails; the notification goes out at most once per instance.
             m_alreadySentEarlyRewardMessage = true;

@@ -1,7 +1,6 @@
 namespace DraleRel.adplay
 {
 	using Windows.UI.Xaml.Media.Imaging;
-	using ZentezaQT;
 	using DraleRel.utils;
 
 

@@ -51,7 +51,7 @@ namespace DraleRel.adplay
         /// placement.
         /// </summary>
         global::System.Threading.Tasks.Task Initialize(
-            PlayerConfig config,
+            AdConfig config,
             global::Windows.UI.Xaml.UIElement publisherView,
             string placement);
         /// <summary>

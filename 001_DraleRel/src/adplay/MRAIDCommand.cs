@@ -3,11 +3,9 @@ namespace DraleRel.adplay
 	using System;
 	using System.Collections.Generic;
 	using System.Threading.Tasks;
-	using ZentezaQT;
 
 	using Windows.Storage;
 	using Windows.ApplicationModel.Activation;
-	using DraleRel.network;
 
 	/// <summary>
 	/// Base for commands sent by the ad's web content; the constants are parameter keys looked up

@@ -9,7 +9,6 @@ namespace DraleRel.adplay
 	using Windows.Graphics.Display;
 
 	using DraleRel;
-	using ZentezaQT;
 	using Windows.UI.ViewManagement;
 
 	internal class MRAIDSetOrientationCommand : MRAIDCommand

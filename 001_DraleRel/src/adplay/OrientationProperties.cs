@@ -9,7 +9,6 @@ namespace DraleRel.adplay
 	using Windows.UI.Xaml.Media;
 
 	using DraleRel;
-	using ZentezaQT;
 
 	/// <summary>
 	/// Orientation request passed to the SDK; defaults to auto-rotate when no setting is forced.

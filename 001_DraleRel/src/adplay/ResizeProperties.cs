@@ -10,16 +10,13 @@ namespace DraleRel.adplay
 
 	using Windows.UI.Xaml.Media.Imaging;
 	using Windows.UI.Notifications;
-	using ZentezaQT;
 
 	using Windows.Storage;
 	using Windows.Storage.Pickers;
 	using Windows.UI.Popups;
 
 	using DraleRel.adplay;
-	using DraleRel.network;
 
-	using DraleRel.ui;
 	using DraleRel.utils;
 	using Windows.ApplicationModel.Activation;
 	using Windows.UI.Xaml.Markup;

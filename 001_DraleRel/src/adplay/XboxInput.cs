@@ -17,14 +17,13 @@ namespace DraleRel.adplay{
     // windows 8.1 universal app
     partial class XboxInput81: IKeyInput, IDisposable{
         /// <summary>
-        /// Token table backs a Windows Runtime style event, so add returns a registration token
-        /// rather than void.
+        /// Token table backs a Windows Runtime style event.
         /// </summary>
         private readonly System.Runtime.InteropServices.WindowsRuntime.EventRegistrationTokenTable<System.EventHandler<DraleRel.KeyInputEvent>> keyEventTable = new System.Runtime.InteropServices.WindowsRuntime.EventRegistrationTokenTable<System.EventHandler<DraleRel.KeyInputEvent>>();
 
         public event EventHandler<KeyInputEvent>  onKeyEvent{
             add{
-                return keyEventTable.AddEventHandler(value);
+                keyEventTable.AddEventHandler(value);
             }
             remove{
                 keyEventTable.RemoveEventHandler(value);

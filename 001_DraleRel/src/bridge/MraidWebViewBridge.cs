@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.Storage;
-using DraleRel.model;
 using DraleRel.utils;
 using DraleRel.adplay;
 using Windows.Foundation;
@@ -25,7 +24,6 @@ using Windows.Networking.BackgroundTransfer;
 using Windows.Media.Audio;
 using Windows.Data.Json;
 using Windows.ApplicationModel;
-using DraleRel.player.plugin;
 
 namespace DraleRel.bridge
 {

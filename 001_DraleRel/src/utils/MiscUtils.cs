@@ -99,7 +99,7 @@ namespace DraleRel.utils
 
         public static string LoadText(string name, string ns = "DraleRel")
         {
-            using (var stream = typeof(AdService).GetTypeInfo().Assembly.GetManifestResourceStream(ns + "." + name))
+            using (var stream = typeof(ZentezaAd).GetTypeInfo().Assembly.GetManifestResourceStream(ns + "." + name))
             {
                 using (MemoryStream ms = new MemoryStream())
                 {
@@ -112,7 +112,7 @@ namespace DraleRel.utils
 
         public static BitmapImage LoadImgeFromResource(string name, string ns = "DraleRel")
         {
-            using (var stream = typeof(AdService).GetTypeInfo().Assembly.GetManifestResourceStream(ns + "." + name))
+            using (var stream = typeof(ZentezaAd).GetTypeInfo().Assembly.GetManifestResourceStream(ns + "." + name))
             {
                 var bitmapImage = new InMemoryRandomAccessStream();
                 using (MemoryStream ms = new MemoryStream())
@@ -267,7 +267,7 @@ namespace DraleRel.utils
             return result;
         }
 
-        public static string GetStringValue(JsonObject obj, string valueName, IDiagnosticLog log)
+        public static string GetStringValue(this JsonObject obj, string valueName, IDiagnosticLog log)
         {
             try
             {
@@ -293,7 +293,7 @@ namespace DraleRel.utils
         }
 
         // To convert json value to type T
-        public static T GetNamedValue<T>(JsonObject obj, string valueName)
+        public static T GetNamedValue<T>(this JsonObject obj, string valueName)
         {
             try
             {
@@ -767,7 +767,7 @@ namespace DraleRel.utils
             return rv;
         }
 
-        public static object ToPrimitiveType(object source)
+        public static object ToPrimitiveType(this object source)
         {
             // Converts a time stamp into an Int
             if (source.GetType() == typeof(DateTime))
@@ -1271,7 +1271,7 @@ namespace DraleRel.utils
             {
                 result = new Dictionary<String, JsonObject>();
 
-                uint len = jsonArray.Count;
+                uint len = (uint)jsonArray.Count;
 
                 for (uint idx = 0; idx < len; idx++)
                 {
@@ -1340,7 +1340,7 @@ namespace DraleRel.utils
                 .Distinct().ToArray();
         }
 
-        public static async Task<int> ClearCachedRequestAds(String nameSpace, AdService sdk, NetworkManager netManager, List<String> placements)
+        public static async Task<int> ClearCachedRequestAds(String nameSpace, ZentezaAd sdk, NetworkManager netManager, List<String> placements)
         {
             var count = 0;
             foreach (var placementId in placements)

@@ -17,7 +17,7 @@ namespace DraleRel.shared.Controllers
         }
         static ConcurrentDictionary<string, LastNotificationInfo> s_previousNotifications = new ConcurrentDictionary<string, LastNotificationInfo>();
 
-        internal static bool NotifyAdLoadStateChanged(AdService zentezaAd, EventHandler<PlayableEventArgs> onAdPlayableChanged, string placement, bool status)
+        internal static bool NotifyAdLoadStateChanged(ZentezaAd zentezaAd, EventHandler<AdPlayableEventArgs> onAdPlayableChanged, string placement, bool status)
         {
             lock (s_lockObject)
             {
@@ -40,7 +40,7 @@ namespace DraleRel.shared.Controllers
 
                 // The handler runs inside the lock, so a handler that blocks holds up every
                 // placement, and a throwing handler leaves the last status unrecorded.
-                onAdPlayableChanged(zentezaAd, new PlayableEventArgs(status, placement));
+                onAdPlayableChanged(zentezaAd, new AdPlayableEventArgs(status, placement));
 
                 var newInfo = new LastNotificationInfo
                 {

@@ -52,7 +52,7 @@ namespace DraleRel.shared.Controllers
             Log = InstanceManager.Environemnt[m_nameSpace].GetLogger<PreviousUIController>();
         }
 
-        internal void RememberOldUI(string placement, AdConfig2 config)
+        internal void RememberOldUI(string placement, AdConfig config)
         {
             // A placement with a null entry here makes RestoreContent throw on info.IsFullScreen;
             // the catch only logs it and the entry is kept.

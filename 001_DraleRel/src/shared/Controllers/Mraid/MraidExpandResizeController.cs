@@ -89,11 +89,11 @@ namespace DraleRel.shared.Controllers.Mraid
             {
                 var p = ((FrameworkElement) adViewPlay.Page).Parent;
 
-                // Resize only succeeds when the page sits directly in an ZentezaAdControl2; returns
+                // Resize only succeeds when the page sits directly in an ZentezaAdControl; returns
                 // true even when that control has no Panel parent and no size is set.
-                if (p is UI.ZentezaAdControl2)
+                if (p is UI.ZentezaAdControl)
                 {
-                    var placement = p as UI.ZentezaAdControl2;
+                    var placement = p as UI.ZentezaAdControl;
 
                     var parent = ((FrameworkElement) placement).Parent as Panel;
                     if (parent != null)

@@ -325,14 +325,14 @@ namespace DraleRel.shared.Models.Compliance
                         // Goes through the modal path, so the timeout is stored with the modal
                         // source, the current time and the latest server message version.
                         UpdateConsentStatusByModalDialog(ZentezaConsentStatusInternal.VungledDeniedByTimeout);
-                        this.m_log.Info("User didn't click on GDPR dialog button -- setting Consent to Timeout");
+                        m_log.Info("User didn't click on GDPR dialog button -- setting Consent to Timeout");
                     }
                 }
 
             }
             catch (Exception e)
             {
-                this.m_log.Error("Check for Watch Timeout", e);
+                m_log.Error("Check for Watch Timeout", e);
             }
         }
 

@@ -1,0 +1,26 @@
+using System.Collections.Concurrent;
+
+namespace DraleRel
+{
+    /// <summary>
+    /// Holds one environment per SDK namespace; the namespace registered last is the default one.
+    /// </summary>
+    internal static class InstanceManager
+    {
+        static string s_defaultNameSpace;
+
+        public static ConcurrentDictionary<string, IEnvironment> Environemnt { get; } = new ConcurrentDictionary<string, IEnvironment>();
+
+        public static void RegisterNameSpace(string nameSpace, IEnvironment environment)
+        {
+            environment.NameSpace = nameSpace;
+            Environemnt[nameSpace] = environment;
+            s_defaultNameSpace = nameSpace;
+        }
+
+        public static string GetDefaultNameSpace()
+        {
+            return s_defaultNameSpace;
+        }
+    }
+}
