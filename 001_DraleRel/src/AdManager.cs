@@ -1025,7 +1025,7 @@ namespace DraleRel
                 {
                     try
                     {
-                        if (e.Result == NetworkResultStatus.ERROR)
+                        if (e.Result != NetworkResultStatus.DONE)
                         {
                             Log.Warn(string.Format("{0} got error for requestAd - {1}", this.placement, e.Data));
                             // retry later
@@ -1194,7 +1194,7 @@ namespace DraleRel
                 {
                     try
                     {
-                        if (e.Result == NetworkResultStatus.ERROR)
+                        if (e.Result != NetworkResultStatus.DONE)
                         {
                             Log.Trace(string.Format("{0} got bad ad part {1}", this.placement, e.Cid2));
                             GotBadAdPart(e.Cid);

@@ -912,11 +912,23 @@ namespace DraleRel
                             loadedSignal.SetResult(true);
                         };
 
-                        ((FrameworkElement) player).Loaded += loadedHandler;
+                        player.Page.Loaded += loadedHandler;
+
+                        // The ad's page takes the place of the container's content, or of the
+                        // app's content when the ad plays full screen; RestoreContent puts it back.
+                        InstanceManager.Environemnt[m_ns].PreviousUIController.RememberOldUI(placement, config);
+                        if(config.AdContainer != null)
+                        {
+                            config.AdContainer.Content = player.Page;
+                        }
+                        else
+                        {
+                            MiscUtils.CurrentContent = player.Page;
+                        }
 
                         isAdViewLoaded = await loadedSignal.Task;
 
-                        ((FrameworkElement) player).Loaded -= loadedHandler;
+                        player.Page.Loaded -= loadedHandler;
                     };
 
                     Func<Task> loaded = async () =>
@@ -1590,7 +1602,7 @@ namespace DraleRel
 				{
 					string prevConfig = null;
 
-					if(e.Result != NetworkResultStatus.ERROR)
+					if(e.Result == NetworkResultStatus.DONE)
 					{
 						try
 						{

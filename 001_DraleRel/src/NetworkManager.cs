@@ -531,11 +531,12 @@ namespace DraleRel {
 
                                         table.Save(r);
 
-                                        // Listeners hear about success or a final exhausted retry
-                                        // only. Intermediate ERROR results that are rescheduled
-                                        // are not reported.
-                                        if (t.Result.Result ==
-                                            NetworkResultStatus.DONE
+                                        // Listeners hear about every final result: success, a
+                                        // FAILED that is not retried, or the last retry.
+                                        // Intermediate ERROR results that are rescheduled are not
+                                        // reported.
+                                        if (t.Result.Result !=
+                                            NetworkResultStatus.ERROR
                                             || r.RetryCount == r.RetryPass) {
                                             completed.Add(t.Result);
                                         }

@@ -5,8 +5,8 @@ namespace DraleRel.bridge
     internal abstract partial class WebViewBridge : IDisposable
     {
         /// <summary>
-        /// Removes the handlers setWebView added and drops the view, the ad and the context. A load
-        /// still waiting for its first navigation gets false.
+        /// Removes the handlers setWebView added and drops the view, so later script calls do
+        /// nothing. A load still waiting for its first navigation gets false.
         /// </summary>
         public virtual void Dispose()
         {
@@ -21,8 +21,6 @@ namespace DraleRel.bridge
                 webView = null;
             }
             Ready.TrySetResult(false);
-            ad = null;
-            adContext = null;
         }
     }
 }
