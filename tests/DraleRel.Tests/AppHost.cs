@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using DraleRel.shared.CrossCuttingConcerns;
+using Windows.ApplicationModel.Core;
+using Windows.Storage;
+using Windows.UI.Core;
+using Windows.UI.Xaml;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DraleRel.Tests
+{
+    /// <summary>
+    /// An app as the host runs it: its own UI thread, a fresh local folder and the ad server
+    /// stand-in on a free loopback port. The library's process-wide instance is dropped before and
+    /// after, so each test starts it anew.
+    /// </summary>
+    sealed class AppHost : IDisposable
+    {
+        sealed class HostApp : Application
+        {
+            internal readonly TaskCompletionSource<bool> Launched = new TaskCompletionSource<bool>();
+
+            protected override void OnLaunched(Windows.ApplicationModel.Activation.LaunchActivatedEventArgs args)
+            {
+                Launched.SetResult(true);
+            }
+        }
+
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+
+        public AdServer.AdServer Server { get; private set; }
+        public string LocalFolder { get; private set; }
+        HostApp app;
+        Thread uiThread;
+
+        /// <summary>
+        /// Starts the server and the app; a test may change the server's data first.
+        /// </summary>
+        public static AppHost Start(Action<System.Text.Json.Nodes.JsonObject> data = null, string localFolder = null)
+        {
+            var host = new AppHost();
+            host.UseLocalFolder(localFolder ?? Directory.CreateTempSubdirectory("DraleRel.Tests").FullName);
+            host.Server = new AdServer.AdServer(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            data?.Invoke(host.Server.Data);
+            host.Server.Start(string.Format("http://127.0.0.1:{0}/", AdServer.AdServer.FreePort()));
+            host.StartApp();
+            return host;
+        }
+
+        void UseLocalFolder(string folder)
+        {
+            AdFactory.DisposeInstance();
+            LocalFolder = folder;
+            Environment.SetEnvironmentVariable("DRALEREL_LOCAL_FOLDER", folder);
+            // PersistentSettings keeps the settings container of the first folder it saw.
+            typeof(PersistentSettings).GetField("s_localSettings", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, ApplicationData.Current.LocalSettings);
+        }
+
+        void StartApp()
+        {
+            var created = new TaskCompletionSource<HostApp>();
+            uiThread = new Thread(() => Application.Start(p => created.SetResult(new HostApp()))) { IsBackground = true };
+            uiThread.Start();
+            app = created.Task.Result;
+            Assert.True(app.Launched.Task.Wait(Timeout));
+        }
+
+        /// <summary>
+        /// Runs the work on the UI thread, as the app's own code runs.
+        /// </summary>
+        public async Task<T> OnUI<T>(Func<T> work)
+        {
+            T result = default(T);
+            await CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => result = work());
+            return result;
+        }
+
+        public Task OnUI(Action work)
+        {
+            return OnUI(() => { work(); return true; });
+        }
+
+        /// <summary>
+        /// Stops the app and starts it again on the same local folder, as after a restart.
+        /// </summary>
+        public void Restart()
+        {
+            app.Exit();
+            uiThread.Join();
+            UseLocalFolder(LocalFolder);
+            StartApp();
+        }
+
+        public void Dispose()
+        {
+            app.Exit();
+            uiThread.Join();
+            AdFactory.DisposeInstance();
+            Server.Dispose();
+        }
+    }
+}
