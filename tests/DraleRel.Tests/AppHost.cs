@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using DraleRel.shared.Controllers;
 using DraleRel.shared.CrossCuttingConcerns;
 using Windows.ApplicationModel.Core;
 using Windows.Storage;
@@ -57,9 +58,12 @@ namespace DraleRel.Tests
             AdFactory.DisposeInstance();
             LocalFolder = folder;
             Environment.SetEnvironmentVariable("DRALEREL_LOCAL_FOLDER", folder);
-            // PersistentSettings keeps the settings container of the first folder it saw.
+            // What a new process would start without: the settings container of the first folder
+            // that PersistentSettings saw, and the playable states already reported.
             typeof(PersistentSettings).GetField("s_localSettings", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, ApplicationData.Current.LocalSettings);
+            ((System.Collections.IDictionary)typeof(OnAdPlayableChangedController).GetField("s_previousNotifications", BindingFlags.NonPublic | BindingFlags.Static)
+                .GetValue(null)).Clear();
         }
 
         void StartApp()

@@ -21,6 +21,7 @@ namespace DraleRel
         private readonly Dictionary<string, object> tables = new Dictionary<string, object>();
         private readonly HashSet<Action> dirty = new HashSet<Action>();
         private int writeDepth;
+        private bool disposed;
 
         public DbInstance(string name, StorageFolder home)
         {
@@ -81,13 +82,32 @@ namespace DraleRel
             }
         }
 
-        public void Dispose() => Flush();
+        /// <summary>
+        /// Writes out what is pending; the instance is closed after that.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (sync)
+            {
+                Flush();
+                disposed = true;
+            }
+        }
+
+        private void CheckOpen()
+        {
+            if (disposed)
+            {
+                throw new ObjectDisposedException(folder);
+            }
+        }
 
         // persist writes out the changed table.
         internal void Write(Action change, Action persist)
         {
             lock (sync)
             {
+                CheckOpen();
                 writeDepth++;
                 try
                 {
@@ -111,6 +131,7 @@ namespace DraleRel
         {
             lock (sync)
             {
+                CheckOpen();
                 return work();
             }
         }
