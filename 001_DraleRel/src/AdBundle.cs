@@ -7,7 +7,8 @@ using DraleRel.utils;
 namespace DraleRel {
 	/// <summary>
 	/// One ad of a placement as the server sent it, with the parts to download ("video",
-	/// "postBundle") and, once they are in, where they are and how they looked when saved.
+	/// "postBundle", "templateURL", the cacheable replacements) and, once they are in, where they
+	/// are and how they looked when saved.
 	/// </summary>
 	[DataContract]
 	class AdBundle : DBEntity {
@@ -44,19 +45,19 @@ namespace DraleRel {
 		public Dictionary<string, string> TemplateSettingMap { get; set; } = new Dictionary<string, string>();
 
 		public bool IsVideoPartExist() {
-			return PartsUrls.ContainsKey("video");
+			return PartsUrls.ContainsKey(Constants.ADPART_VIDEO);
 		}
 
 		public bool IsWebPartExist() {
-			return PartsUrls.ContainsKey("postBundle") || IsMraidAd();
+			return PartsUrls.ContainsKey(Constants.ADPART_POSTBUNDLE) || IsMraidAd();
 		}
 
 		public bool IsVideoPartStreaming() {
-			return AdType == "zenteza_streaming";
+			return AdType == Constants.Ad_TYPE_STREAMING;
 		}
 
 		public bool IsMraidAd() {
-			return AdType == "zenteza_mraid" || AdType == "third_party_mraid";
+			return AdType == Constants.Ad_TYPE_ZENTEZA_MRAID || AdType == Constants.Ad_TYPE_THIRD_PARTY_MRAID;
 		}
 
 		public JsonObject ToJsonObject() {

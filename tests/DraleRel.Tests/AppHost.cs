@@ -58,6 +58,8 @@ namespace DraleRel.Tests
             AdFactory.DisposeInstance();
             LocalFolder = folder;
             Environment.SetEnvironmentVariable("DRALEREL_LOCAL_FOLDER", folder);
+            // Videos of the stand-in player last a second.
+            Environment.SetEnvironmentVariable("DRALEREL_MEDIA_DURATION", "1");
             // What a new process would start without: the settings container of the first folder
             // that PersistentSettings saw, and the playable states already reported.
             typeof(PersistentSettings).GetField("s_localSettings", BindingFlags.NonPublic | BindingFlags.Static)
@@ -88,6 +90,62 @@ namespace DraleRel.Tests
         public Task OnUI(Action work)
         {
             return OnUI(() => { work(); return true; });
+        }
+
+        /// <summary>
+        /// The element of the window's tree with this automation id, or null.
+        /// </summary>
+        public static FrameworkElement Find(DependencyObject root, string automationId)
+        {
+            if (root is FrameworkElement element && Windows.UI.Xaml.Automation.AutomationProperties.GetAutomationId(element) == automationId)
+            {
+                return element;
+            }
+            for (int i = 0; i < Windows.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root); i++)
+            {
+                var found = Find(Windows.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i), automationId);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Clicks the window's button with this automation id as a user would, through the
+        /// automation API; false when there is no such button or it is not enabled.
+        /// </summary>
+        public Task<bool> Click(string automationId)
+        {
+            return OnUI(() =>
+            {
+                var button = Find(Window.Current.Content, automationId) as Windows.UI.Xaml.Controls.Button;
+                if (button == null || !button.IsEnabled || button.Visibility != Visibility.Visible)
+                {
+                    return false;
+                }
+                ((Windows.UI.Xaml.Automation.Provider.IInvokeProvider)new Windows.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button)
+                    .GetPattern(Windows.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// The page in the window's WebView calls window.external.notify(value), as the end card
+        /// or creative does when the user clicks in it.
+        /// </summary>
+        public async Task Notify(string value)
+        {
+            await await OnUI(() => ((Windows.UI.Xaml.Controls.WebView)Find(Window.Current.Content, "webView_Zenteza")).RaiseScriptNotify(value));
+        }
+
+        public static async Task Eventually(Func<Task<bool>> condition)
+        {
+            for (var until = DateTime.Now + Timeout; !await condition(); await Task.Delay(100))
+            {
+                Assert.True(DateTime.Now < until, "condition not met in time");
+            }
         }
 
         /// <summary>

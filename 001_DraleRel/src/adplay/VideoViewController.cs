@@ -11,7 +11,8 @@ namespace DraleRel.adplay
 {
     /// <summary>
     /// Plays the ad's "video" part (a local file URI or a streamed URL) and reports its progress
-    /// to the SDK interface: seconds played and percent complete (0 to 100).
+    /// to the SDK interface: seconds played and percent complete (0 to 100), and each quarter
+    /// played as a play_percentage tracking event.
     /// </summary>
     class VideoViewController : AdViewController
     {
@@ -34,6 +35,7 @@ namespace DraleRel.adplay
         private TimeSpan openTimeout = TimeSpan.FromSeconds(30);
         private bool playing;
         private bool ended;
+        private int quartersReported;
         private TimeSpan suspendedPosition;
         private bool suspendedPlaying;
 
@@ -205,7 +207,13 @@ namespace DraleRel.adplay
             double length = VideoLength.TotalSeconds;
             if (sdk != null && length > 0)
             {
-                await sdk.reportVideoPlayProgress(position.TotalSeconds, 100.0 * position.TotalSeconds / length);
+                double percent = 100.0 * position.TotalSeconds / length;
+                await sdk.reportVideoPlayProgress(position.TotalSeconds, percent);
+                while (quartersReported < 4 && percent >= 25 * (quartersReported + 1))
+                {
+                    quartersReported++;
+                    await sdk.tpatAsync(string.Format(Constants.TPAT_PLAY_FORMAT, 25 * quartersReported));
+                }
             }
         }
 
@@ -252,6 +260,7 @@ namespace DraleRel.adplay
         {
             videoRootGrid.Visibility = Visibility.Visible;
             ended = false;
+            quartersReported = 0;
             mediaElement.Position = TimeSpan.Zero;
             startPlaying();
         }
