@@ -29,8 +29,8 @@ namespace Example
             {
                 ApiEndpoint = Arg(0, "http://127.0.0.1:5055/"),
                 AppID = Arg(1, "app_test"),
-                Placements = Arg(2, "PLC_AUTO"),
-                Placement = Arg(3, "PLC_AUTO")
+                Placements = Arg(2, "PLC_LOAD"),
+                Placement = Arg(3, "PLC_LOAD")
             };
             bool played = false;
             CoreDispatcher dispatcher = Window.Current.CoreWindow.Dispatcher;
@@ -42,7 +42,10 @@ namespace Example
                 if (!c.Initialized)
                 {
                     Exit();
+                    return;
                 }
+                // A placement that is not cached on its own is loaded now.
+                var ignored = dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => control.LoadAd());
             };
             control.OnAdPlayableChanged += (s, p) =>
             {

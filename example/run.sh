@@ -9,5 +9,5 @@ dotnet stubs/AdServer/bin/Debug/net10.0/AdServer.dll "http://127.0.0.1:$port/" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 sleep 1
-placement=${2:-PLC_AUTO}
+placement=${2:-PLC_LOAD}
 dotnet example/bin/Debug/net10.0/Example.dll "http://127.0.0.1:$port/" "${1:-app_test}" "$placement" "$placement"

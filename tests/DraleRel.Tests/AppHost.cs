@@ -114,16 +114,24 @@ namespace DraleRel.Tests
 
         /// <summary>
         /// Clicks the window's button with this automation id as a user would, through the
-        /// automation API; false when there is no such button or it is not enabled.
+        /// automation API; false when there is no such button or it does not show as enabled
+        /// (a disabled widget button is half transparent).
         /// </summary>
         public Task<bool> Click(string automationId)
         {
             return OnUI(() =>
             {
                 var button = Find(Window.Current.Content, automationId) as Windows.UI.Xaml.Controls.Button;
-                if (button == null || !button.IsEnabled || button.Visibility != Visibility.Visible)
+                if (button == null || !button.IsEnabled || button.Opacity < 1)
                 {
                     return false;
+                }
+                for (UIElement shown = button; shown != null; shown = Windows.UI.Xaml.Media.VisualTreeHelper.GetParent(shown) as UIElement)
+                {
+                    if (shown.Visibility != Visibility.Visible)
+                    {
+                        return false;
+                    }
                 }
                 ((Windows.UI.Xaml.Automation.Provider.IInvokeProvider)new Windows.UI.Xaml.Automation.Peers.ButtonAutomationPeer(button)
                     .GetPattern(Windows.UI.Xaml.Automation.Peers.PatternInterface.Invoke)).Invoke();

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Xunit;
 
@@ -60,6 +62,76 @@ namespace DraleRel.Tests
                 await AppHost.Eventually(async () => InstanceManager.Environemnt[Ns].DbInstance.Table<AdSession>("").Count() == 0);
                 // The next ad is fetched.
                 await AppHost.Eventually(async () => host.Server.Requests.Count(r => r.Path == "/ads") > adsBefore);
+            }
+        }
+
+        [Fact]
+        public async Task PlayRules()
+        {
+            using (var host = AppHost.Start())
+            {
+                var ad = await LoadTests.StartAd(host);
+                var ends = new System.Collections.Concurrent.ConcurrentQueue<AdEndEventArgs>();
+                ad.OnAdEnd += (s, e) => ends.Enqueue(e);
+                await AppHost.Eventually(async () => ad.IsAdPlayable("PLC_AUTO") && ad.IsAdPlayable("PLC_REWARD"));
+                var page = await host.OnUI(() => Window.Current.Content = new Page());
+
+                Assert.Null(await ad.PlayAdAsync(null, "PLC_NOPE"));
+
+                // Without a container the ad takes the window; a placement plays once at a time.
+                Assert.NotNull(await ad.PlayAdAsync(null, "PLC_AUTO"));
+                Assert.Equal("AdViewContainerPage", await host.OnUI(() => ((FrameworkElement)Window.Current.Content).Name));
+                Assert.Null(await ad.PlayAdAsync(null, "PLC_AUTO"));
+                await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
+                await host.Notify("close");
+                await AppHost.Eventually(async () => ends.Count == 1);
+                Assert.Same(page, await host.OnUI(() => Window.Current.Content));
+
+                // A bundle whose file changed on disk is bad and does not play.
+                var video = (string)JsonNode.Parse(ad.DumpContent())["adManager_PLC_REWARD"]["adBundles"][0]["PartsReady"]["video"];
+                var file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri(video));
+                System.IO.File.WriteAllText(file.Path, "changed");
+                System.IO.File.SetLastWriteTime(file.Path, DateTime.Now.AddMinutes(1));
+                Assert.Null(await ad.PlayAdAsync(null, "PLC_REWARD"));
+                Assert.Same(page, await host.OnUI(() => Window.Current.Content));
+                // The changed part is downloaded again.
+                await host.Server.WaitForRequestAsync(r => r.Path == "/parts/c_reward/video.mp4" && r.At > System.IO.File.GetCreationTime(file.Path).AddSeconds(-1) && host.Server.Requests.Count(q => q.Path == r.Path) == 2, AppHost.Timeout);
+                await AppHost.Eventually(async () => ad.IsAdPlayable("PLC_REWARD"));
+            }
+        }
+
+        [Fact]
+        public async Task IncentivizedCloseAsksBeforeTheVideoEnds()
+        {
+            using (var host = AppHost.Start())
+            {
+                // A video long enough to close it before its end.
+                Environment.SetEnvironmentVariable("DRALEREL_MEDIA_DURATION", "4");
+                var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_REWARD");
+                var end = new TaskCompletionSource<AdEndEventArgs>();
+                await host.OnUI(() =>
+                {
+                    control.IncentivizedDialogTitle = "Close?";
+                    control.IncentivizedDialogBody = "No reward";
+                    control.IncentivizedDialogCloseButton = "Close";
+                    control.IncentivizedDialogContinueButton = "Keep watching";
+                    control.OnAdEnd += (s, e) => end.TrySetResult(e);
+                });
+                while (Windows.UI.Popups.MessageDialog.Shown.TryDequeue(out _)) { }
+
+                await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout);
+                // The close button shows after showCloseIncentivized (1 s); the user presses it.
+                await AppHost.Eventually(() => host.Click("vg_close_Zenteza"));
+                await AppHost.Eventually(async () => Windows.UI.Popups.MessageDialog.Shown.Count == 1);
+                Windows.UI.Popups.MessageDialog.Shown.TryPeek(out var dialog);
+                Assert.Equal(("Close?", "No reward"), (dialog.Title, dialog.Content));
+                Assert.Equal(new[] { "Close", "Keep watching" }, dialog.Commands.Select(c => ((Windows.UI.Popups.UICommand)c).Label).OrderBy(l => l.Length));
+
+                // The user keeps watching (the dialog's default): the video plays to its end.
+                await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
+                Assert.False(end.Task.IsCompleted);
+                await host.Notify("close");
+                Assert.True((await end.Task.WaitAsync(AppHost.Timeout)).IsCompletedView);
             }
         }
     }

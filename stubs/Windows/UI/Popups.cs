@@ -31,6 +31,11 @@ namespace Windows.UI.Popups
             Title = title;
         }
 
+        /// <summary>
+        /// Stand-in hook: the dialogs shown so far, for the host or a test to read.
+        /// </summary>
+        public static readonly global::System.Collections.Concurrent.ConcurrentQueue<MessageDialog> Shown = new global::System.Collections.Concurrent.ConcurrentQueue<MessageDialog>();
+
         public string Content { get; set; }
         public string Title { get; set; }
         public IList<IUICommand> Commands { get; } = new List<IUICommand>();
@@ -42,6 +47,7 @@ namespace Windows.UI.Popups
         /// </summary>
         public IAsyncOperation<IUICommand> ShowAsync()
         {
+            Shown.Enqueue(this);
             var answer = DefaultCommandIndex < Commands.Count ? Commands[(int)DefaultCommandIndex]
                 : Commands.FirstOrDefault() ?? new UICommand("Close");
             return Task.FromResult(answer).AsAsyncOperation();
