@@ -144,12 +144,20 @@ namespace AdServer
 			{
 				m["postBundle"] = parts + "postBundle.zip";
 			}
-			foreach (var key in new[] { "adType", "template_type", "templateSettings" })
+			foreach (var key in new[] { "adType", "template_type", "templateSettings", "mraidContent" })
 			{
 				if (ad[key] != null)
 				{
 					m[key] = ad[key].DeepClone();
 				}
+			}
+			if (ad["template"] != null)
+			{
+				// An MRAID creative: its template zip, and its index page as a cacheable replacement.
+				m["templateURL"] = parts + "template.zip";
+				var settings = m["templateSettings"] as JsonObject ?? new JsonObject();
+				settings["cacheable_replacements"] = new JsonObject { ["DESIGN_FRAMEWORK_INDEX"] = new JsonObject { ["url"] = parts + "index.html", ["extension"] = "html" } };
+				m["templateSettings"] = settings;
 			}
 			m["showClose"] = ad["showClose"]?.DeepClone() ?? 0;
 			m["showCloseIncentivized"] = ad["showCloseIncentivized"]?.DeepClone() ?? 0;
@@ -189,7 +197,7 @@ namespace AdServer
 					}
 				}
 			}
-			string part = file == "video.mp4" ? "video" : file == "postBundle.zip" ? "postBundle" : null;
+			string part = file == "video.mp4" ? "video" : file == "postBundle.zip" ? "postBundle" : file == "template.zip" ? "templateURL" : file == "index.html" ? "DESIGN_FRAMEWORK_INDEX" : null;
 			if (ad == null || part == null || Str(ad["bad_part"]) == part)
 			{
 				return (404, "text/plain", Array.Empty<byte>());
@@ -198,10 +206,16 @@ namespace AdServer
 			{
 				return (200, "video/mp4", s_video);
 			}
-			string folder = Path.Combine(dataFolder, Str(ad["endcard"]) ?? "");
-			if (ad["endcard"] == null || !Directory.Exists(folder))
+			// The end card zip is made of the "endcard" folder, a creative's template of its
+			// "template" folder, whose index.html is also served alone.
+			string folder = Path.Combine(dataFolder, Str(part == "postBundle" ? ad["endcard"] : ad["template"]) ?? "");
+			if (!Directory.Exists(folder))
 			{
 				return (404, "text/plain", Array.Empty<byte>());
+			}
+			if (part == "DESIGN_FRAMEWORK_INDEX")
+			{
+				return (200, "text/html", File.ReadAllBytes(Path.Combine(folder, "index.html")));
 			}
 			using (var ms = new MemoryStream())
 			{

@@ -30,9 +30,9 @@ namespace DraleRel.Tests
 
                 var result = await init.Task.WaitAsync(AppHost.Timeout);
                 Assert.True(result.Initialized);
-                Assert.Equal(new[] { "PLC_AUTO", "PLC_LOAD", "PLC_REWARD" }, result.Placements.Select(p => p.ReferenceId));
-                Assert.Equal(new[] { true, false, true }, result.Placements.Select(p => p.IsAutoCached));
-                Assert.Equal(new[] { false, false, true }, result.Placements.Select(p => p.IsIncentivized));
+                Assert.Equal(new[] { "PLC_AUTO", "PLC_LOAD", "PLC_REWARD", "PLC_MRAID" }, result.Placements.Select(p => p.ReferenceId));
+                Assert.Equal(new[] { true, false, true, false }, result.Placements.Select(p => p.IsAutoCached));
+                Assert.Equal(new[] { false, false, true, false }, result.Placements.Select(p => p.IsIncentivized));
 
                 var config = host.Server.Requests.First(r => r.Path == "/config");
                 Assert.Equal("app_test", (string)config.Json["app"]["id"]);

@@ -21,7 +21,7 @@ namespace DraleRel.bridge
         public override async Task<bool> LoadWebView()
         {
             string markup;
-            if (MiscUtils.TryGetNamedValue(JsonValue.Parse(ad.RequestAd).GetObject(), "mraidContent", out markup))
+            if (MiscUtils.TryGetNamedValue(JsonValue.Parse(ad.RequestAd).GetObject(), Constants.RESPONSE_MRAIDCONTENT, out markup))
             {
                 loadJSIntoString();
 

@@ -8,13 +8,13 @@ using DraleRel.utils;
 namespace DraleRel.bridge
 {
     /// <summary>
-    /// Plays a zenteza_mraid creative: the template archive ("postBundle") is served through the
+    /// Plays a zenteza_mraid creative: the template archive ("templateURL") is served through the
     /// local stream resolver, index.html from the cached DESIGN_FRAMEWORK_INDEX file when the
     /// template settings name one.
     /// </summary>
     internal class ZentezaMraidWebViewBridge : MraidWebViewBridge
     {
-        private InMemoryZipHelper postBundle;
+        private InMemoryZipHelper template;
 
         public ZentezaMraidWebViewBridge(AdContext adContext, AdBundle theAd)
             : base(adContext, theAd)
@@ -23,26 +23,26 @@ namespace DraleRel.bridge
 
         public override void Dispose()
         {
-            if (postBundle != null)
+            if (template != null)
             {
-                postBundle.Dispose();
+                template.Dispose();
             }
-            postBundle = null;
+            template = null;
 
             base.Dispose();
         }
 
         public override async Task<bool> LoadWebView()
         {
-            if (ad.PartsReady.ContainsKey("postBundle"))
+            if (ad.PartsReady.ContainsKey(Constants.ADPART_TEMPLATEURL))
             {
-                var file = await StorageFile.GetFileFromApplicationUriAsync(new Uri(ad.PartsReady["postBundle"]));
-                postBundle = new InMemoryZipHelper(file);
+                var file = await StorageFile.GetFileFromApplicationUriAsync(new Uri(ad.PartsReady[Constants.ADPART_TEMPLATEURL]));
+                template = new InMemoryZipHelper(file);
 
-                await postBundle.Load();
+                await template.Load();
                 loadJSIntoString();
 
-                var zipResolver = new LocalStreamUriResolver(postBundle, string.Empty, mraidJSString, GetCacheableReplacementForIndexFile());
+                var zipResolver = new LocalStreamUriResolver(template, string.Empty, mraidJSString, GetCacheableReplacementForIndexFile());
                 webView.NavigateToLocalStreamUri(webView.BuildLocalStreamUri("tag", "index.html"), zipResolver);
             }
 

@@ -1,4 +1,4 @@
-// Stand-in for Windows.Devices.Enumeration.Pnp: this machine has no Windows device drivers to list, so every search finds none.
+// Stand-in for Windows.Devices.Enumeration.Pnp: the host is a Windows 10 device whose one root device has a Microsoft driver.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,22 +11,40 @@ namespace Windows.Devices.Enumeration.Pnp
 
     public sealed class PnpObject
     {
-        private PnpObject()
+        // The device driver's version and provider properties.
+        private static readonly Dictionary<string, object> s_driver = new Dictionary<string, object>
         {
+            { "{A8B865DD-2E3D-4094-AD97-E593A70C75D6},3", "10.0.19041.1" },
+            { "{A8B865DD-2E3D-4094-AD97-E593A70C75D6},9", "Microsoft" },
+        };
+
+        private PnpObject(IReadOnlyDictionary<string, object> properties)
+        {
+            Properties = properties;
         }
 
-        public IReadOnlyDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
+        public IReadOnlyDictionary<string, object> Properties { get; }
 
-        /// <summary>An empty collection (so the library's Windows version probe answers "").</summary>
+        /// <summary>The root device with the requested properties that it has.</summary>
         public static IAsyncOperation<PnpObjectCollection> FindAllAsync(PnpObjectType type, IEnumerable<string> requestedProperties, string aqsFilter)
         {
-            return Task.FromResult(new PnpObjectCollection()).AsAsyncOperation();
+            var properties = new Dictionary<string, object>();
+            foreach (var key in requestedProperties)
+            {
+                if (s_driver.TryGetValue(key, out object value))
+                {
+                    properties[key] = value;
+                }
+            }
+            var found = new PnpObjectCollection();
+            found.m_items.Add(new PnpObject(properties));
+            return Task.FromResult(found).AsAsyncOperation();
         }
     }
 
     public sealed class PnpObjectCollection : IReadOnlyList<PnpObject>
     {
-        private readonly List<PnpObject> m_items = new List<PnpObject>();
+        internal readonly List<PnpObject> m_items = new List<PnpObject>();
 
         internal PnpObjectCollection()
         {
