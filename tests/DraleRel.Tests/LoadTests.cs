@@ -140,8 +140,15 @@ namespace DraleRel.Tests
                 var downloads = host.Server.Requests.Count(r => r.Path.StartsWith("/parts/"));
 
                 host.Restart();
-                var control = await ShowControlUntilPlayable(host, "PLC_AUTO");
-                Assert.True(await host.OnUI(() => control.IsAdPlayable()));
+                // The app asks the control: with the config kept from the last run, the ad may be
+                // playable before the control has subscribed to its events.
+                var control = await host.OnUI(() =>
+                {
+                    var c = new ZentezaAdControl { ApiEndpoint = host.Server.BaseUrl, AppID = "app_test", Placements = "PLC_AUTO", Placement = "PLC_AUTO" };
+                    Window.Current.Content = new Page { Content = c };
+                    return c;
+                });
+                await AppHost.Eventually(() => host.OnUI(() => control.IsAdPlayable()));
                 Assert.Equal(downloads, host.Server.Requests.Count(r => r.Path.StartsWith("/parts/")));
             }
         }
