@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,6 +34,7 @@ namespace DraleRel.Tests
         }
 
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+        static readonly (double ForInit, double ForAd) s_minimumDiskSpace = (LowDiskSpaceController.MinimumDiskSpaceForInit, LowDiskSpaceController.MinimumDiskSpaceForAd);
 
         public AdServer.AdServer Server { get; private set; }
         public string LocalFolder { get; private set; }
@@ -61,7 +63,10 @@ namespace DraleRel.Tests
             // Videos of the stand-in player last a second.
             Environment.SetEnvironmentVariable("DRALEREL_MEDIA_DURATION", "1");
             // What a new process would start without: the settings container of the first folder
-            // that PersistentSettings saw, and the playable states already reported.
+            // that PersistentSettings saw, the playable states already reported and the free space
+            // limits that a DraleRelConfig set.
+            LowDiskSpaceController.MinimumDiskSpaceForInit = s_minimumDiskSpace.ForInit;
+            LowDiskSpaceController.MinimumDiskSpaceForAd = s_minimumDiskSpace.ForAd;
             typeof(PersistentSettings).GetField("s_localSettings", BindingFlags.NonPublic | BindingFlags.Static)
                 .SetValue(null, ApplicationData.Current.LocalSettings);
             ((System.Collections.IDictionary)typeof(OnAdPlayableChangedController).GetField("s_previousNotifications", BindingFlags.NonPublic | BindingFlags.Static)
@@ -97,19 +102,22 @@ namespace DraleRel.Tests
         /// </summary>
         public static FrameworkElement Find(DependencyObject root, string automationId)
         {
-            if (root is FrameworkElement element && Windows.UI.Xaml.Automation.AutomationProperties.GetAutomationId(element) == automationId)
-            {
-                return element;
-            }
+            return Descendants(root).OfType<FrameworkElement>().FirstOrDefault(e => Windows.UI.Xaml.Automation.AutomationProperties.GetAutomationId(e) == automationId);
+        }
+
+        /// <summary>
+        /// The element and all below it in the tree.
+        /// </summary>
+        public static System.Collections.Generic.IEnumerable<DependencyObject> Descendants(DependencyObject root)
+        {
+            yield return root;
             for (int i = 0; i < Windows.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root); i++)
             {
-                var found = Find(Windows.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i), automationId);
-                if (found != null)
+                foreach (var below in Descendants(Windows.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i)))
                 {
-                    return found;
+                    yield return below;
                 }
             }
-            return null;
         }
 
         /// <summary>

@@ -204,13 +204,21 @@ namespace Windows.UI.Xaml.Controls
     /// </summary>
     public class ContentDialog : ContentControl
     {
+        /// <summary>
+        /// Stand-in hooks: the dialogs shown so far, and how the user answers a dialog; without
+        /// an answer set, the primary button, as a user pressing Enter would.
+        /// </summary>
+        public static readonly global::System.Collections.Concurrent.ConcurrentQueue<ContentDialog> Shown = new global::System.Collections.Concurrent.ConcurrentQueue<ContentDialog>();
+        public static Func<ContentDialog, Task<ContentDialogResult>> Answer;
+
         public object Title { get; set; }
         public string PrimaryButtonText { get; set; } = "";
         public string SecondaryButtonText { get; set; } = "";
 
         public IAsyncOperation<ContentDialogResult> ShowAsync()
         {
-            return Task.FromResult(ContentDialogResult.Primary).AsAsyncOperation();
+            Shown.Enqueue(this);
+            return (Answer?.Invoke(this) ?? Task.FromResult(ContentDialogResult.Primary)).AsAsyncOperation();
         }
     }
 }
