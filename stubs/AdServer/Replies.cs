@@ -113,6 +113,10 @@ namespace AdServer
 
 		(int, string, byte[]) WillPlayAd(JsonNode body)
 		{
+			if (Data["will_play_ad_status"] != null)
+			{
+				return Json((int)Num(Data["will_play_ad_status"], 500), new JsonObject());
+			}
 			string plc = Str(body?["request"]?["placement"]?["reference_id"]);
 			var ad = Data["stream"]?[plc ?? ""] as JsonObject;
 			JsonObject markup = ad == null ? new JsonObject() : Markup(ad, Str(body?["app"]?["id"]));
