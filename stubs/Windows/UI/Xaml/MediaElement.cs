@@ -109,14 +109,12 @@ namespace Windows.UI.Xaml.Controls
             opened = true;
             var seconds = Environment.GetEnvironmentVariable("DRALEREL_MEDIA_DURATION");
             NaturalDuration = new Duration(TimeSpan.FromSeconds(seconds == null ? 3 : double.Parse(seconds, CultureInfo.InvariantCulture)));
+            // The opened media is paused until played; a handler of MediaOpened may play it.
+            SetState(MediaElementState.Paused);
             MediaOpened?.Invoke(this, new RoutedEventArgs());
-            if (AutoPlay || playRequested)
+            if ((AutoPlay || playRequested) && CurrentState != MediaElementState.Playing)
             {
                 Play();
-            }
-            else
-            {
-                SetState(MediaElementState.Paused);
             }
         }
 
