@@ -134,5 +134,24 @@ namespace DraleRel.Tests
                 Assert.True((await end.Task.WaitAsync(AppHost.Timeout)).IsCompletedView);
             }
         }
+
+        [Fact]
+        public async Task WidgetCloseEndsAVideoWithoutEndCard()
+        {
+            using (var host = AppHost.Start())
+            {
+                Environment.SetEnvironmentVariable("DRALEREL_MEDIA_DURATION", "10");
+                var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_LOAD", callLoadAd: true);
+                var end = new TaskCompletionSource<AdEndEventArgs>();
+                await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
+                Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+
+                await AppHost.Eventually(() => host.Click("vg_close_Zenteza"));
+                var result = await end.Task.WaitAsync(AppHost.Timeout);
+                Assert.False(result.IsCompletedView);
+                Assert.InRange(result.WatchedDuration, TimeSpan.Zero, TimeSpan.FromSeconds(5));
+                await host.Server.WaitForRequestAsync(r => r.Path == "/report_ad", AppHost.Timeout);
+            }
+        }
     }
 }
