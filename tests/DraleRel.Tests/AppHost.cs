@@ -33,6 +33,14 @@ namespace DraleRel.Tests
             }
         }
 
+        sealed class RunningAppLog : ILogConsumer
+        {
+            public void Log(Type t, LogLevel level, params object[] values)
+            {
+                ((ILogConsumer)InstanceManager.Environemnt[InstanceManager.GetDefaultNameSpace()]).Log(t, level, values);
+            }
+        }
+
         public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         static readonly (double ForInit, double ForAd) s_minimumDiskSpace = (LowDiskSpaceController.MinimumDiskSpaceForInit, LowDiskSpaceController.MinimumDiskSpaceForAd);
 
@@ -71,6 +79,26 @@ namespace DraleRel.Tests
                 .SetValue(null, ApplicationData.Current.LocalSettings);
             ((System.Collections.IDictionary)typeof(OnAdPlayableChangedController).GetField("s_previousNotifications", BindingFlags.NonPublic | BindingFlags.Static)
                 .GetValue(null)).Clear();
+        }
+
+        static bool s_loggersRedirected;
+
+        /// <summary>
+        /// The library keeps two loggers in statics, made for the environment that first needed
+        /// them; in one process of several apps they log to the app that is running instead. Done
+        /// while an environment exists, as the static logger's initializer needs one.
+        /// </summary>
+        static void RedirectStaticLoggers()
+        {
+            if (s_loggersRedirected || InstanceManager.GetDefaultNameSpace() == null || !InstanceManager.Environemnt.ContainsKey(InstanceManager.GetDefaultNameSpace()))
+            {
+                return;
+            }
+            foreach (var type in new[] { typeof(DraleRel.adplay.MRAIDCommandFactory), typeof(DraleRel.shared.Models.PrivacyIds) })
+            {
+                type.GetField("s_log", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new Logger<AppHost>(new RunningAppLog()));
+            }
+            s_loggersRedirected = true;
         }
 
         void StartApp()
@@ -153,7 +181,24 @@ namespace DraleRel.Tests
         /// </summary>
         public async Task Notify(string value)
         {
-            await await OnUI(() => ((Windows.UI.Xaml.Controls.WebView)Find(Window.Current.Content, "webView_Zenteza")).RaiseScriptNotify(value));
+            await (await WebView()).RaiseScriptNotify(value);
+        }
+
+        /// <summary>
+        /// The ad's WebView in the window, or null.
+        /// </summary>
+        public Task<Windows.UI.Xaml.Controls.WebView> WebView()
+        {
+            return OnUI(() => (Windows.UI.Xaml.Controls.WebView)Find(Window.Current.Content, "webView_Zenteza"));
+        }
+
+        /// <summary>
+        /// Waits until the creative in the WebView has had its ready event.
+        /// </summary>
+        public async Task<Windows.UI.Xaml.Controls.WebView> CreativeReady()
+        {
+            await Eventually(async () => (await WebView())?.InvokedScripts.Any(s => s.Contains("notifyReadyEvent")) == true);
+            return await WebView();
         }
 
         public static async Task Eventually(Func<Task<bool>> condition)
@@ -177,10 +222,13 @@ namespace DraleRel.Tests
 
         public void Dispose()
         {
+            RedirectStaticLoggers();
             app.Exit();
             uiThread.Join();
             AdFactory.DisposeInstance();
             Server.Dispose();
+            // Work that this app's library queued last runs out before the next app starts.
+            Thread.Sleep(500);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace DraleRel.Tests
             await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
             await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout);
             await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
-            return (await host.OnUI(() => (WebView)AppHost.Find(Window.Current.Content, "webView_Zenteza")), end);
+            return (await host.WebView(), end);
         }
 
         /// <summary>

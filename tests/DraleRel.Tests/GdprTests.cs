@@ -119,9 +119,8 @@ namespace DraleRel.Tests
                 ad.LoadAd("PLC_MRAID");
                 await AppHost.Eventually(async () => ad.IsAdPlayable("PLC_MRAID"));
                 Assert.NotNull(await ad.PlayAdAsync(null, "PLC_MRAID"));
-                Func<Task<WebView>> webView = () => host.OnUI(() => (WebView)AppHost.Find(Window.Current.Content, "webView_Zenteza"));
-                await AppHost.Eventually(async () => (await webView())?.InvokedScripts.Any(s => s.Contains("notifyReadyEvent")) == true);
-                Assert.Contains((await webView()).InvokedScripts, s => s.Contains("\"consentRequired\":true") && s.Contains("\"consentTitleText\":\"Your data\"") && s.Contains("\"consentAcceptButtonText\":\"Yes\""));
+                var webView = await host.CreativeReady();
+                Assert.Contains(webView.InvokedScripts, s => s.Contains("\"consentRequired\":true") && s.Contains("\"consentTitleText\":\"Your data\"") && s.Contains("\"consentAcceptButtonText\":\"Yes\""));
                 Assert.Empty(ContentDialog.Shown);
             }
 

@@ -18,9 +18,10 @@ namespace DraleRel.Tests
         const string Ns = "DraleRel";
 
         /// <summary>
-        /// Puts a control for the placement on the page and waits until it reports the ad playable.
+        /// Puts a control for the placement on the page and waits until the ad is playable: by the
+        /// control's event, or by asking the control.
         /// </summary>
-        internal static async Task<ZentezaAdControl> ShowControlUntilPlayable(AppHost host, string placement, bool callLoadAd = false)
+        internal static async Task<ZentezaAdControl> ShowControlUntilPlayable(AppHost host, string placement, bool callLoadAd = false, bool byEvent = false)
         {
             var playable = new TaskCompletionSource<AdPlayableEventArgs>();
             var control = await host.OnUI(() =>
@@ -34,7 +35,14 @@ namespace DraleRel.Tests
                 }
                 return c;
             });
-            Assert.Equal(placement, (await playable.Task.WaitAsync(AppHost.Timeout)).Placement);
+            if (byEvent)
+            {
+                Assert.Equal(placement, (await playable.Task.WaitAsync(AppHost.Timeout)).Placement);
+            }
+            else
+            {
+                await AppHost.Eventually(() => host.OnUI(() => control.IsAdPlayable()));
+            }
             return control;
         }
 
@@ -69,7 +77,7 @@ namespace DraleRel.Tests
         {
             using (var host = AppHost.Start())
             {
-                var control = await ShowControlUntilPlayable(host, "PLC_AUTO");
+                var control = await ShowControlUntilPlayable(host, "PLC_AUTO", byEvent: true);
                 Assert.True(await host.OnUI(() => control.IsAdPlayable()));
 
                 var request = host.Server.Requests.First(r => r.Path == "/ads" && r.Json["request"]["placements"].ToJsonString().Contains("PLC_AUTO"));

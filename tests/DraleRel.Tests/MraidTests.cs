@@ -14,11 +14,6 @@ namespace DraleRel.Tests
     {
         const string CommandComplete = "mraidBridge.notifyCommandComplete()";
 
-        static Task<WebView> WebView(AppHost host)
-        {
-            return host.OnUI(() => (WebView)AppHost.Find(Window.Current.Content, "webView_Zenteza"));
-        }
-
         /// <summary>
         /// Plays the placement's ad through the control until its creative has had the ready event.
         /// </summary>
@@ -27,7 +22,7 @@ namespace DraleRel.Tests
             var end = new TaskCompletionSource<AdEndEventArgs>();
             await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
             Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
-            await AppHost.Eventually(async () => (await WebView(host))?.InvokedScripts.Any(s => s.Contains("notifyReadyEvent")) == true);
+            await host.CreativeReady();
             return end;
         }
 
@@ -39,7 +34,7 @@ namespace DraleRel.Tests
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_MRAID", callLoadAd: true);
                 var end = await PlayCreative(host, control);
 
-                var webView = await WebView(host);
+                var webView = await host.WebView();
                 Assert.Contains("Test creative", webView.DocumentText);
                 var scripts = webView.InvokedScripts.ToList();
                 Assert.True(scripts.FindIndex(s => s.Contains("notifyPropertiesChange")) < scripts.FindIndex(s => s.Contains("notifyReadyEvent")));
@@ -65,7 +60,7 @@ namespace DraleRel.Tests
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_MRAID", callLoadAd: true);
                 await host.OnUI(() => control.Diagnostic += (s, e) => diagnostics.Enqueue(e.Message));
                 var end = await PlayCreative(host, control);
-                var webView = await WebView(host);
+                var webView = await host.WebView();
                 Func<int> completions = () => webView.InvokedScripts.Count(s => s.Contains(CommandComplete));
                 Func<string, Task> command = async url =>
                 {

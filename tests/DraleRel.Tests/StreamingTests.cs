@@ -120,8 +120,7 @@ namespace DraleRel.Tests
                     ad.LoadAd("PLC_MRAID");
                     await AppHost.Eventually(async () => ad.IsAdPlayable("PLC_MRAID"));
                     Assert.NotNull(await ad.PlayAdAsync(null, "PLC_MRAID"));
-                    Func<Task<WebView>> webView = () => host.OnUI(() => (WebView)AppHost.Find(Window.Current.Content, "webView_Zenteza"));
-                    await AppHost.Eventually(async () => (await webView())?.InvokedScripts.Any(s => s.Contains("notifyReadyEvent")) == true);
+                    await host.CreativeReady();
                     await host.Notify(commands[0]);
                     Assert.Equal(sent, host.Server.Requests.Count(r => r.Path == "/ri"));
                     foreach (var command in commands.Skip(1))
