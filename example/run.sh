@@ -3,7 +3,7 @@
 # Usage: bash example/run.sh [appId] [placement]
 set -euo pipefail
 cd "$(dirname "$0")/.."
-dotnet build -v q -nologo example/Example.csproj stubs/AdServer/AdServer.csproj >/dev/null 2>&1 || dotnet build DraleRel.slnx
+dotnet build -v q -nologo DraleRel.slnx >/dev/null
 port=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 dotnet stubs/AdServer/bin/Debug/net10.0/AdServer.dll "http://127.0.0.1:$port/" &
 server=$!
