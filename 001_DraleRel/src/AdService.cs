@@ -1924,17 +1924,6 @@ namespace DraleRel
 
 						bool isAutoCached = o.GetNamedValue<bool>("is_auto_cached");
 
-						// An auto-cached placement fetches continuously (Infinite). Any other
-						// placement fetches nothing until LoadAd sets OneShot.
-						if(isAutoCached)
-						{
-							adManagers[sharedConfig.Placements[i].referenceId].AdFetch = AdManager.AdFetchMode.Infinite;
-						}
-						else
-						{
-							adManagers[sharedConfig.Placements[i].referenceId].AdFetch = AdManager.AdFetchMode.None;
-						}
-
 						sharedConfig.Placements[i].isAutoCached = isAutoCached;
 						sharedConfig.Placements[i].isIncentivized = o.GetNamedValue<bool>("is_incentivized");
 
@@ -1988,6 +1977,17 @@ namespace DraleRel
 				// The new config is published only after every field has been parsed and clamped,
 				// so readers never see a half-built SharedConfig.
 				InstanceManager.Environemnt[m_ns].Config = sharedConfig;
+
+				// An auto-cached placement fetches continuously (Infinite). Any other placement
+				// fetches nothing until LoadAd sets OneShot. Fetching starts once the config is
+				// published, so the ad requests go to its endpoints.
+				if(sharedConfig.Placements != null)
+				{
+					foreach(var p in sharedConfig.Placements)
+					{
+						adManagers[p.referenceId].AdFetch = p.isAutoCached ? AdManager.AdFetchMode.Infinite : AdManager.AdFetchMode.None;
+					}
+				}
 
 				if(!noInit)
 				{
