@@ -176,6 +176,18 @@ namespace DraleRel.Tests
         }
 
         /// <summary>
+        /// Plays the control's ad from the UI thread, as the app does; the source completes with
+        /// the ad's end.
+        /// </summary>
+        public async Task<TaskCompletionSource<AdEndEventArgs>> Play(DraleRel.UI.ZentezaAdControl control)
+        {
+            var end = new TaskCompletionSource<AdEndEventArgs>();
+            await OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
+            Assert.NotNull(await (await OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(Timeout));
+            return end;
+        }
+
+        /// <summary>
         /// The page in the window's WebView calls window.external.notify(value), as the end card
         /// or creative does when the user clicks in it.
         /// </summary>

@@ -25,9 +25,7 @@ namespace DraleRel.Tests
 
         static async Task<TaskCompletionSource<AdEndEventArgs>> PlayInControl(AppHost host, DraleRel.UI.ZentezaAdControl control)
         {
-            var end = new TaskCompletionSource<AdEndEventArgs>();
-            await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
-            Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+            var end = await host.Play(control);
             // The ad plays inside the control, not over the window.
             Assert.Equal("AdViewContainerPage", await host.OnUI(() => ((FrameworkElement)control.Content).Name));
             Assert.IsType<Page>(await host.OnUI(() => Window.Current.Content));

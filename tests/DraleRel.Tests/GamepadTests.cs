@@ -54,9 +54,7 @@ namespace DraleRel.Tests
         static async Task<(WebView, TaskCompletionSource<AdEndEventArgs>)> PlayToEndCard(AppHost host, string placement)
         {
             var control = await LoadTests.ShowControlUntilPlayable(host, placement, callLoadAd: true);
-            var end = new TaskCompletionSource<AdEndEventArgs>();
-            await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
-            await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout);
+            var end = await host.Play(control);
             await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
             return (await host.WebView(), end);
         }

@@ -49,11 +49,9 @@ namespace DraleRel.Tests
             {
                 ClearDialogs(d => Task.FromResult(ContentDialogResult.Secondary));
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_AUTO");
-                var end = new TaskCompletionSource<AdEndEventArgs>();
-                await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
                 Assert.Equal("unknown", (string)Gdpr(host.Server.Requests.First(r => r.Path == "/ads"))["consent_status"]);
 
-                Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+                var end = await host.Play(control);
                 var dialog = Assert.Single(ContentDialog.Shown);
                 Assert.Equal(("Your data", "Yes", "No"), ((string)dialog.Title, dialog.PrimaryButtonText, dialog.SecondaryButtonText));
                 Assert.Contains(AppHost.Descendants(dialog), e => (e as TextBlock)?.Text == "May we use it?");

@@ -19,9 +19,7 @@ namespace DraleRel.Tests
         /// </summary>
         static async Task<TaskCompletionSource<AdEndEventArgs>> PlayCreative(AppHost host, DraleRel.UI.ZentezaAdControl control)
         {
-            var end = new TaskCompletionSource<AdEndEventArgs>();
-            await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
-            Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+            var end = await host.Play(control);
             await host.CreativeReady();
             return end;
         }

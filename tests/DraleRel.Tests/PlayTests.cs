@@ -142,9 +142,7 @@ namespace DraleRel.Tests
             {
                 Environment.SetEnvironmentVariable("DRALEREL_MEDIA_DURATION", "10");
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_LOAD", callLoadAd: true);
-                var end = new TaskCompletionSource<AdEndEventArgs>();
-                await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
-                Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+                var end = await host.Play(control);
 
                 await AppHost.Eventually(() => host.Click("vg_close_Zenteza"));
                 var result = await end.Task.WaitAsync(AppHost.Timeout);

@@ -86,9 +86,7 @@ namespace DraleRel.Tests
             using (var host = AppHost.Start(d => d["ri"] = new JsonObject { ["enabled"] = true }))
             {
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_REWARD");
-                var end = new TaskCompletionSource<AdEndEventArgs>();
-                await host.OnUI(() => control.OnAdEnd += (s, e) => end.TrySetResult(e));
-                Assert.NotNull(await (await host.OnUI(() => control.PlayAdAsync())).AsTask().WaitAsync(AppHost.Timeout));
+                var end = await host.Play(control);
                 var ri = await host.Server.WaitForRequestAsync(r => r.Path == "/ri", AppHost.Timeout);
                 Assert.Equal("PLC_REWARD", (string)ri.Json["request"]["placement_reference_id"]);
                 await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
