@@ -484,15 +484,14 @@ namespace DraleRel {
                                             r.RetryPass++;
                                         }
 
-                                        // RetryCount is compared with != rather than <. A
-                                        // RetryCount that RetryPass has already passed, such as
-                                        // zero once the first pass is counted, never matches again
-                                        // and the request keeps retrying. FAILED results skip this
-                                        // branch, so they are never retried.
+                                        // An ERROR is retried while RetryPass is below
+                                        // RetryCount, so a RetryCount of zero is never retried.
+                                        // FAILED results skip this branch, so they are never
+                                        // retried.
                                         if (
                                             t.Result.Result ==
                                             NetworkResultStatus.ERROR &&
-                                            r.RetryCount != r.RetryPass) {
+                                            r.RetryPass < r.RetryCount) {
                                             // Retry request
                                             r.State = NetworkRequestState.NEW;
                                             if (t.Result.RetryAfter > 0) {
@@ -537,7 +536,7 @@ namespace DraleRel {
                                         // reported.
                                         if (t.Result.Result !=
                                             NetworkResultStatus.ERROR
-                                            || r.RetryCount == r.RetryPass) {
+                                            || r.RetryPass >= r.RetryCount) {
                                             completed.Add(t.Result);
                                         }
                                     }
@@ -742,6 +741,9 @@ namespace DraleRel {
         private void AdjustNextEpire(DateTime? newExpire, DateTime now) {
 
             if (newExpire == null) {
+                // The tracked time is looked up anew, so the earliest BestBefore left is
+                // scheduled even when it is later than the one just handled.
+                nextExpire = DateTime.MaxValue;
                 db.BulkRead(() => {
                     IndexQuery<NetworkRequest, DateTime> q =
                         table
@@ -754,9 +756,8 @@ namespace DraleRel {
                 });
             }
 
-            // The wake-up is only scheduled when the deadline moves earlier. Otherwise, including
-            // when newExpire is later than the current nextExpire, the tracked time is reset to
-            // MaxValue and a later AddRequest can set it again.
+            // The wake-up is only scheduled when the deadline moves earlier. A later newExpire
+            // keeps the earlier one tracked; expire looks up the next one when it runs.
             if (newExpire != null && newExpire < nextExpire) {
                 nextExpire = (DateTime)newExpire;
                 // The added 50ms keeps the wake-up from landing just before BestBefore, which
@@ -768,9 +769,6 @@ namespace DraleRel {
                     wake = TimeSpan.FromMilliseconds(0);
                 }
                 Task.Delay(wake).ContinueWith(task => ping());
-            }
-            else {
-                nextExpire = DateTime.MaxValue;
             }
         }
 
@@ -1038,24 +1036,24 @@ namespace DraleRel {
                                 netResult.Data =
                                     "ms-appdata:///local/" +
                                     ettingsFolder.Name +
-                                    "\\" + parentStorageFolder.Name + "\\" +
+                                    (parentStorageFolder == ettingsFolder ? "" : "\\" + parentStorageFolder.Name) + "\\" +
                                     ettingsFile
                                         .Name; // To download file and return a file URI
                                 netResult.IsFile = true;
                             }
                             else {
+                                // The decoder keeps the bytes of a multi-byte UTF-8 character
+                                // split across two chunks until the rest arrives.
+                                Decoder utf8 = Encoding.UTF8.GetDecoder();
+                                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(4096)];
                                 // Read in into netResult.Data
                                 while ((bytesLastRead =
                                     await
                                         inStream.ReadAsync(data, 0,
                                             4096)) !=
                                     0) {
-                                    // Each chunk is decoded separately. A multi-byte UTF-8
-                                    // character split across a 4096-byte boundary would not decode
-                                    // correctly.
-                                    netResult.Data +=
-                                        Encoding.UTF8.GetString(data, 0,
-                                            bytesLastRead);
+                                    netResult.Data += new string(chars, 0,
+                                        utf8.GetChars(data, 0, bytesLastRead, chars, 0));
                                     totalBytesWritten +=
                                         bytesLastRead;
                                 }

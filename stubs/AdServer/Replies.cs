@@ -234,9 +234,12 @@ namespace AdServer
 			}
 		}
 
+		// Text other than ASCII goes out as UTF-8, as a server sends it, not as \u escapes.
+		static readonly JsonSerializerOptions s_replyOptions = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Create(System.Text.Unicode.UnicodeRanges.All) };
+
 		static (int, string, byte[]) Json(int status, JsonNode node)
 		{
-			return (status, "application/json", Encoding.UTF8.GetBytes(node.ToJsonString()));
+			return (status, "application/json", Encoding.UTF8.GetBytes(node.ToJsonString(s_replyOptions)));
 		}
 
 		/// <summary>

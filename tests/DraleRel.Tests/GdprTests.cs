@@ -45,7 +45,10 @@ namespace DraleRel.Tests
         [Fact]
         public async Task ConsentIsAskedAtPlayAndSentAfter()
         {
-            using (var host = StartProtected())
+            // A message long enough to reach the library in several chunks, in characters of
+            // three bytes.
+            var message = "May we use it? " + new string('€', 6000);
+            using (var host = StartProtected(d => d["gdpr"]["consent_message"] = message))
             {
                 ClearDialogs(d => Task.FromResult(ContentDialogResult.Secondary));
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_AUTO");
@@ -54,7 +57,7 @@ namespace DraleRel.Tests
                 var end = await host.Play(control);
                 var dialog = Assert.Single(ContentDialog.Shown);
                 Assert.Equal(("Your data", "Yes", "No"), ((string)dialog.Title, dialog.PrimaryButtonText, dialog.SecondaryButtonText));
-                Assert.Contains(AppHost.Descendants(dialog), e => (e as TextBlock)?.Text == "May we use it?");
+                Assert.Contains(AppHost.Descendants(dialog), e => (e as TextBlock)?.Text == message);
 
                 // The user said no; the ad plays all the same, and the answer goes with the report.
                 await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
