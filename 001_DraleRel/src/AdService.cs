@@ -1703,6 +1703,24 @@ namespace DraleRel
 								}
 							}
 						}
+						else if(!isInitialized)
+						{
+							// Neither a fresh nor an old /config response on the first start:
+							// startup ends uninitialised, as after a 400, so plays and suspend stop
+							// waiting.
+							Log.Info("Raising event OnInitCompleted(ApplyConfig: failure): " + e.Data);
+
+							try
+							{
+								m_ready.TrySetResult(false);
+
+								todel?.Invoke(this, new ConfigEventArgs("Can't fetch config - " + e.Data));
+							}
+							catch(Exception ex3)
+							{
+								Log.Error(ex3.ToString());
+							}
+						}
 					}
 
 					// A 400 leaves the SDK uninitialised and schedules nothing. Otherwise, once
@@ -2030,7 +2048,7 @@ namespace DraleRel
 					// After each apply, every placement's playability is refreshed from its
 					// AdManager. This raises OnAdPlayableChanged for each one through the
 					// PlayableAd setter.
-					foreach(var item in placementListConfig)
+					foreach(var item in placementListConfig ?? new PlacementConfig[0])
 					{
 						var adpl = m_adPlayable;
 						var placement = item.ReferenceId;

@@ -269,8 +269,8 @@ namespace DraleRel
 
         /// <summary>
         /// Only the first caller builds and opens the database; any later caller waits on dbReady
-        /// and gets the same instance. If setup throws, dbReady is never completed, so those
-        /// waiting callers never resume.
+        /// and gets the same instance. If setup throws, dbReady carries the failure, so those
+        /// waiting callers get it too.
         /// </summary>
         public async Task<DbInstance> GetDbSafeAsync()
         {
@@ -288,53 +288,62 @@ namespace DraleRel
                 await dbReady.Task;
                 return db;
             }
-            var folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(NameSpace, CreationCollisionOption.OpenIfExists);
-
-            // The fatal flag is written by Log when a Fatal entry is seen, so a fatal error in one
-            // run causes the whole namespace folder to be wiped at the start of the next run,
-            // before the database is opened on it.
-            if (this.IsFatal)
+            try
             {
-                log.Warn("There was fatal error on previous run, going to make full cleanup");
-                try
+                var folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(NameSpace, CreationCollisionOption.OpenIfExists);
+
+                // The fatal flag is written by Log when a Fatal entry is seen, so a fatal error in one
+                // run causes the whole namespace folder to be wiped at the start of the next run,
+                // before the database is opened on it.
+                if (this.IsFatal)
                 {
-                    IReadOnlyList<IStorageItem> files = await folder.GetItemsAsync();
-                    foreach (var file in files)
-                    {
-                        await file.DeleteAsync();
-                    }
-                    // The namespace subfolder under "Lex.db" is deleted separately; if either
-                    // folder is missing, FileNotFoundException is swallowed, because there is then
-                    // nothing left to clean.
+                    log.Warn("There was fatal error on previous run, going to make full cleanup");
                     try
                     {
-                        var lexFolder = (StorageFolder)await folder.GetItemAsync("Lex.db");
-                        var ns_folder = await lexFolder.GetItemAsync(NameSpace);
-                        await ns_folder.DeleteAsync();
+                        IReadOnlyList<IStorageItem> files = await folder.GetItemsAsync();
+                        foreach (var file in files)
+                        {
+                            await file.DeleteAsync();
+                        }
+                        // The namespace subfolder under "Lex.db" is deleted separately; if either
+                        // folder is missing, FileNotFoundException is swallowed, because there is then
+                        // nothing left to clean.
+                        try
+                        {
+                            var lexFolder = (StorageFolder)await folder.GetItemAsync("Lex.db");
+                            var ns_folder = await lexFolder.GetItemAsync(NameSpace);
+                            await ns_folder.DeleteAsync();
+                        }
+                        catch (System.IO.FileNotFoundException)
+                        { }
                     }
-                    catch (System.IO.FileNotFoundException)
-                    { }
+                    catch (Exception ex)
+                    {
+                        log.Error("Full cleanup fail", ex);
+                    }
+                    // The flag is cleared even if the cleanup failed, so a failed cleanup is attempted
+                    // once, not on every start.
+                    this.IsFatal = false;
                 }
-                catch (Exception ex)
-                {
-                    log.Error("Full cleanup fail", ex);
-                }
-                // The flag is cleared even if the cleanup failed, so a failed cleanup is attempted
-                // once, not on every start.
-                this.IsFatal = false;
+
+                db = new DbInstance(this.NameSpace, folder);
+
+                // The table mappings and indexes must be registered before Initialize.
+                db.Map<AdBundle>().Automap(i => i.Id).WithIndex("State", i => i.Status).WithIndex("BestBefore", i => i.BestBefore);
+                db.Map<AdSession>().Automap(i => i.Id);
+                db.Map<NetworkRequest>().Automap(i => i.Id).WithIndex("StateWhen", i => i.State, i => i.When).WithIndex("BestBefore", i => i.BestBefore).WithIndex("cid1", i => i.Group);
+                db.Initialize();
+                // Complete only after Initialize, so waiting callers never get a database that is not
+                // ready.
+                dbReady.SetResult(true);
+                return db;
             }
-
-            db = new DbInstance(this.NameSpace, folder);
-
-            // The table mappings and indexes must be registered before Initialize.
-            db.Map<AdBundle>().Automap(i => i.Id).WithIndex("State", i => i.Status).WithIndex("BestBefore", i => i.BestBefore);
-            db.Map<AdSession>().Automap(i => i.Id);
-            db.Map<NetworkRequest>().Automap(i => i.Id).WithIndex("StateWhen", i => i.State, i => i.When).WithIndex("BestBefore", i => i.BestBefore).WithIndex("cid1", i => i.Group);
-            db.Initialize();
-            // Complete only after Initialize, so waiting callers never get a database that is not
-            // ready.
-            dbReady.SetResult(true);
-            return db;
+            catch (Exception ex)
+            {
+                // The callers waiting on dbReady get the same failure.
+                dbReady.SetException(ex);
+                throw;
+            }
         }
 
         /// <summary>

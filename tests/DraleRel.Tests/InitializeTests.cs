@@ -82,6 +82,22 @@ namespace DraleRel.Tests
                 // The instance belongs to its app id.
                 Assert.Same(ad, AdFactory.GetInstance("", config));
                 Assert.Throws<InvalidOperationException>(() => AdFactory.GetInstance("another_app", config));
+
+                // A control without AppID and Placements has no ad to play.
+                Assert.False(await host.OnUI(() => new ZentezaAdControl { Placement = "PLC_AUTO" }.IsAdPlayable()));
+
+                // The server cannot be reached at the first start: after the /config retries the
+                // library stays uninitialized and a play returns.
+                host.Server.Stop();
+                host.Restart();
+                ad = AdFactory.GetInstance("app_test", config);
+                InstanceManager.Environemnt[Ns].DelayForSoftError = TimeSpan.FromMilliseconds(100);
+                init = new TaskCompletionSource<ConfigEventArgs>();
+                ad.OnInitCompleted += (s, e) => init.TrySetResult(e);
+                result = await init.Task.WaitAsync(AppHost.Timeout);
+                Assert.False(result.Initialized);
+                Assert.StartsWith("Can't fetch config", result.Error);
+                Assert.Null(await ad.PlayAdAsync(null, "PLC_AUTO").AsTask().WaitAsync(AppHost.Timeout));
             }
         }
     }

@@ -18,6 +18,7 @@ namespace DraleRel.UI
 
         private string targetPlacement = "";
         private string playingPlacement = "";
+        private readonly object playingLock = new object();
 
         private TaskCompletionSource<bool> adEnded = new TaskCompletionSource<bool>();
         private TaskCompletionSource<bool> initCompleted = new TaskCompletionSource<bool>();
@@ -221,9 +222,9 @@ namespace DraleRel.UI
                 return false;
             }
             // Starts init without waiting for it. Playability is then asked of the service
-            // directly.
+            // directly; until AppID and Placements are both set there is no service.
             initSdk();
-            return m_zenteza_ad.IsAdPlayable(Placement);
+            return m_zenteza_ad != null && m_zenteza_ad.IsAdPlayable(Placement);
         }
 
         private static object zentezaInstanceLock = new object();
@@ -353,7 +354,7 @@ namespace DraleRel.UI
                 // placements are not passed on.
                 if (e.Placement.Equals(targetPlacement))
                 {
-                    lock (playingPlacement)
+                    lock (playingLock)
                     {
                         playingPlacement = e.Placement;
                     }
@@ -369,7 +370,7 @@ namespace DraleRel.UI
             // and state are left unchanged.
             if (e.Placement.Equals(playingPlacement))
             {
-                lock (playingPlacement)
+                lock (playingLock)
                 {
                     playingPlacement = "";
                     if (e.Placement.Equals(targetPlacement))
@@ -392,6 +393,10 @@ namespace DraleRel.UI
                             }
                         });
                         OnAdEnd?.Invoke(sender, e);
+                    }
+                    catch (Exception) { }
+                    finally
+                    {
                         // Only a PlayAd that is waiting for the running ad to end uses this. The
                         // check stops a second end event from throwing.
                         if (!adEnded.Task.IsCompleted)
@@ -399,7 +404,6 @@ namespace DraleRel.UI
                             adEnded.SetResult(true);
                         }
                     }
-                    catch (Exception) { }
                 }
                 );
             }
