@@ -479,10 +479,10 @@ namespace DraleRel
                         // count as stale.
                         var all = m_bundlesTable.IndexQuery<AdBundleState>("State").GreaterThan(AdBundleState.READY, false).ToList();
                         all.Sort(compareByReceiveTime);
-						// At least one eligible bundle is always kept. With 3 rows to remove and
-						// only 2 eligible, just 1 is removed, and with none eligible the range is
+						// No more than the eligible bundles are removed. With 3 rows to remove and
+						// only 2 eligible, those 2 are removed, and with none eligible the range is
 						// empty.
-						if ( remainingNumber >= all.Count ) remainingNumber = all.Count - 1;
+						if ( remainingNumber > all.Count ) remainingNumber = all.Count;
 						if ( remainingNumber >= 0 ) {
 							dust = all.GetRange (0, remainingNumber);
 						}

@@ -388,7 +388,7 @@ namespace DraleRel
                     { "device[ext][zenteza][windows][msaid]", PrivacyIds.SafelyGetRealAdvertisingId() },
                     { "device[ext][zenteza][windows][ashwid]", HardwareId },
                     { "device[ext][zenteza][windows][language]", CultureInfo.CurrentCulture.TwoLetterISOLanguageName },
-                    { "device[ext][zenteza][windows][connection_type", conn.Type },
+                    { "device[ext][zenteza][windows][connection_type]", conn.Type },
                     { "device[ext][zenteza][windows][battery_state]", battery_state },
                     { "device[ext][zenteza][windows][battery_saver_enabled]", battery_saver_enabled },
                     { "device[ext][zenteza][windows][battery_level]", battery_level },

@@ -66,6 +66,36 @@ namespace DraleRel.Tests
         }
 
         [Fact]
+        public async Task ACommaDecimalCultureKeepsTheQuarterEventsAndTheVolume()
+        {
+            var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var host = AppHost.Start())
+                {
+                    var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_AUTO");
+                    await host.OnUI(() => control.AdConfig.Volume = 0.5);
+                    await host.Play(control);
+                    await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
+                    foreach (var percent in new[] { 25, 50, 75, 100 })
+                    {
+                        Assert.Contains(host.Server.Requests, r => r.Query.Contains("event=play_percentage_" + percent));
+                    }
+
+                    // The end card's media is silent while it loads, then at the ad's volume.
+                    var webView = await host.WebView();
+                    await AppHost.Eventually(async () => webView.InvokedScripts.Any(s => s.Contains("video.volume = 0.5;")) && webView.InvokedScripts.Any(s => s.Contains("Howler.volume(0.5)")));
+                    Assert.Contains(webView.InvokedScripts, s => s.Contains("video.volume = 0;"));
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public async Task PlayRules()
         {
             using (var host = AppHost.Start())

@@ -86,9 +86,10 @@ namespace DraleRel.Tests
             using (var host = AppHost.Start(d => d["ri"] = new JsonObject { ["enabled"] = true }))
             {
                 var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_REWARD");
+                await host.OnUI(() => control.UserId = "Player [1]");
                 var end = await host.Play(control);
                 var ri = await host.Server.WaitForRequestAsync(r => r.Path == "/ri", AppHost.Timeout);
-                Assert.Equal("PLC_REWARD", (string)ri.Json["request"]["placement_reference_id"]);
+                Assert.Equal(("PLC_REWARD", "Player [1]"), ((string)ri.Json["request"]["placement_reference_id"], (string)ri.Json["request"]["user"]));
                 await host.Server.WaitForRequestAsync(r => r.Query.Contains("event=postroll_view"), AppHost.Timeout);
                 await host.Notify("close");
                 await end.Task.WaitAsync(AppHost.Timeout);

@@ -319,5 +319,21 @@ namespace DraleRel.Tests
                 Assert.False(ad.IsAdPlayable("PLC_AUTO"));
             }
         }
+
+        [Fact]
+        public async Task LowSpaceAtAPlayCleansItsSeenBundle()
+        {
+            using (var host = AppHost.Start())
+            {
+                var control = await LoadTests.ShowControlUntilPlayable(host, "PLC_AUTO");
+                var id = Ids(Dump(host)["adManager_PLC_AUTO"]["adBundles"]).Single();
+                var folder = BundleFolder(host, "PLC_AUTO", id);
+                // Space runs low as the ad plays: the placement keeps one bundle at most, and the
+                // seen one goes.
+                DraleRel.shared.Controllers.LowDiskSpaceController.MinimumDiskSpaceForAd = double.MaxValue;
+                await host.Play(control);
+                await AppHost.Eventually(async () => BundleFolder(host, "PLC_AUTO", id) == null && !Directory.Exists(folder));
+            }
+        }
     }
 }

@@ -166,11 +166,12 @@ namespace DraleRel.adplay
                 foreach (var jv in jsonValue)
                 {
                     var jo = jv.GetObject();
-                    // The checkpoint is read as a string holding a fraction and scaled to a whole
-                    // percent by truncation, e.g. "0.25" becomes play_percentage_25 and "0.333"
-                    // becomes play_percentage_33. Two checkpoints that truncate to the same
-                    // percent share a key, and the later one's urls replace the earlier.
-                    int percentage = (int)(Convert.ToDouble(MiscUtils.GetNamedValue<string>(jo, "checkpoint")) * 100);
+                    // The checkpoint is read as a string holding a fraction (with a decimal point,
+                    // whatever the device culture) and rounded to a whole percent, e.g. "0.25"
+                    // becomes play_percentage_25 and "0.333" becomes play_percentage_33. Two
+                    // checkpoints that round to the same percent share a key, and the later one's
+                    // urls replace the earlier.
+                    int percentage = (int)Math.Round(Convert.ToDouble(MiscUtils.GetNamedValue<string>(jo, "checkpoint"), System.Globalization.CultureInfo.InvariantCulture) * 100);
                     string key = string.Format("play_percentage_{0}", percentage);
                     tpatUrls[key] = this.extractUrlsInJson(jo.GetNamedArray("urls"));
                 }
@@ -260,8 +261,12 @@ namespace DraleRel.adplay
             }
 
             adSession.ErrorList.Add(error);
-            // Saves through the session table without first loading it, unlike the other reporting
-            // methods.
+            // Saves through the session table, which is loaded here when no other report has
+            // loaded it yet.
+            if (sessions == null)
+            {
+                sessions = InstanceManager.Environemnt[nameSpace].GetTableSafe<AdSession>("", false);
+            }
             sessions.Save(adSession);
         }
 
@@ -375,9 +380,13 @@ namespace DraleRel.adplay
                             adSession.UserActions.TryAdd(pos, new System.Collections.Concurrent.ConcurrentDictionary<System.DateTime, System.Collections.Generic.KeyValuePair<string, string>>());
                         }
 
-                        // Entries are keyed by DateTime.Now, and TryAdd drops a second action that
-                        // lands on the same clock tick.
-                        adSession.UserActions[pos].TryAdd(DateTime.Now, new KeyValuePair<string, string>(actionEvent, actionValue));
+                        // Entries are keyed by DateTime.Now; a second action on the same clock tick
+                        // takes the next free tick.
+                        DateTime at = DateTime.Now;
+                        while (!adSession.UserActions[pos].TryAdd(at, new KeyValuePair<string, string>(actionEvent, actionValue)))
+                        {
+                            at = at.AddTicks(1);
+                        }
                         sessions.Save(adSession);
                     }
                 });
@@ -420,7 +429,11 @@ namespace DraleRel.adplay
                                 adSession.UserActions.TryAdd(pos, new ConcurrentDictionary<DateTime, KeyValuePair<string, string>>());
                             }
 
-                            adSession.UserActions[pos].TryAdd(DateTime.Now, new KeyValuePair<string, string>(userActionMap[action], string.Empty));
+                            DateTime at = DateTime.Now;
+                            while (!adSession.UserActions[pos].TryAdd(at, new KeyValuePair<string, string>(userActionMap[action], string.Empty)))
+                            {
+                                at = at.AddTicks(1);
+                            }
                         }
 
                         // Both download and CTA actions stamp the download time; a later one
@@ -437,6 +450,7 @@ namespace DraleRel.adplay
             catch (Exception e)
             {
                 Log?.Error(e.ToString());
+                return false;
             }
             return true;
         }
@@ -514,6 +528,7 @@ namespace DraleRel.adplay
             catch (Exception e)
             {
                 Log?.Error(e.ToString());
+                return false;
             }
             return true;
         }
@@ -559,7 +574,7 @@ namespace DraleRel.adplay
                         }
 
                         // Measured from the most recent play start; Last() throws if no play was
-                        // started, and the exception is caught and logged below.
+                        // started, and the exception is caught, logged and returns false below.
                         var duration = TimeSpan.FromMilliseconds((timeEnd - adSession.PlaysStart.Last()).TotalMilliseconds);
                         adSession.PlaysDuration.Add(duration);
                         sessions.Save(adSession);
@@ -569,6 +584,7 @@ namespace DraleRel.adplay
             catch (Exception e)
             {
                 Log?.Error(e.ToString());
+                return false;
             }
 
             return true;
@@ -603,6 +619,7 @@ namespace DraleRel.adplay
             catch (Exception e)
             {
                 Log?.Error(e.ToString());
+                return false;
             }
 
             return true;
@@ -640,11 +657,13 @@ namespace DraleRel.adplay
         }
 
         /// <summary>
-        /// Only sets the flag; the RequestComplete subscription and the session stay in place.
+        /// Sets the flag and leaves the shared network manager's RequestComplete; the session stays
+        /// in place.
         /// </summary>
         public void Dispose()
         {
             m_disposed = true;
+            netManager.RequestComplete -= NetManager_RequestComplete;
         }
 
         private bool m_disposed;

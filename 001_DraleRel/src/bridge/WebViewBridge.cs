@@ -269,7 +269,7 @@ namespace DraleRel.bridge
                     // after loading are also covered.
                     for (int i = 0; i < 5; i++)
                     {
-                        await TryToFixHtml5Volume();
+                        await TryToFixHtml5Volume(volume);
                         await Task.Delay(300);
                     }                    
                 });
@@ -280,12 +280,12 @@ namespace DraleRel.bridge
             }
             
         }
-        async private Task TryToFixHtml5Volume()
+        async private Task TryToFixHtml5Volume(double volume)
         {
             try
             {
-                // The script is built from the volume in the ad's configuration.
-                string javascript = MiscUtils.GetHtml5VolumeControlJavascript(adContext.AdConfig.Volume, Log);
+                // The script is built from the volume the caller asked for.
+                string javascript = MiscUtils.GetHtml5VolumeControlJavascript(volume, Log);
                 await MiscUtils.InvokeScriptAsync(Log, webView, javascript);
             }
             catch (Exception ex)

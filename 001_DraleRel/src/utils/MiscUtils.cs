@@ -450,9 +450,11 @@ namespace DraleRel.utils
                     root.Add(key[0], JsonValue.CreateBooleanValue(bool.Parse(value)));
                     return;
                 }
-                else if (value.Contains("["))
+                else if (value.Contains("[") && JsonArray.TryParse(value, out JsonArray array))
                 {
-                    root.Add(key[0], JsonArray.Parse(value));
+                    // Only a value that is a JSON array is added as one; other text with a bracket
+                    // stays a string.
+                    root.Add(key[0], array);
                     return;
                 }
                 else
@@ -503,14 +505,16 @@ namespace DraleRel.utils
                             [].forEach.call(videos, function(video) {{ video.volume = {0:0.##}; }});
                             [].forEach.call(audios, function(audio) {{ audio.volume = {0:0.##}; }} ); ";
 
-            return string.Format(cssCommand, volume);
+            // The number is written with a decimal point whatever the device culture, as the script
+            // needs.
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, cssCommand, volume);
         }
 
         internal static string GetHowlerVolumeJavaScript(double volume, IDiagnosticLog log)
         {
             volume = MakeSureVolumeInRange(volume, log);
 
-            return string.Format(@"window.Howler && window.Howler.volume({0:0.##});", volume);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, @"window.Howler && window.Howler.volume({0:0.##});", volume);
         }
 
         public static JsonObject DictionaryToJson(Dictionary<string, string> dict, bool forceStringType = false)
@@ -573,9 +577,9 @@ namespace DraleRel.utils
                 }
                 else if (kvp.Value.ValueType != JsonValueType.Null)
                 {
-                    // HACK: remove '"' before and after result
+                    // HACK: remove '"' before and after result; a string is taken unescaped
                     result.Add(keyPrefix.Length == 0 ? kvp.Key : string.Format("{0}[{1}]", keyPrefix, kvp.Key),
-                        Regex.Replace(kvp.Value.Stringify(), "^(\")|(\")$", ""));
+                        kvp.Value.ValueType == JsonValueType.String ? kvp.Value.GetString() : Regex.Replace(kvp.Value.Stringify(), "^(\")|(\")$", ""));
                 }
             }
 
@@ -626,9 +630,9 @@ namespace DraleRel.utils
             stream.Read(lead, 0, 4);
 
             // Either the 4-byte ZIP local-header signature or the 2-byte GZIP magic number
-            // matches, read as little-endian integers.
+            // matches, read as little-endian integers (the GZIP one unsigned, as its constant).
             bool result = BitConverter.ToInt32(lead, 0) == ZIP_LEAD_BYTES ||
-                BitConverter.ToInt16(lead, 0) == GZIP_LEAD_BYTES;
+                BitConverter.ToUInt16(lead, 0) == GZIP_LEAD_BYTES;
 
             // Reset stream back to before operation
             stream.Seek(0, SeekOrigin.Begin);
@@ -745,9 +749,8 @@ namespace DraleRel.utils
             // Attaches the bitmap to our actual image control
             using (var ms = new InMemoryRandomAccessStream())
             {
-                // GetResults is called on the write operation without awaiting it, so the write
-                // must already have completed synchronously or this throws.
-                var task = ms.WriteAsync(buffer.AsBuffer()).GetResults();
+                // The write operation is waited for before the stream is read back.
+                var task = ms.WriteAsync(buffer.AsBuffer()).GetAwaiter().GetResult();
                 ms.Seek(0);
 
                 BitmapImage imgSrc = new BitmapImage();
@@ -856,7 +859,7 @@ namespace DraleRel.utils
                 return queryParameters;
 
             // Every '?' is removed, not just a leading one. Pieces without exactly one '=' are
-            // skipped, and a repeated key keeps its last value.
+            // skipped, keys are lower-cased, and a repeated key keeps its last value.
             jsCommand = jsCommand.Replace("?", "");
 
             string[] urlSplit = jsCommand.Split('&');
@@ -866,7 +869,7 @@ namespace DraleRel.utils
                 string[] partSplit = piece.Split('=');
                 if (partSplit.Length == 2)
                 {
-                    queryParameters[partSplit[0]] = partSplit[1];
+                    queryParameters[partSplit[0].ToLower()] = partSplit[1];
                 }
             }
 
@@ -990,11 +993,11 @@ namespace DraleRel.utils
                                 );
                             }
 
-                            // The field is named timestamp_millis, but ConvertToTimestamp produces
-                            // whole seconds.
+                            // ConvertToTimestamp produces whole seconds; the field takes
+                            // milliseconds.
                             result.Add(
                                 string.Format("request[plays][{0}][userActions][{1}][timestamp_millis]", i, j),
-                                ConvertToTimestamp(session.UserActions[i].ElementAt(j).Key).ToString()
+                                (ConvertToTimestamp(session.UserActions[i].ElementAt(j).Key) * 1000).ToString()
                             );
                         }
                     }

@@ -239,6 +239,8 @@ namespace Windows.Data.Json
             return JsonText.Parse(input) as JsonArray ?? throw new ArgumentException("JSON text is not an array", nameof(input));
         }
 
+        public static bool TryParse(string input, out JsonArray result) { return JsonText.TryParse(input, out result); }
+
         public JsonObject GetObjectAt(uint index) { return m_list[(int)index].GetObject(); }
 
         public IJsonValue this[int index] { get { return m_list[index]; } set { m_list[index] = value; } }
