@@ -70,6 +70,9 @@ namespace DraleRel.Tests
                 // open goes through the launcher; a store page link opens the store's product page.
                 await command("mraid://open?url=" + Uri.EscapeDataString("https://www.microsoft.com/store/apps/9wzdncrfhvjl"));
                 await AppHost.Eventually(async () => Windows.System.Launcher.LaunchedUris.Any(u => u.OriginalString == "ms-windows-store://pdp/?ProductId=9wzdncrfhvjl"));
+                // Any other link opens as it is, its case kept.
+                await command("mraid://open?url=" + Uri.EscapeDataString("https://store.example/App?Ref=AbC"));
+                await AppHost.Eventually(async () => Windows.System.Launcher.LaunchedUris.Any(u => u.OriginalString == "https://store.example/App?Ref=AbC"));
 
                 // A tracking event's URLs are sent once.
                 await command("mraid://tpat?event=postroll_view");

@@ -172,9 +172,10 @@ namespace DraleRel.adplay {
                             if (activeControllerTag == VideoViewController.VideoViewControllerTag) {
                                 await (viewControllers[VideoViewController.VideoViewControllerTag] as VideoViewController).ReloadMediaElement();
                             }
-                            resuming = false;
                         } catch (Exception ex) {
                             Log?.Error(ex.ToString());
+                        } finally {
+                            resuming = false;
                         }
                     });
                 }

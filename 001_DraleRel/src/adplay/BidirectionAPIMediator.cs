@@ -77,11 +77,7 @@ namespace DraleRel.adplay
 						errorString += "\n";
 					}
 
-					// When JSInterface is null the aggregated error text is built but not logged.
-					if (JSInterface != null)
-					{
-						Log.Error(string.Format("processMRAIDCommand Error: {0} Params:{1}", commandKV.Key, errorString));
-					}
+					Log.Error(string.Format("processMRAIDCommand Error: {0} Params:{1}", commandKV.Key, errorString));
 				}
 				catch (Exception e)
 				{
@@ -89,13 +85,21 @@ namespace DraleRel.adplay
 				}
 				finally
 				{
-					if(JSInterface != null)
+					try
 					{
-						Log.Info(string.Format("processMRAIDCommand Complete: {0} ", commandKV.Key));
-						// Commands that opt out through IsNeedNotifyComplete() get no completion
-						// call back to the web content.
-						if(isNeedNotifyComplete)
-							await JSInterface.notifyCommandComplete(commandKV.Key);
+						if(JSInterface != null)
+						{
+							Log.Info(string.Format("processMRAIDCommand Complete: {0} ", commandKV.Key));
+							// Commands that opt out through IsNeedNotifyComplete() get no completion
+							// call back to the web content.
+							if(isNeedNotifyComplete)
+								await JSInterface.notifyCommandComplete(commandKV.Key);
+						}
+					}
+					catch (Exception e)
+					{
+						// A failed notification still frees the queue below.
+						Log.Error(string.Format("processMRAIDCommand Complete Error: {0} Params:{1}", commandKV.Key, e.Message));
 					}
 					commandList.RemoveAt(0);
 					// Not awaited: the next call waits on the mutex until this one releases it,

@@ -629,9 +629,12 @@ namespace DraleRel.adplay
             {
                 return;
             }
+            // The storyboard lets go of the opacity when it ends, so a later local value (such as
+            // ChangeButtonStateNoAnimation's) takes effect; the end value is set locally below.
             DoubleAnimation animation = new DoubleAnimation()
             {
-                Duration = new Duration(TimeSpan.FromMilliseconds(300))
+                Duration = new Duration(TimeSpan.FromMilliseconds(300)),
+                FillBehavior = FillBehavior.Stop
             };
 
             Storyboard.SetTargetProperty(animation, "Opacity");
@@ -678,6 +681,7 @@ namespace DraleRel.adplay
                 return;
             }
 
+            target.Opacity = (double)animation.To;
             Storyboard.SetTarget(animation, target);
             var storyboard = new Storyboard();
             storyboard.Children.Add(animation);

@@ -124,7 +124,7 @@ namespace DraleRel.adplay{
         /// </summary>
         private bool checkAndFire(ushort changes, ushort values, ushort checkFlag, int keyValue){
             if ((changes & checkFlag) != 0 && (values & checkFlag) != 0){
-                this.keyEventTable.InvocationList(this, new KeyInputEvent(keyValue));
+                this.keyEventTable.InvocationList?.Invoke(this, new KeyInputEvent(keyValue));
                 return true;
             }
             return false;

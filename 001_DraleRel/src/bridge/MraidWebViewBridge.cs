@@ -293,12 +293,12 @@ namespace DraleRel.bridge
             {
                 Log.Info(string.Format("Receive script notify： {0}", e.Value.ToLower()));
 
-                // The value is lower-cased before parsing, so the command host and the query keys
-                // and values reach the mediator in lower case. Anything that does not parse as a
-                // URI is treated as a possible debug message, not a command.
-                if (Uri.IsWellFormedUriString(e.Value.ToLower(), UriKind.RelativeOrAbsolute))
+                // Uri gives the command host in lower case, and the query keys are lower-cased when
+                // split; the values (links among them) keep their case. Anything that does not
+                // parse as a URI is treated as a possible debug message, not a command.
+                if (Uri.IsWellFormedUriString(e.Value, UriKind.RelativeOrAbsolute))
                 {
-                    Uri uri = new Uri(e.Value.ToLower());
+                    Uri uri = new Uri(e.Value);
                     // Only the mraid scheme is dispatched. Well-formed URIs with any other scheme
                     // are silently ignored.
                     if (uri.Scheme == "mraid")

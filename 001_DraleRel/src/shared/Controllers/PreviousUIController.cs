@@ -98,10 +98,11 @@ namespace DraleRel.shared.Controllers
                     OldUIInfo info = m_previousContent[placement];
 
                     // Full-screen ads need the app's content put back too, even when the ad began
-                    // inside a container and was switched later.
+                    // inside a container and was switched later. An ad that started full screen
+                    // had no container content to put back.
                     if (info.IsFullScreen)
                     {
-                        if (target != null)
+                        if (target != null && !info.StartedFullScreen)
                         {
                             target.Content = info.PreviousUIContent;
 

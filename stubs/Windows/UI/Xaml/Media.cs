@@ -104,6 +104,14 @@ namespace Windows.UI.Xaml.Media.Animation
         internal string TargetProperty;
 
         public Duration Duration { get; set; }
+
+        public FillBehavior FillBehavior { get; set; }
+    }
+
+    public enum FillBehavior
+    {
+        HoldEnd,
+        Stop
     }
 
     public sealed class DoubleAnimation : Timeline
