@@ -971,7 +971,8 @@ namespace DraleRel {
                             DateTime retryDate;
                             // An HTTP-date is compared with UTC now. A bare number of seconds is
                             // read by int.TryParse, and an unparsable value leaves zero.
-                            if (DateTime.TryParse(raValue, out retryDate)) {
+                            if (DateTime.TryParse(raValue, System.Globalization.CultureInfo.InvariantCulture,
+                                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out retryDate)) {
                                 TimeSpan delta = (retryDate) - DateTime.UtcNow;
                                 retryAfter = (int)delta.TotalSeconds;
                             }

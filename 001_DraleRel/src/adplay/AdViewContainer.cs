@@ -739,21 +739,22 @@ namespace DraleRel.adplay {
 
 
         /// <summary>
-        /// Do the real jump action and display some message when got failure.
+        /// Do the real jump action and log the error when got failure.
         /// </summary>
         /// <param name="openUri"></param>
         /// <param name="log"></param>
-        /// <returns></returns>
+        /// <returns>Whether the URI was launched.</returns>
         private static async Task<bool> doOpenUriAsync(Uri openUri, IDiagnosticLog log) {
+            bool launched = false;
             await MiscUtils.ExecuteTaskInUIThreadAsync(async () => {
                 try {
-                    await Launcher.LaunchUriAsync(openUri);
+                    launched = await Launcher.LaunchUriAsync(openUri);
                 } catch (Exception e) {
                     log.Error("Meet Error when open URI : {0}", e.ToString());
                 }
             }, log);
 
-            return true;
+            return launched;
         }
 
         /// <summary>
