@@ -10,7 +10,7 @@ namespace DraleRel
     [global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
     public sealed partial class ZentezaAd : global::DraleRel.IZentezaAdClass, global::Windows.Foundation.IStringable
     {
-        // Methods (the members of IZentezaAdClass are implemented in AdService.cs)
+        // Methods (the members of IZentezaAdClass are implemented in ZentezaAd.cs)
         /// <summary>
         /// Implemented explicitly, so ToString is reachable only through IStringable.
         /// </summary>

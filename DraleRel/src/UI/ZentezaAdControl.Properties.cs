@@ -13,7 +13,7 @@ namespace DraleRel.UI
     public sealed partial class ZentezaAdControl : global::Windows.UI.Xaml.Controls.UserControl, global::DraleRel.UI.IZentezaAdControlClass, global::Windows.Foundation.IStringable
     {
         // Constructor, methods, events and the other properties are implemented in
-        // ZentezaAdControl2.cs. LoadAd loads for the control's own Placement, so set Placement
+        // ZentezaAdControl.cs. LoadAd loads for the control's own Placement, so set Placement
         // before calling.
         string global::Windows.Foundation.IStringable.ToString()
         {
