@@ -93,27 +93,27 @@ namespace DraleRel
             // instance.
             if (s_instance == null)
             {
-                //InstanceManager.Environemnt will be initialized when calling RegisterNameSpace.
+                //InstanceManager.Environment will be initialized when calling RegisterNameSpace.
                 InstanceManager.RegisterNameSpace(k_sdkNamespace, new StandardEnvironment());
                 // A cleanup request left by an earlier run forces a clean start even if the caller
                 // did not ask for one.
-                cfg.CleanStart = cfg.CleanStart || InstanceManager.Environemnt[k_sdkNamespace].NeedCleanup;
+                cfg.CleanStart = cfg.CleanStart || InstanceManager.Environment[k_sdkNamespace].NeedCleanup;
                 if (cfg.CleanStart)
                 {
-                    InstanceManager.Environemnt[k_sdkNamespace].IsFatal = true;
+                    InstanceManager.Environment[k_sdkNamespace].IsFatal = true;
                 }
 
                 // Only the listed plugin names are recorded; any other name is silently ignored.
                 if (cfg.PluginName != null && validPluginNames.Contains(cfg.PluginName))
                 {
-                    InstanceManager.Environemnt[k_sdkNamespace].PluginName = String.Format("{0}/{1}", cfg.PluginName, cfg.PluginVersion);
+                    InstanceManager.Environment[k_sdkNamespace].PluginName = String.Format("{0}/{1}", cfg.PluginName, cfg.PluginVersion);
                 }
 
-                InstanceManager.Environemnt[k_sdkNamespace].NetworkManager = new NetworkManager(k_sdkNamespace, true);
-                InstanceManager.Environemnt[k_sdkNamespace].EndPoint = sEndPoint;
-                InstanceManager.Environemnt[k_sdkNamespace].DeviceId.PublisherId = sAppID;
+                InstanceManager.Environment[k_sdkNamespace].NetworkManager = new NetworkManager(k_sdkNamespace, true);
+                InstanceManager.Environment[k_sdkNamespace].EndPoint = sEndPoint;
+                InstanceManager.Environment[k_sdkNamespace].DeviceId.PublisherId = sAppID;
 
-                InstanceManager.Environemnt[k_sdkNamespace].PreviousUIController = new PreviousUIController(k_sdkNamespace);
+                InstanceManager.Environment[k_sdkNamespace].PreviousUIController = new PreviousUIController(k_sdkNamespace);
 
                 DeviceInfo.s_disableAshwidTracking = cfg.DisableAshwidTracking;
 
@@ -123,8 +123,8 @@ namespace DraleRel
             {
                 // Later calls must use the same trimmed app ID and endpoint string; a different
                 // config has no effect, because only the ID and endpoint are compared.
-                if (!sAppID.Equals(InstanceManager.Environemnt[k_sdkNamespace].DeviceId.PublisherId)
-                    || !sEndPoint.Equals(InstanceManager.Environemnt[k_sdkNamespace].EndPoint))
+                if (!sAppID.Equals(InstanceManager.Environment[k_sdkNamespace].DeviceId.PublisherId)
+                    || !sEndPoint.Equals(InstanceManager.Environment[k_sdkNamespace].EndPoint))
                 {
                     throw new InvalidOperationException("DraleRel already initialized with different AppID and/or EndPoint.");
                 }
@@ -200,12 +200,12 @@ namespace DraleRel
                 s_instance = null;
             }
 
-            if (InstanceManager.Environemnt.ContainsKey(nameSpace))
+            if (InstanceManager.Environment.ContainsKey(nameSpace))
             {
-                InstanceManager.Environemnt[nameSpace].DbInstance.Dispose();
+                InstanceManager.Environment[nameSpace].DbInstance.Dispose();
             }
 
-            InstanceManager.Environemnt.Clear();
+            InstanceManager.Environment.Clear();
         }
     }
 }

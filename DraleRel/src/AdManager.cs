@@ -173,9 +173,9 @@ namespace DraleRel
 		/// </summary>
 		public AdManager(string ns, string placement, string endPoint = "https://ads.api.zenteza.com", AdFetchMode mode = AdFetchMode.Infinite)
 		{
-			Log = InstanceManager.Environemnt [ns].GetLogger<AdManager> ();
+			Log = InstanceManager.Environment [ns].GetLogger<AdManager> ();
 
-			netManager = InstanceManager.Environemnt[ns].NetworkManager;
+			netManager = InstanceManager.Environment[ns].NetworkManager;
             // Subscribes before the table is ready. Results that arrive early may reach handlers
             // that touch m_db or m_bundlesTable while these are still null, and the exception is
             // swallowed inside the handler task.
@@ -193,10 +193,10 @@ namespace DraleRel
 
             Task.Run(async () =>
             {
-                m_db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
+                m_db = await InstanceManager.Environment[ns].GetDbSafeAsync();
                 try
                 {
-                    m_bundlesTable = InstanceManager.Environemnt[ns].GetTableSafe<AdBundle>(placement, true);
+                    m_bundlesTable = InstanceManager.Environment[ns].GetTableSafe<AdBundle>(placement, true);
                     // The result must be set before the ping calls. Several of them await m_ready,
                     // and any caller already waiting is released here.
                     m_ready.SetResult(true);
@@ -694,16 +694,16 @@ namespace DraleRel
 						    var noAtivieRequest = (await netManager.FindActiveRequestsByCidsAsync(nsRequestAd)).Count == 0;
 						    if (noAtivieRequest)
 						    {
-							    var req = InstanceManager.Environemnt[ns].NetworkRequest;
-							    req.Data.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
-							    req.Data.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-							    req.Data.Merge(InstanceManager.Environemnt[ns].GDPRManager.AsUrlPost());
+							    var req = InstanceManager.Environment[ns].NetworkRequest;
+							    req.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
+							    req.Data.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+							    req.Data.Merge(InstanceManager.Environment[ns].GDPRManager.AsUrlPost());
 							    req.Data.Merge(MiscUtils.AddRequestPlacement(this.placement));
-								req.Url = InstanceManager.Environemnt[ns].Config.EndpointAds;
+								req.Url = InstanceManager.Environment[ns].Config.EndpointAds;
 							    req.Method = NetworkRequestMethod.POSTJSON;
-							    req.RetryCount = InstanceManager.Environemnt[ns].RetryAttemptsImportant;
-							    req.RetryPeriod = InstanceManager.Environemnt[ns].DelayForBackoff;
-							    req.MaxBackoffPeriod = InstanceManager.Environemnt[ns].DelayForHardError;
+							    req.RetryCount = InstanceManager.Environment[ns].RetryAttemptsImportant;
+							    req.RetryPeriod = InstanceManager.Environment[ns].DelayForBackoff;
+							    req.MaxBackoffPeriod = InstanceManager.Environment[ns].DelayForHardError;
 							    req.ProgressiveBackoffEnabled = true;
 							    req.Group = nsRequestAd;
 							    req.ExpectedContentType = NetworkResultContentType.JSON;
@@ -814,7 +814,7 @@ namespace DraleRel
 								var ongoingRequests = await netManager.FindActiveRequestsByCidsAsync (nsAdPart, ad.Id, partid);
 								if (ongoingRequests.Count == 0) {
 									Log.Trace (string.Format ("{0} scheduling download of {1} ({2}) for AdBundle {3}", this.placement, partid, ad.PartsUrls [partid], ad.Id));
-									var req = InstanceManager.Environemnt [ns].NetworkRequest;
+									var req = InstanceManager.Environment [ns].NetworkRequest;
 									req.Url = ad.PartsUrls [partid];
 									req.AsFile = true;
 									req.Group = nsAdPart;
@@ -823,8 +823,8 @@ namespace DraleRel
 									req.Cid = ad.Id;
 									req.Cid2 = partid;
 									req.LocalCacheFileFolderName = ad.LocalCacheFolderName;
-									req.RetryCount = InstanceManager.Environemnt [ns].RetryAttemptsNormal;
-									req.RetryPeriod = InstanceManager.Environemnt [ns].DelayForSoftError;
+									req.RetryCount = InstanceManager.Environment [ns].RetryAttemptsNormal;
+									req.RetryPeriod = InstanceManager.Environment [ns].DelayForSoftError;
 									await netManager.AddRequestAsync (req);
 								}
 							}
@@ -1029,7 +1029,7 @@ namespace DraleRel
                         {
                             Log.Warn(string.Format("{0} got error for requestAd - {1}", this.placement, e.Data));
                             // retry later
-                            pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                            pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                         }
                         else
                         {
@@ -1089,7 +1089,7 @@ namespace DraleRel
                                             Log.Warn(string.Format("{0} received expired ad. Ignore it", placement));
                                             // server time diverted from client time
                                             ad = null;
-											pingBundle(InstanceManager.Environemnt [ns].DelayForSoftError);
+											pingBundle(InstanceManager.Environment [ns].DelayForSoftError);
 											return;
 										}
 
@@ -1187,7 +1187,7 @@ namespace DraleRel
                     {
 						// Server sent us something we didn't expect
                         Log.Error(string.Format("{0} RequestComplete {1}", this.placement, e.Group), ee);
-                        pingBundle(InstanceManager.Environemnt[ns].DelayForHardError);
+                        pingBundle(InstanceManager.Environment[ns].DelayForHardError);
                     }
                 }
                 if (e.Group == nsAdPart)

@@ -29,7 +29,7 @@ namespace DraleRel
             m_namespace = ns;
             // Throws if the namespace has no registered environment, so construct this only after
             // that environment exists.
-            m_log = InstanceManager.Environemnt[ns].GetLogger<DeviceId>();
+            m_log = InstanceManager.Environment[ns].GetLogger<DeviceId>();
         }
 
         public string HardwareId

@@ -42,7 +42,7 @@ namespace DraleRel
         public DeviceInfo(string nameSpace)
         {
             m_nameSpace = nameSpace;
-            m_log = InstanceManager.Environemnt[m_nameSpace].GetLogger<DeviceInfo>();
+            m_log = InstanceManager.Environment[m_nameSpace].GetLogger<DeviceInfo>();
 
             var done = new TaskCompletionSource<bool>();
 
@@ -62,7 +62,7 @@ namespace DraleRel
                     ScreenWidth = Math.Round(Window.Current.Bounds.Width * scale);
                     ScreenHeight = Math.Round(Window.Current.Bounds.Height * scale);
 
-                    IPersistentSettings pSettings = InstanceManager.Environemnt[m_nameSpace].PersistentSettings;
+                    IPersistentSettings pSettings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
 
                     // The user agent and Windows version are read once and stored in persistent
                     // settings, so later instances skip the WebView and version lookup.
@@ -303,7 +303,7 @@ namespace DraleRel
                 // read is repeated on the next call.
                 if (osVersion == null)
                 {
-                    osVersion = InstanceManager.Environemnt[m_nameSpace].PersistentSettings.WindowsVersion;
+                    osVersion = InstanceManager.Environment[m_nameSpace].PersistentSettings.WindowsVersion;
                 }
                 return osVersion;
             }

@@ -9,12 +9,12 @@ namespace DraleRel
     {
         static string s_defaultNameSpace;
 
-        public static ConcurrentDictionary<string, IEnvironment> Environemnt { get; } = new ConcurrentDictionary<string, IEnvironment>();
+        public static ConcurrentDictionary<string, IEnvironment> Environment { get; } = new ConcurrentDictionary<string, IEnvironment>();
 
         public static void RegisterNameSpace(string nameSpace, IEnvironment environment)
         {
             environment.NameSpace = nameSpace;
-            Environemnt[nameSpace] = environment;
+            Environment[nameSpace] = environment;
             s_defaultNameSpace = nameSpace;
         }
 

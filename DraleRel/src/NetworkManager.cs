@@ -48,14 +48,14 @@ namespace DraleRel {
 
         public NetworkManager(string ns, bool isPaused = false) {
             paused = isPaused;
-            Log = InstanceManager.Environemnt[ns]
+            Log = InstanceManager.Environment[ns]
                 .GetLogger<NetworkManager>();
             this.ns = ns;
 
             Task.Run(async () => {
                 // Lazy init
-                db = await InstanceManager.Environemnt[ns].GetDbSafeAsync();
-                table = InstanceManager.Environemnt[ns]
+                db = await InstanceManager.Environment[ns].GetDbSafeAsync();
+                table = InstanceManager.Environment[ns]
                     .GetTableSafe<NetworkRequest>();
 
                 try {

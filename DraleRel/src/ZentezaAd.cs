@@ -202,8 +202,8 @@ namespace DraleRel
 		internal ZentezaAd(string ns)
 		{
 			m_ns = ns;
-			Log = InstanceManager.Environemnt[m_ns].GetLogger<ZentezaAd>();
-			netManager = InstanceManager.Environemnt[m_ns].NetworkManager;
+			Log = InstanceManager.Environment[m_ns].GetLogger<ZentezaAd>();
+			netManager = InstanceManager.Environment[m_ns].NetworkManager;
 
 			nsNewRequest = GetCustomNameSpaceForDb(m_ns, k_newNamespacePostFix);
 			nsConfig = GetCustomNameSpaceForDb(m_ns, k_configNamespacePostFix);
@@ -219,8 +219,8 @@ namespace DraleRel
 			m_ready = new TaskCompletionSource<bool>();
 
 			netManager.RequestComplete += NetManager_RequestComplete;
-			InstanceManager.Environemnt[m_ns].Suspending += DraleRel_Suspending;
-			InstanceManager.Environemnt[m_ns].Resuming += DraleRel_Resuming;
+			InstanceManager.Environment[m_ns].Suspending += DraleRel_Suspending;
+			InstanceManager.Environment[m_ns].Resuming += DraleRel_Resuming;
 			Application.Current.UnhandledException += Global_UnhandledException;
 			TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
@@ -252,14 +252,14 @@ namespace DraleRel
 			{
 				lock(objectLock)
 				{
-					InstanceManager.Environemnt[m_ns].Diagnostic.AddEventHandler(value);
+					InstanceManager.Environment[m_ns].Diagnostic.AddEventHandler(value);
 				}
 			}
 			remove
 			{
 				lock(objectLock)
 				{
-					InstanceManager.Environemnt[m_ns].Diagnostic.RemoveEventHandler(value);
+					InstanceManager.Environment[m_ns].Diagnostic.RemoveEventHandler(value);
 				}
 			}
 		}
@@ -283,7 +283,7 @@ namespace DraleRel
 				return false;
 			}
 
-            var adManager = InstanceManager.Environemnt[m_ns].AdManagers;
+            var adManager = InstanceManager.Environment[m_ns].AdManagers;
 
 			if(!adManager.ContainsKey(placement))
 			{
@@ -308,7 +308,7 @@ namespace DraleRel
 
 		internal void ResetAdSleep(string placement)
 		{
-			var adManager = InstanceManager.Environemnt[m_ns].AdManagers;
+			var adManager = InstanceManager.Environment[m_ns].AdManagers;
 
 			if(!adManager.ContainsKey(placement))
 			{
@@ -327,7 +327,7 @@ namespace DraleRel
 				return;
 			}
 
-            var adManager = InstanceManager.Environemnt[m_ns].AdManagers;
+            var adManager = InstanceManager.Environment[m_ns].AdManagers;
 
 			if(adManager == null)
 			{
@@ -401,7 +401,7 @@ namespace DraleRel
 		{
 			try
 			{
-				return new List<string>(InstanceManager.Environemnt[m_ns].Placements);
+				return new List<string>(InstanceManager.Environment[m_ns].Placements);
 			}
 			catch(Exception ex)
 			{
@@ -419,9 +419,9 @@ namespace DraleRel
 
 			jo.Add("networkManager", networkManager);
 
-            string[] placements = InstanceManager.Environemnt[m_ns].Placements;
+            string[] placements = InstanceManager.Environment[m_ns].Placements;
 
-            var adManager = InstanceManager.Environemnt[m_ns].AdManagers;
+            var adManager = InstanceManager.Environment[m_ns].AdManagers;
 
             if(placements != null)
             {
@@ -452,7 +452,7 @@ namespace DraleRel
 		async Task FinishSDKInitializingOnNewThread()
 		{
 			Log.Info(string.Format("Library: {0}", (this.GetType()).GetTypeInfo().Assembly.FullName));
-			Log.Info(InstanceManager.Environemnt[m_ns].DeviceId.AsString());
+			Log.Info(InstanceManager.Environment[m_ns].DeviceId.AsString());
 
 			// With too little disk space, network traffic is paused and m_ready is completed with
 			// false. Every awaiting path (play, availability, suspend) then returns early.
@@ -470,11 +470,11 @@ namespace DraleRel
 				return;
 			}
 
-			db = await InstanceManager.Environemnt[m_ns].GetDbSafeAsync();
+			db = await InstanceManager.Environment[m_ns].GetDbSafeAsync();
 
 			try
 			{
-				sessions = InstanceManager.Environemnt[m_ns].GetTableSafe<AdSession>(string.Empty);
+				sessions = InstanceManager.Environment[m_ns].GetTableSafe<AdSession>(string.Empty);
 
 				m_configReady = new TaskCompletionSource<bool>();
 
@@ -494,7 +494,7 @@ namespace DraleRel
 					await SendAdReport(s);
 				}
 
-                InstanceManager.Environemnt[m_ns].GDPRManager.CheckWatchForTimeout();
+                InstanceManager.Environment[m_ns].GDPRManager.CheckWatchForTimeout();
 
 				// m_ready may already have been set by ApplyConfig. TrySetResult keeps the first
 				// result.
@@ -536,7 +536,7 @@ namespace DraleRel
 
 					// The network manager is resumed before the request is queued. Startup may
 					// have been paused, as the low-disk path does.
-					InstanceManager.Environemnt[m_ns].NetworkManager.Resume();
+					InstanceManager.Environment[m_ns].NetworkManager.Resume();
 
 					RequestConfig(TimeSpan.FromSeconds(0));
 				}
@@ -555,7 +555,7 @@ namespace DraleRel
 
 						m_lastConfigResponse = request.Cid2;
 
-						InstanceManager.Environemnt[m_ns].NetworkManager.Resume();
+						InstanceManager.Environment[m_ns].NetworkManager.Resume();
 
 						// Shedule update
 						//
@@ -569,7 +569,7 @@ namespace DraleRel
 							// Error processing previous config, reschedule config update
 							//
 
-							InstanceManager.Environemnt[m_ns].NetworkManager.Resume();
+							InstanceManager.Environment[m_ns].NetworkManager.Resume();
 
 							// If reapplying fails, the pending /config request is moved to now
 							// instead of waiting for its original due time.
@@ -613,14 +613,14 @@ namespace DraleRel
 
 			// The new-user request is sent only on first start and only if none is already queued.
 			// IsFirstStart is cleared only when that request returns DONE.
-			if(InstanceManager.Environemnt[m_ns].IsFirstStart && not_submitted)
+			if(InstanceManager.Environment[m_ns].IsFirstStart && not_submitted)
 			{
-				var r2 = InstanceManager.Environemnt[m_ns].NetworkRequest;
+				var r2 = InstanceManager.Environment[m_ns].NetworkRequest;
 
-				MiscUtils.Merge(r2.Query, InstanceManager.Environemnt[m_ns].DeviceId.AsQuery());
+				MiscUtils.Merge(r2.Query, InstanceManager.Environment[m_ns].DeviceId.AsQuery());
 
                 r2.Method = NetworkRequestMethod.POSTJSON;
-				r2.Url = InstanceManager.Environemnt[m_ns].Config.EndpointNew;
+				r2.Url = InstanceManager.Environment[m_ns].Config.EndpointNew;
 				r2.RetryCount = 5;
 				r2.Group = nsNewRequest;
 				r2.ExpectedContentType = NetworkResultContentType.JSON;
@@ -663,7 +663,7 @@ namespace DraleRel
                             await Task.Delay(delay);
                         }
 
-                        var managers = InstanceManager.Environemnt[m_ns].AdManagers;
+                        var managers = InstanceManager.Environment[m_ns].AdManagers;
 
                         var val = m_adPlayable;
                         var placement = e.Placement;
@@ -706,7 +706,7 @@ namespace DraleRel
 		{
 			try
 			{
-				var placements = InstanceManager.Environemnt[m_ns].Placements;
+				var placements = InstanceManager.Environment[m_ns].Placements;
 
 				if(placements == null || placements.Length == 0)
 				{
@@ -743,13 +743,13 @@ namespace DraleRel
 				}
 			}
 
-            if(!InstanceManager.Environemnt[m_ns].AdManagers.ContainsKey(placement))
+            if(!InstanceManager.Environment[m_ns].AdManagers.ContainsKey(placement))
             {
                 Log.Warn("Can't play Ad {0} because it was not listed in /config response.", placement);
                 return null;
             }
 
-            if(InstanceManager.Environemnt[m_ns].AdManagers[placement].IsSleeping())
+            if(InstanceManager.Environment[m_ns].AdManagers[placement].IsSleeping())
             {
                 Log.Warn("Can't play Ad {0} because it is sleeping", placement);
                 return null;
@@ -790,9 +790,9 @@ namespace DraleRel
                     config = new AdConfig();
                 }
 
-                if(InstanceManager.Environemnt[m_ns].Config.Placements != null)
+                if(InstanceManager.Environment[m_ns].Config.Placements != null)
                 {
-                    foreach(Placement p in InstanceManager.Environemnt[m_ns].Config.Placements)
+                    foreach(Placement p in InstanceManager.Environment[m_ns].Config.Placements)
                     {
                         if(p.referenceId.Equals(placement))
                         {
@@ -802,7 +802,7 @@ namespace DraleRel
                     }
                 }
 
-                InstanceManager.Environemnt[m_ns].GDPRManager.CheckWatchForTimeout();
+                InstanceManager.Environment[m_ns].GDPRManager.CheckWatchForTimeout();
 
                 Windows.Graphics.Display.DisplayOrientations curOrienation = Windows.Graphics.Display.DisplayOrientations.None, origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
 
@@ -810,7 +810,7 @@ namespace DraleRel
 
                 Func<DraleRel.adplay.IAdViewPlay> getPlayer = () =>
                 {
-                    DraleRel.adplay.IAdViewPlay apg = InstanceManager.Environemnt[m_ns].AdPlayer;
+                    DraleRel.adplay.IAdViewPlay apg = InstanceManager.Environment[m_ns].AdPlayer;
 
                     // With no container, the player is placed in the current window content.
                     var container = config.AdContainer == null ? MiscUtils.CurrentContent : config.AdContainer.Content;
@@ -863,7 +863,7 @@ namespace DraleRel
                 {
                     if(!player.EndUnexpectedly)
                     {
-                        InstanceManager.Environemnt[m_ns].PreviousUIController.RestoreContent(player.AdContext.AdConfig.AdContainer, placement);
+                        InstanceManager.Environment[m_ns].PreviousUIController.RestoreContent(player.AdContext.AdConfig.AdContainer, placement);
                     }
                     else
                     {
@@ -873,7 +873,7 @@ namespace DraleRel
                     await disposePlayer();
                 };
 
-                var am = InstanceManager.Environemnt[m_ns].AdManagers[placement];
+                var am = InstanceManager.Environment[m_ns].AdManagers[placement];
 
                 Func<Task<AdBundle>> showAd = async () =>
                 {
@@ -916,7 +916,7 @@ namespace DraleRel
 
                         // The ad's page takes the place of the container's content, or of the
                         // app's content when the ad plays full screen; RestoreContent puts it back.
-                        InstanceManager.Environemnt[m_ns].PreviousUIController.RememberOldUI(placement, config);
+                        InstanceManager.Environment[m_ns].PreviousUIController.RememberOldUI(placement, config);
                         if(config.AdContainer != null)
                         {
                             config.AdContainer.Content = player.Page;
@@ -941,7 +941,7 @@ namespace DraleRel
 
                     Func<Task> notifyNoValidAd = async () =>
                     {
-                        InstanceManager.Environemnt[m_ns].PreviousUIController.RestoreContent(player.AdContext.AdConfig.AdContainer, placement);
+                        InstanceManager.Environment[m_ns].PreviousUIController.RestoreContent(player.AdContext.AdConfig.AdContainer, placement);
 
                         await disposePlayer();
 
@@ -1012,15 +1012,15 @@ namespace DraleRel
 
                     SetupSoundBasedOnPublisherRequest(config, ad);
 
-                    InstanceManager.Environemnt[m_ns].MraidExpandResizeController.CurrentPlayer = player;
+                    InstanceManager.Environment[m_ns].MraidExpandResizeController.CurrentPlayer = player;
 
-                    await InstanceManager.Environemnt[m_ns].GDPRManager.CheckForConsent(player, ad, Log);
+                    await InstanceManager.Environment[m_ns].GDPRManager.CheckForConsent(player, ad, Log);
 
-                    ISharedConfig sharedConfig = InstanceManager.Environemnt[m_ns].Config;
+                    ISharedConfig sharedConfig = InstanceManager.Environment[m_ns].Config;
 
                     bool streamed = false;
 
-                    adManager = InstanceManager.Environemnt[m_ns].AdManagers;
+                    adManager = InstanceManager.Environment[m_ns].AdManagers;
 
                     // Streaming is tried only when it is enabled, both waits are positive, and
                     // either the device is on Wi-Fi or the config does not require Wi-Fi.
@@ -1028,14 +1028,14 @@ namespace DraleRel
                     if(sharedConfig.EnableStreaming && 
                        sharedConfig.StreamingBufferWait.TotalMilliseconds > 0 &&
                        sharedConfig.StreamingReplyWait.TotalMilliseconds > 0 &&
-                       (InstanceManager.Environemnt[m_ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
+                       (InstanceManager.Environment[m_ns].DeviceInfo.ConnectionType == ConfigConnectionType.WIFI ||
                         sharedConfig.StreamingConnection != ConfigConnectionType.WIFI))
                     {
-                        var req = InstanceManager.Environemnt[m_ns].NetworkRequest;
+                        var req = InstanceManager.Environment[m_ns].NetworkRequest;
 
-                        MiscUtils.Merge(req.Data, InstanceManager.Environemnt[m_ns].DeviceId.AsUrlPost());
-                        MiscUtils.Merge(req.Data, InstanceManager.Environemnt[m_ns].DeviceInfo.AsUrlPost());
-                        MiscUtils.Merge(req.Data, InstanceManager.Environemnt[m_ns].GDPRManager.AsUrlPost());
+                        MiscUtils.Merge(req.Data, InstanceManager.Environment[m_ns].DeviceId.AsUrlPost());
+                        MiscUtils.Merge(req.Data, InstanceManager.Environment[m_ns].DeviceInfo.AsUrlPost());
+                        MiscUtils.Merge(req.Data, InstanceManager.Environment[m_ns].GDPRManager.AsUrlPost());
 
                         req.Data.Add("request[placement][reference_id]", placement);
                         bool cachedHeader = true;
@@ -1046,12 +1046,12 @@ namespace DraleRel
                         }
                         req.Data.Add("request[placement][is_auto_cached]", cachedHeader.ToString());
                         req.Data.Add("request[placement][is_incentivized]", config.Incentivized.ToString());
-                        req.Url = InstanceManager.Environemnt[m_ns].Config.EndpointWillPlayAd;
+                        req.Url = InstanceManager.Environment[m_ns].Config.EndpointWillPlayAd;
                         req.Method = NetworkRequestMethod.POSTJSON;
                         req.RetryCount = 1;
                         // The request expires after the reply wait, so a slow reply falls back to
                         // the cached ad.
-                        req.BestBefore = DateTime.Now + InstanceManager.Environemnt[m_ns].Config.StreamingReplyWait;
+                        req.BestBefore = DateTime.Now + InstanceManager.Environment[m_ns].Config.StreamingReplyWait;
                         req.Group = nsRequestStreamingAd;
                         req.Cid = Guid.NewGuid().ToString();
                         req.ExpectedContentType = NetworkResultContentType.JSON;
@@ -1111,7 +1111,7 @@ namespace DraleRel
                                             // The buffer wait is what remains of the configured
                                             // wait after the request itself. For example, 3000 ms
                                             // configured minus 1200 ms spent gives 1800 ms.
-                                            TimeSpan bufferWait = InstanceManager.Environemnt[m_ns].Config.StreamingBufferWait - (DateTime.Now - startConnectionInitTime);
+                                            TimeSpan bufferWait = InstanceManager.Environment[m_ns].Config.StreamingBufferWait - (DateTime.Now - startConnectionInitTime);
 
                                             streamed = await player.LoadAdAsync(streamingAd, session, bufferWait);
                                         }
@@ -1244,7 +1244,7 @@ namespace DraleRel
         {
             try
             {
-                var status = InstanceManager.Environemnt[m_ns].GDPRManager.GetInternalConsentStatus();
+                var status = InstanceManager.Environment[m_ns].GDPRManager.GetInternalConsentStatus();
 
                 switch(status)
                 {
@@ -1297,7 +1297,7 @@ namespace DraleRel
                     break;
                 }
 
-                InstanceManager.Environemnt[m_ns].GDPRManager.UpdateConsentStatusByPublisher(status2, version);
+                InstanceManager.Environment[m_ns].GDPRManager.UpdateConsentStatusByPublisher(status2, version);
             }
             catch(Exception ex)
             {
@@ -1309,7 +1309,7 @@ namespace DraleRel
         {
             try
             {
-                return InstanceManager.Environemnt[m_ns].GDPRManager.GetConsentMessageVersion();
+                return InstanceManager.Environment[m_ns].GDPRManager.GetConsentMessageVersion();
             }
             catch(Exception ex)
             {
@@ -1322,7 +1322,7 @@ namespace DraleRel
         {
             try
             {
-                InstanceManager.Environemnt[m_ns].GDPRManager.ResetConsentStatusToUnknown();
+                InstanceManager.Environment[m_ns].GDPRManager.ResetConsentStatusToUnknown();
             }
             catch(Exception ex)
             {
@@ -1369,7 +1369,7 @@ namespace DraleRel
 
 				if(!player.IsStreaming)
 				{
-					await InstanceManager.Environemnt[m_ns].AdManagers[placement].NotifyAdIsSeen(adid);
+					await InstanceManager.Environment[m_ns].AdManagers[placement].NotifyAdIsSeen(adid);
 				}
 
 				return returnAction;
@@ -1479,7 +1479,7 @@ namespace DraleRel
 					{
 						await SendAdReport(session);
 
-						InstanceManager.Environemnt[m_ns].AdManagers[placement].FireAddAvailabilityChanges();
+						InstanceManager.Environment[m_ns].AdManagers[placement].FireAddAvailabilityChanges();
 					}
 				}
 				catch(Exception ex)
@@ -1525,9 +1525,9 @@ namespace DraleRel
 		{
 			try
 			{
-				NetworkRequest r = InstanceManager.Environemnt[m_ns].NetworkRequest;
+				NetworkRequest r = InstanceManager.Environment[m_ns].NetworkRequest;
 
-				r.Url = InstanceManager.Environemnt[m_ns].Config.EndpointReportAd;
+				r.Url = InstanceManager.Environment[m_ns].Config.EndpointReportAd;
 
 				if(String.IsNullOrWhiteSpace(r.Url))
 				{
@@ -1538,8 +1538,8 @@ namespace DraleRel
 
 				// Reports use the critical retry count rather than the normal one used for
 				// /config.
-				r.RetryCount = InstanceManager.Environemnt[m_ns].RetryAttemptCritical;
-				r.RetryPeriod = InstanceManager.Environemnt[m_ns].DelayForSoftError;
+				r.RetryCount = InstanceManager.Environment[m_ns].RetryAttemptCritical;
+				r.RetryPeriod = InstanceManager.Environment[m_ns].DelayForSoftError;
 
 				r.Group = nsReportAd;
 
@@ -1595,7 +1595,7 @@ namespace DraleRel
 
 				if(e.Group == nsNewRequest && e.Result == NetworkResultStatus.DONE)
 				{
-					InstanceManager.Environemnt[m_ns].IsFirstStart = false;
+					InstanceManager.Environment[m_ns].IsFirstStart = false;
 				}
 
 				if(e.Group == nsConfig)
@@ -1770,7 +1770,7 @@ namespace DraleRel
 				}
 				else
 				{
-					delay = InstanceManager.Environemnt[m_ns].Config.ConfigUpdateDelay;
+					delay = InstanceManager.Environment[m_ns].Config.ConfigUpdateDelay;
 				}
 
 				RequestConfig(delay, prevConfig);
@@ -1798,7 +1798,7 @@ namespace DraleRel
 
 		async Task CleanupObsoletedAdManagers(Placement[] placements, string[] oldPlacements)
 		{
-			var adManagers = InstanceManager.Environemnt[m_ns].AdManagers;
+			var adManagers = InstanceManager.Environment[m_ns].AdManagers;
 
 			if(placements != null && placements.Length > 0 && oldPlacements != null && oldPlacements.Length > 0)
 			{
@@ -1927,12 +1927,12 @@ namespace DraleRel
 						// CreateAdManager reports whether a new manager was made. The availability
 						// handler is attached only then, so a placement that survives a refresh is
 						// not subscribed twice.
-						bool created = InstanceManager.Environemnt[m_ns].CreateAdManager(m_ns,
-														   InstanceManager.Environemnt[m_ns].EndPoint,
+						bool created = InstanceManager.Environment[m_ns].CreateAdManager(m_ns,
+														   InstanceManager.Environment[m_ns].EndPoint,
 														   AdManager.AdFetchMode.None,
 														   sharedConfig.Placements[i].referenceId);
 
-						adManagers = InstanceManager.Environemnt[m_ns].AdManagers;
+						adManagers = InstanceManager.Environment[m_ns].AdManagers;
 
 						if(created)
 						{
@@ -1949,12 +1949,12 @@ namespace DraleRel
 					}
 				}
 
-				var prev_placements = InstanceManager.Environemnt[m_ns].Placements;
-				InstanceManager.Environemnt[m_ns].Placements = newNames.ToArray();
+				var prev_placements = InstanceManager.Environment[m_ns].Placements;
+				InstanceManager.Environment[m_ns].Placements = newNames.ToArray();
 				// m_adPlayable is rebuilt from the new placement list with every entry unknown.
 				// IsAdPlayable therefore reports false until the availability loop below, or an
 				// AdAvailability event, fills each entry in.
-				m_adPlayable = new PlayableAd(this, InstanceManager.Environemnt[m_ns].Placements);
+				m_adPlayable = new PlayableAd(this, InstanceManager.Environment[m_ns].Placements);
 
                 GetGDPRSettings(_jo_config);
 
@@ -1994,7 +1994,7 @@ namespace DraleRel
                     
 				// The new config is published only after every field has been parsed and clamped,
 				// so readers never see a half-built SharedConfig.
-				InstanceManager.Environemnt[m_ns].Config = sharedConfig;
+				InstanceManager.Environment[m_ns].Config = sharedConfig;
 
 				// An auto-cached placement fetches continuously (Infinite). Any other placement
 				// fetches nothing until LoadAd sets OneShot. Fetching starts once the config is
@@ -2056,7 +2056,7 @@ namespace DraleRel
 						adpl[placement] = isAvailable;
 					}
 
-					InstanceManager.Environemnt[m_ns].NetworkManager.Resume();
+					InstanceManager.Environment[m_ns].NetworkManager.Resume();
 				}
 			}
 
@@ -2082,34 +2082,34 @@ namespace DraleRel
 
                 if(gdprSettings != null)
                 {
-                    InstanceManager.Environemnt[m_ns].GDPRManager.GDPREnabled = gdprSettings.GetNamedValue<bool>("is_country_data_protected");
-                    InstanceManager.Environemnt[m_ns].GDPRManager.ConsentTitle = gdprSettings.GetStringValue("consent_title", Log);
-                    InstanceManager.Environemnt[m_ns].GDPRManager.ConsentMessage = gdprSettings.GetStringValue("consent_message", Log);
+                    InstanceManager.Environment[m_ns].GDPRManager.GDPREnabled = gdprSettings.GetNamedValue<bool>("is_country_data_protected");
+                    InstanceManager.Environment[m_ns].GDPRManager.ConsentTitle = gdprSettings.GetStringValue("consent_title", Log);
+                    InstanceManager.Environment[m_ns].GDPRManager.ConsentMessage = gdprSettings.GetStringValue("consent_message", Log);
                     // No comment was requested here beyond the GDPR block note at 1866.
-                    InstanceManager.Environemnt[m_ns].GDPRManager.ConsentAcceptButtonText = gdprSettings.GetStringValue("button_accept", Log);
-                    InstanceManager.Environemnt[m_ns].GDPRManager.ConsentDenyButtonText = gdprSettings.GetStringValue("button_deny", Log);
+                    InstanceManager.Environment[m_ns].GDPRManager.ConsentAcceptButtonText = gdprSettings.GetStringValue("button_accept", Log);
+                    InstanceManager.Environment[m_ns].GDPRManager.ConsentDenyButtonText = gdprSettings.GetStringValue("button_deny", Log);
                     // A missing consent_message_version is handled on its own, so the rest of the
                     // GDPR settings stay applied. In that case the stored server version is
                     // cleared to null.
                     try
                     {
                         var version = gdprSettings.GetStringValue("consent_message_version", Log);
-                        InstanceManager.Environemnt[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = version;
+                        InstanceManager.Environment[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = version;
                         Log.Trace(string.Format("Setting to Consent Message Version to {0}", version));
                     }
                     catch(Exception ex2)
                     {
                         Log.Error(string.Format("Expect this to fail until 2018-05-25 {0}", ex2.ToString()));
-                        InstanceManager.Environemnt[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = null;
+                        InstanceManager.Environment[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = null;
                         Log.Trace("Didn't get GDPR Consent Message Version from server!");
                     }
                 }
                 else
                 {
-                    InstanceManager.Environemnt[m_ns].GDPRManager.GDPREnabled = false;
+                    InstanceManager.Environment[m_ns].GDPRManager.GDPREnabled = false;
                     // With no gdpr object in the reply, consent is turned off and all four prompt
                     // texts are set to the empty string in one chained assignment.
-                    InstanceManager.Environemnt[m_ns].GDPRManager.ConsentMessage = InstanceManager.Environemnt[m_ns].GDPRManager.ConsentTitle = InstanceManager.Environemnt[m_ns].GDPRManager.ConsentAcceptButtonText = InstanceManager.Environemnt[m_ns].GDPRManager.ConsentDenyButtonText = String.Empty;
+                    InstanceManager.Environment[m_ns].GDPRManager.ConsentMessage = InstanceManager.Environment[m_ns].GDPRManager.ConsentTitle = InstanceManager.Environment[m_ns].GDPRManager.ConsentAcceptButtonText = InstanceManager.Environment[m_ns].GDPRManager.ConsentDenyButtonText = String.Empty;
                     Log.Trace("Don't have any GDPR Settings from server!");
                 }
             }
@@ -2151,16 +2151,16 @@ namespace DraleRel
 		{
 			Task.Run(async () =>
 			                   {
-                                   var r2 = InstanceManager.Environemnt[m_ns].NetworkRequest;
+                                   var r2 = InstanceManager.Environment[m_ns].NetworkRequest;
 
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environemnt[m_ns].DeviceId.AsUrlPost()); 
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environemnt[m_ns].DeviceInfo.AsUrlPost());
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environemnt[m_ns].GDPRManager.AsUrlPost());
+					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].DeviceId.AsUrlPost()); 
+					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].DeviceInfo.AsUrlPost());
+					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].GDPRManager.AsUrlPost());
                                    
-					               r2.Url = MiscUtils.UriCombine(InstanceManager.Environemnt[m_ns].EndPoint, "/config", Log);
+					               r2.Url = MiscUtils.UriCombine(InstanceManager.Environment[m_ns].EndPoint, "/config", Log);
 					               r2.Method = NetworkRequestMethod.POSTJSON;
-					               r2.RetryCount = InstanceManager.Environemnt[m_ns].RetryAttemptsNormal;
-					               r2.RetryPeriod = InstanceManager.Environemnt[m_ns].DelayForSoftError;
+					               r2.RetryCount = InstanceManager.Environment[m_ns].RetryAttemptsNormal;
+					               r2.RetryPeriod = InstanceManager.Environment[m_ns].DelayForSoftError;
 					               r2.Group = nsConfig;
 					               r2.ExpectedContentType = NetworkResultContentType.JSON;
 
@@ -2210,7 +2210,7 @@ namespace DraleRel
 
 						           if(Suspending)
 						           {
-							           InstanceManager.Environemnt[m_ns].NetworkManager.Pause();
+							           InstanceManager.Environment[m_ns].NetworkManager.Pause();
 
 							           // The short wait gives in-flight requests time to settle
 							           // before the db is flushed.
@@ -2246,7 +2246,7 @@ namespace DraleRel
 			{
 				Suspending = false;
 
-				InstanceManager.Environemnt[m_ns].NetworkManager.Resume();
+				InstanceManager.Environment[m_ns].NetworkManager.Resume();
 
                 Log.Info("Resuming sdk ...");
             }

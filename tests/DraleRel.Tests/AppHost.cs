@@ -37,7 +37,7 @@ namespace DraleRel.Tests
         {
             public void Log(Type t, LogLevel level, params object[] values)
             {
-                ((ILogConsumer)InstanceManager.Environemnt[InstanceManager.GetDefaultNameSpace()]).Log(t, level, values);
+                ((ILogConsumer)InstanceManager.Environment[InstanceManager.GetDefaultNameSpace()]).Log(t, level, values);
             }
         }
 
@@ -90,7 +90,7 @@ namespace DraleRel.Tests
         /// </summary>
         static void RedirectStaticLoggers()
         {
-            if (s_loggersRedirected || InstanceManager.GetDefaultNameSpace() == null || !InstanceManager.Environemnt.ContainsKey(InstanceManager.GetDefaultNameSpace()))
+            if (s_loggersRedirected || InstanceManager.GetDefaultNameSpace() == null || !InstanceManager.Environment.ContainsKey(InstanceManager.GetDefaultNameSpace()))
             {
                 return;
             }

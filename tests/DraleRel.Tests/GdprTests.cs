@@ -135,7 +135,7 @@ namespace DraleRel.Tests
                 {
                     host.Server.Data.Remove("gdpr");
                 }
-                await AppHost.Eventually(async () => !InstanceManager.Environemnt["DraleRel"].GDPRManager.ConsentRequired);
+                await AppHost.Eventually(async () => !InstanceManager.Environment["DraleRel"].GDPRManager.ConsentRequired);
                 await AppHost.Eventually(async () => ad.IsAdPlayable("PLC_AUTO"));
                 Assert.NotNull(await ad.PlayAdAsync(null, "PLC_AUTO"));
                 Assert.Null(ad.GetCurrentConsentStatus());

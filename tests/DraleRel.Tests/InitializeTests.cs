@@ -40,7 +40,7 @@ namespace DraleRel.Tests
 
                 // The config's endpoints and refresh time are applied, and the next /config waits
                 // in the queue for that time.
-                var env = InstanceManager.Environemnt[Ns];
+                var env = InstanceManager.Environment[Ns];
                 Assert.Equal(host.Server.BaseUrl + "ads", env.Config.EndpointAds);
                 Assert.Equal(host.Server.BaseUrl + "report_ad", env.Config.EndpointReportAd);
                 Assert.Equal(TimeSpan.FromMinutes(1), env.Config.ConfigUpdateDelay);
@@ -91,7 +91,7 @@ namespace DraleRel.Tests
                 host.Server.Stop();
                 host.Restart();
                 ad = AdFactory.GetInstance("app_test", config);
-                InstanceManager.Environemnt[Ns].DelayForSoftError = TimeSpan.FromMilliseconds(100);
+                InstanceManager.Environment[Ns].DelayForSoftError = TimeSpan.FromMilliseconds(100);
                 init = new TaskCompletionSource<ConfigEventArgs>();
                 ad.OnInitCompleted += (s, e) => init.TrySetResult(e);
                 result = await init.Task.WaitAsync(AppHost.Timeout);

@@ -124,11 +124,11 @@ namespace DraleRel.Tests
             }))
             {
                 var ad = AdFactory.GetInstance("app_test", new DraleRelConfig { ApiEndpoint = new Uri(host.Server.BaseUrl) });
-                InstanceManager.Environemnt[Ns].DelayForSoftError = TimeSpan.FromMilliseconds(500);
+                InstanceManager.Environment[Ns].DelayForSoftError = TimeSpan.FromMilliseconds(500);
 
                 // "sleep" puts the placement to sleep.
                 await Eventually(() => host.Server.Requests.Any(r => r.Path == "/ads" && r.Body.Contains("PLC_AUTO")));
-                await Eventually(() => InstanceManager.Environemnt[Ns].AdManagers["PLC_AUTO"].IsSleeping());
+                await Eventually(() => InstanceManager.Environment[Ns].AdManagers["PLC_AUTO"].IsSleeping());
                 Assert.False(ad.IsAdPlayable("PLC_AUTO"));
 
                 // An expired ad is dropped and asked for again; none of its parts is fetched.

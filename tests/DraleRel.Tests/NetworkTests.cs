@@ -21,7 +21,7 @@ namespace DraleRel.Tests
             using (var host = AppHost.Start())
             {
                 await LoadTests.StartAd(host);
-                var env = InstanceManager.Environemnt[Ns];
+                var env = InstanceManager.Environment[Ns];
                 var results = new ConcurrentQueue<NetworkResult>();
                 env.NetworkManager.RequestComplete += (s, e) => results.Enqueue(e);
                 Func<string, Task<NetworkResult>> result = async id =>

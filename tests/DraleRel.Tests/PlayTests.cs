@@ -59,7 +59,7 @@ namespace DraleRel.Tests
                 var report = await host.Server.WaitForRequestAsync(r => r.Path == "/report_ad", AppHost.Timeout);
                 Assert.Equal("PLC_AUTO", (string)report.Json["request"]["placement_reference_id"]);
                 Assert.NotNull(report.Json["request"]["plays"]);
-                await AppHost.Eventually(async () => InstanceManager.Environemnt[Ns].DbInstance.Table<AdSession>("").Count() == 0);
+                await AppHost.Eventually(async () => InstanceManager.Environment[Ns].DbInstance.Table<AdSession>("").Count() == 0);
                 // The next ad is fetched.
                 await AppHost.Eventually(async () => host.Server.Requests.Count(r => r.Path == "/ads") > adsBefore);
             }

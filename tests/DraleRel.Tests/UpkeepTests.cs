@@ -34,7 +34,7 @@ namespace DraleRel.Tests
         /// </summary>
         static string BundleFolder(AppHost host, string placement, string id)
         {
-            var bundle = InstanceManager.Environemnt[Ns].DbInstance.Table<AdBundle>(placement).LoadByKey(id);
+            var bundle = InstanceManager.Environment[Ns].DbInstance.Table<AdBundle>(placement).LoadByKey(id);
             return bundle == null ? null : Path.Combine(host.LocalFolder, Ns, bundle.LocalCacheFolderName);
         }
 
@@ -98,7 +98,7 @@ namespace DraleRel.Tests
                 var after = host.Server.Requests.Skip(before).ToList();
                 Assert.Contains(after, r => r.Path == "/parts/c_auto/video.mp4");
                 Assert.DoesNotContain(after, r => r.Path == "/report_ad");
-                Assert.Equal(0, InstanceManager.Environemnt[Ns].DbInstance.Table<AdSession>("").Count());
+                Assert.Equal(0, InstanceManager.Environment[Ns].DbInstance.Table<AdSession>("").Count());
                 dump = Dump(host);
                 Assert.Empty(oldIds.Intersect(Ids(dump["networkManager"]["Requests"]).Concat(Ids(dump["adManager_PLC_AUTO"]["adBundles"]))));
 
@@ -127,7 +127,7 @@ namespace DraleRel.Tests
                 Assert.Equal((false, "There is not enough file system space on this device to initialize DraleRel."), (result.Initialized, result.Error));
                 Assert.DoesNotContain(host.Server.Requests.Skip(before), r => r.Path == "/config");
                 // (The host's restart closes the database, so it waits until the run has opened it.)
-                await AppHost.Eventually(async () => InstanceManager.Environemnt[Ns].DbInstance != null);
+                await AppHost.Eventually(async () => InstanceManager.Environment[Ns].DbInstance != null);
 
                 // That run logged a fatal error, so the next start begins clean: the cached ad is
                 // downloaded again.

@@ -59,9 +59,9 @@ namespace DraleRel.adplay
             id = ad.Id;
             nameSpace = ns;
             nsTPAT = ns + "_sdk_tpat";
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
-            Log = InstanceManager.Environemnt[nameSpace].GetLogger<AdStatistics>();
+            Log = InstanceManager.Environment[nameSpace].GetLogger<AdStatistics>();
             
             this.makeTpatUrlsMap(ad);
             // Must run after makeTpatUrlsMap: the dedup map gets one unfired entry per key in
@@ -265,7 +265,7 @@ namespace DraleRel.adplay
             // loaded it yet.
             if (sessions == null)
             {
-                sessions = InstanceManager.Environemnt[nameSpace].GetTableSafe<AdSession>("", false);
+                sessions = InstanceManager.Environment[nameSpace].GetTableSafe<AdSession>("", false);
             }
             sessions.Save(adSession);
         }
@@ -318,14 +318,14 @@ namespace DraleRel.adplay
                     // build netRequests
                     foreach (string url in tpatUrls[tpatKey])
                     {
-                        NetworkRequest request = InstanceManager.Environemnt[nameSpace].SetDefaultUserAgent(InstanceManager.Environemnt[nameSpace].NetworkRequest);
+                        NetworkRequest request = InstanceManager.Environment[nameSpace].SetDefaultUserAgent(InstanceManager.Environment[nameSpace].NetworkRequest);
                         // Each url gets its own timestamp with millisecond precision, e.g.
                         // 2:05:09.123 PM on a given day yields a 17-digit value ending in
                         // 140509123.
                         request.Url = url.Replace("%timestamp%", DateTime.Now.ToString("yyyyMMddHHmmssfff"));
                         request.Group = nsTPAT;
-                        request.RetryCount = InstanceManager.Environemnt[nameSpace].RetryAttemptCritical;
-                        request.RetryPeriod = InstanceManager.Environemnt[nameSpace].DelayForSoftError;
+                        request.RetryCount = InstanceManager.Environment[nameSpace].RetryAttemptCritical;
+                        request.RetryPeriod = InstanceManager.Environment[nameSpace].DelayForSoftError;
                         reqs.Add(request);
                     }
                 }
@@ -465,8 +465,8 @@ namespace DraleRel.adplay
             {
                 DbInstance dbLocal;
                 dbLocal = db;
-                db = (dbLocal) ?? await InstanceManager.Environemnt[nameSpace].GetDbSafeAsync();
-                sessions = InstanceManager.Environemnt[nameSpace].GetTableSafe<AdSession>("", false);
+                db = (dbLocal) ?? await InstanceManager.Environment[nameSpace].GetDbSafeAsync();
+                sessions = InstanceManager.Environment[nameSpace].GetTableSafe<AdSession>("", false);
             }
         }
 

@@ -15,8 +15,8 @@ namespace DraleRel.adplay {
         public void Dispose() {
             Log.Trace("Disposing ad view container");
             netManager.RequestComplete -= NetManager_RequestComplete;
-            InstanceManager.Environemnt[ns].Resuming -= AdViewContainer_Resuming;
-            InstanceManager.Environemnt[ns].Suspending -= AdViewContainer_Suspending;
+            InstanceManager.Environment[ns].Resuming -= AdViewContainer_Resuming;
+            InstanceManager.Environment[ns].Suspending -= AdViewContainer_Suspending;
 
             adStatistics?.Dispose();
             m_earlyRewardManager?.Dispose();

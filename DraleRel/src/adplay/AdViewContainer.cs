@@ -95,7 +95,7 @@ namespace DraleRel.adplay {
 
         public AdViewContainer(string ns) {
             this.ns = ns;
-            Log = InstanceManager.Environemnt[ns].GetLogger<AdViewContainer>();
+            Log = InstanceManager.Environment[ns].GetLogger<AdViewContainer>();
             Log.Trace("Constructing ad view container");
 
             // rootGrid and page
@@ -110,14 +110,14 @@ namespace DraleRel.adplay {
 
             nsCTA = ns + "_sdk_cta";
             // Ad Client network request manager
-            netManager = InstanceManager.Environemnt[ns].NetworkManager;
+            netManager = InstanceManager.Environment[ns].NetworkManager;
             netManager.RequestComplete += NetManager_RequestComplete;
 
-            if (!InstanceManager.Environemnt[ns].IsMobileDevice)
+            if (!InstanceManager.Environment[ns].IsMobileDevice)
                 addKeyInput(new XboxInput81(ns));
 
-            InstanceManager.Environemnt[ns].Resuming += AdViewContainer_Resuming;
-            InstanceManager.Environemnt[ns].Suspending += AdViewContainer_Suspending;
+            InstanceManager.Environment[ns].Resuming += AdViewContainer_Resuming;
+            InstanceManager.Environment[ns].Suspending += AdViewContainer_Suspending;
 
             Window.Current.CoreWindow.Activated += CoreWindow_Activated;
 
@@ -231,7 +231,7 @@ namespace DraleRel.adplay {
         private void MainView_Unloaded(object sender, RoutedEventArgs e) {
             try
             {
-                if (!InstanceManager.Environemnt[ns].MraidExpandResizeController.IsExpanding) {
+                if (!InstanceManager.Environment[ns].MraidExpandResizeController.IsExpanding) {
                     EndUnexpectedly = true;
                     Task.Run(async () => {
                         try
@@ -497,7 +497,7 @@ namespace DraleRel.adplay {
 
         public bool PauseVideo(bool pause)
         {
-            if (pause && InstanceManager.Environemnt[ns].MraidExpandResizeController.IsExpanding) {
+            if (pause && InstanceManager.Environment[ns].MraidExpandResizeController.IsExpanding) {
                 Log.Info("Not pausing video, because we're expanding...");
                 return false;
             }
@@ -997,14 +997,14 @@ namespace DraleRel.adplay {
         {
             switch (mraidMessage) {
                 case "opted_in":
-                    InstanceManager.Environemnt[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentAccepted);
+                    InstanceManager.Environment[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentAccepted);
                     break;
                 case "opted_out":
-                    InstanceManager.Environemnt[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentDenied);
+                    InstanceManager.Environment[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentDenied);
                     break;
                 default:
                     Log.Debug(String.Format("Bad GDPR Consent value: {0}", mraidMessage));
-                    InstanceManager.Environemnt[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentDenied);
+                    InstanceManager.Environment[ns].GDPRManager.UpdateConsentStatusByModalDialog(DraleRel.shared.Models.Compliance.ZentezaConsentStatusInternal.ZentezaConsentDenied);
                     break;
             }
 
@@ -1034,7 +1034,7 @@ namespace DraleRel.adplay {
         }
 
         private async Task sendCtaRequestAsync() {
-            var env = InstanceManager.Environemnt[this.ns];
+            var env = InstanceManager.Environment[this.ns];
             var request = env.SetPlatformUserAgent(env.NetworkRequest);
             request.Url = ctaURL.ToString();
             request.RetryCount = 5;

@@ -21,7 +21,7 @@ namespace DraleRel.adplay
 
 		public BidirectionAPIMediator(string ns)
 		{
-			Log = InstanceManager.Environemnt[ns].GetLogger<BidirectionAPIMediator>();
+			Log = InstanceManager.Environment[ns].GetLogger<BidirectionAPIMediator>();
 		}
 
 		/// <summary>

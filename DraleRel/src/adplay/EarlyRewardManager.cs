@@ -38,9 +38,9 @@ namespace DraleRel.adplay
             {
                 m_adContext = adContext;
                 m_nameSpace = adContext.Namespace;
-                m_earlyRewardEnabledInCofig = InstanceManager.Environemnt[m_nameSpace].Config.EnableEarlyReward;
+                m_earlyRewardEnabledInCofig = InstanceManager.Environment[m_nameSpace].Config.EnableEarlyReward;
                 m_placementIsIncentivized = m_adContext.AdConfig.Incentivized;
-                m_log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<EarlyRewardManager>();
+                m_log = InstanceManager.Environment[adContext.Namespace].GetLogger<EarlyRewardManager>();
             }
         }
 
@@ -160,19 +160,19 @@ namespace DraleRel.adplay
         /// </summary>
         private async void SendEarlyRewardNotificationToServer()
         {
-            NetworkRequest request = InstanceManager.Environemnt[m_nameSpace].NetworkRequest;
-            request.Url = InstanceManager.Environemnt[m_nameSpace].Config.EndpointEarlyReward;
+            NetworkRequest request = InstanceManager.Environment[m_nameSpace].NetworkRequest;
+            request.Url = InstanceManager.Environment[m_nameSpace].Config.EndpointEarlyReward;
             request.Method = NetworkRequestMethod.POSTJSON;
             // No retries, so a failed send is not repeated.
             request.RetryCount = 0;
-            request.RetryPeriod = InstanceManager.Environemnt[m_nameSpace].DelayForSoftError;
+            request.RetryPeriod = InstanceManager.Environment[m_nameSpace].DelayForSoftError;
             // Needs a session set through SetSession first.
             request.Group = m_nameSpace + "_" + m_session.Placement + "_sdk_report_ad";
             request.Data = MiscUtils.CreateAdEarlyRewardData(m_log, m_session, m_nameSpace);
             // The flag is set before the request is awaited, so the monitoring check stops later
             // calls even if the send fails; the notification goes out at most once per instance.
             m_alreadySentEarlyRewardMessage = true;
-            await InstanceManager.Environemnt[m_nameSpace].NetworkManager.AddRequestAsync(request);
+            await InstanceManager.Environment[m_nameSpace].NetworkManager.AddRequestAsync(request);
         }
 
         #endregion

@@ -81,6 +81,6 @@ namespace DraleRel.adplay
         /// <summary>
         /// The logger is resolved once from the default namespace when the class is first used.
         /// </summary>
-        static IDiagnosticLog s_log = InstanceManager.Environemnt[InstanceManager.GetDefaultNameSpace()].GetLogger<AdViewContainer>();
+        static IDiagnosticLog s_log = InstanceManager.Environment[InstanceManager.GetDefaultNameSpace()].GetLogger<AdViewContainer>();
     }
 }

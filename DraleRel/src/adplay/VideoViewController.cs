@@ -41,7 +41,7 @@ namespace DraleRel.adplay
 
         public VideoViewController(AdContext adContext) : base(adContext)
         {
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<VideoViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<VideoViewController>();
             createView();
         }
 

@@ -25,7 +25,7 @@ namespace DraleRel.adplay
 
         public WebViewController(AdContext adContext) : base(adContext)
         {
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<WebViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<WebViewController>();
             this.createWebView();
         }
 

@@ -61,7 +61,7 @@ namespace DraleRel.adplay
         public WidgetViewController(AdContext adContext) : base(adContext)
         {
             createView();
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<WidgetViewController>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<WidgetViewController>();
         }
 
         private void constructPage()

@@ -56,7 +56,7 @@ namespace DraleRel.adplay{
         private readonly ushort BUTTON_B = 8192;
 
         public XboxInput81(string ns){
-            Log = InstanceManager.Environemnt[ns].GetLogger<XboxInput81>();
+            Log = InstanceManager.Environment[ns].GetLogger<XboxInput81>();
             started = false;
         }
 

@@ -28,7 +28,7 @@ namespace DraleRel.bridge
             this.zipStream = zipStream;
             this.thirdPartyMraidContent = thridPartyMraidConent;
             this.zentezaMRAIDMinJSContent = zentezaMRAIDMinJSContent;
-            this.m_log = InstanceManager.Environemnt[InstanceManager.GetDefaultNameSpace()].GetLogger<LocalStreamUriResolver>();
+            this.m_log = InstanceManager.Environment[InstanceManager.GetDefaultNameSpace()].GetLogger<LocalStreamUriResolver>();
             this.m_indexFileLocation = indexFileLocation;
         }
 

@@ -43,8 +43,8 @@ namespace DraleRel.bridge
             // Registers this bridge as the mediator's JS interface. The lifecycle handlers below
             // reach the page through adContext.APIMediator.JSInterface.
             adContext.APIMediator.JSInterface = this;
-            InstanceManager.Environemnt[adContext.Namespace].Resuming += AdPlayer_Resuming;
-            InstanceManager.Environemnt[adContext.Namespace].Suspending += AdPlayer_Suspending;
+            InstanceManager.Environment[adContext.Namespace].Resuming += AdPlayer_Resuming;
+            InstanceManager.Environment[adContext.Namespace].Suspending += AdPlayer_Suspending;
         }
 
         private void AdPlayer_Resuming(Object sender, EventArgs e)
@@ -140,14 +140,14 @@ namespace DraleRel.bridge
     /// </summary>
     public override void Dispose()
     {
-        InstanceManager.Environemnt[adContext.Namespace].Resuming -= AdPlayer_Resuming;
-        InstanceManager.Environemnt[adContext.Namespace].Suspending -= AdPlayer_Suspending;
+        InstanceManager.Environment[adContext.Namespace].Resuming -= AdPlayer_Resuming;
+        InstanceManager.Environment[adContext.Namespace].Suspending -= AdPlayer_Suspending;
         base.Dispose();
     }
 
     private JsonObject getInitialPropertiesDic()
     {
-        var deviceInfo = InstanceManager.Environemnt[adContext.Namespace].DeviceInfo;
+        var deviceInfo = InstanceManager.Environment[adContext.Namespace].DeviceInfo;
         var staticPropertiesDic = new Dictionary<String, String>
         {
          {"os", "windows"},
@@ -204,7 +204,7 @@ namespace DraleRel.bridge
                 // The dialog view is never shown. It is built only so the GDPR manager fills in
                 // its texts, which are then copied into the ad's properties.
                 GdprView dialogView = new GdprView(this.adContext.Namespace, null);
-                IGDPRManager gdprManager = InstanceManager.Environemnt[adContext.Namespace].GDPRManager;
+                IGDPRManager gdprManager = InstanceManager.Environment[adContext.Namespace].GDPRManager;
                 gdprManager.SetupDialogText(dialogView);
                 gdprManager.WatchForTimeout();
                 staticPropertiesDic["consentRequired"] = gdprManager.ConsentRequired.ToString();

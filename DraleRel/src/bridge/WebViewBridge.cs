@@ -30,7 +30,7 @@ namespace DraleRel.bridge
         {
             this.adContext = adContext;
             s_lastAdContext = adContext;
-            Log = InstanceManager.Environemnt[adContext.Namespace].GetLogger<WebViewBridge>();
+            Log = InstanceManager.Environment[adContext.Namespace].GetLogger<WebViewBridge>();
             ad = theAd;
 
         }
@@ -209,7 +209,7 @@ namespace DraleRel.bridge
                 {
                     if (s_lastAdContext != null)
                     {
-                        log = InstanceManager.Environemnt[s_lastAdContext.Namespace].GetLogger<WebViewBridge>();
+                        log = InstanceManager.Environment[s_lastAdContext.Namespace].GetLogger<WebViewBridge>();
 
                         string html = null;
                         // The WebView must be used on the UI thread, so the script runs through

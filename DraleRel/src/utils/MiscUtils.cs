@@ -820,7 +820,7 @@ namespace DraleRel.utils
             productID = null;
 
             // Only applicable for Windows 10
-            if (!InstanceManager.Environemnt[ns].DeviceInfo.OsVersion.StartsWith("10"))
+            if (!InstanceManager.Environment[ns].DeviceInfo.OsVersion.StartsWith("10"))
             {
                 return false;
             }
@@ -897,8 +897,8 @@ namespace DraleRel.utils
         {
             var result = new Dictionary<string, string>();
 
-            result.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-            result.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
+            result.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+            result.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
             result.Add("request[placement_reference_id]", session.Placement);
             result.Add("request[adStartTime]", ConvertToTimestamp(session.StartTime).ToString());
 
@@ -926,9 +926,9 @@ namespace DraleRel.utils
         {
             var result = new Dictionary<string, string>();
 
-            result.Merge(InstanceManager.Environemnt[ns].DeviceId.AsUrlPost());
-            result.Merge(InstanceManager.Environemnt[ns].DeviceInfo.AsUrlPost());
-            result.Merge(InstanceManager.Environemnt[ns].GDPRManager.AsUrlPost());
+            result.Merge(InstanceManager.Environment[ns].DeviceId.AsUrlPost());
+            result.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
+            result.Merge(InstanceManager.Environment[ns].GDPRManager.AsUrlPost());
             result.Add("request[placement_reference_id]", session.Placement);
             result.Add("request[adType]", session.AdType);
             result.Add("request[ttDownload]", Math.Round(session.ReadyIn.TotalMilliseconds).ToString());
@@ -955,7 +955,7 @@ namespace DraleRel.utils
             // user actions, only 1 error and no clicks are reported.
             var maxEventsPerCategory = 0;
 
-            var maxTotal = InstanceManager.Environemnt[ns].MaxEventsInReportAd;
+            var maxTotal = InstanceManager.Environment[ns].MaxEventsInReportAd;
 
             // Plays without a matching PlaysStart entry are skipped entirely, including their user
             // actions.

@@ -49,7 +49,7 @@ namespace DraleRel.shared.Controllers
         public PreviousUIController(string nameSpace)
         {
             m_nameSpace = nameSpace;
-            Log = InstanceManager.Environemnt[m_nameSpace].GetLogger<PreviousUIController>();
+            Log = InstanceManager.Environment[m_nameSpace].GetLogger<PreviousUIController>();
         }
 
         internal void RememberOldUI(string placement, AdConfig config)

@@ -18,7 +18,7 @@ namespace DraleRel.shared.CrossCuttingConcerns
             m_nameSpace = nameSpace;
             // m_log is static per closed generic type, so every instance for the same T shares one
             // logger and the last constructed instance's namespace wins.
-            m_log = InstanceManager.Environemnt[m_nameSpace].GetLogger<T>();
+            m_log = InstanceManager.Environment[m_nameSpace].GetLogger<T>();
         }
 
         protected void SafelyLogError(Exception ex)

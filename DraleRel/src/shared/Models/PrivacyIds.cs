@@ -14,7 +14,7 @@ namespace DraleRel.shared.Models
             {
                 // If the environment is not ready the logger stays null, which is why every use
                 // below goes through the null-conditional operator.
-                s_log = InstanceManager.Environemnt[InstanceManager.GetDefaultNameSpace()].GetLogger<DeviceId>();
+                s_log = InstanceManager.Environment[InstanceManager.GetDefaultNameSpace()].GetLogger<DeviceId>();
             }
             catch (Exception)
             {

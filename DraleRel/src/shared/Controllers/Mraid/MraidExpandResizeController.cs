@@ -64,7 +64,7 @@ namespace DraleRel.shared.Controllers.Mraid
 
                 //take adViewPlay.Page for later/showing
                 utils.MiscUtils.CurrentContent = adViewPlay.Page;
-                InstanceManager.Environemnt[m_nameSpace].PreviousUIController.SwitchToFullScreen(adViewPlay.Placement);
+                InstanceManager.Environment[m_nameSpace].PreviousUIController.SwitchToFullScreen(adViewPlay.Placement);
 
                 // Clearing the container marks the ad as full screen, which is what the check
                 // above relies on.

@@ -71,7 +71,7 @@ namespace DraleRel.shared.Models.Compliance
         {
             get
             {
-                return (InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentStatus 
+                return (InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentStatus 
                     == ZentezaConsentStatusInternal.ZentezaConsentUnknown);
             }
         }
@@ -99,13 +99,13 @@ namespace DraleRel.shared.Models.Compliance
 
             // The modal dialog records the latest message version received from the server, not a
             // caller-supplied one.
-            string version = InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprLastConsentMessageVersionFromServer;
+            string version = InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprLastConsentMessageVersionFromServer;
             UpdateConsentStatus(status, GdprConsentSource.ZentezaModal, version);
         }
 
         internal void UpdateConsentStatus(ZentezaConsentStatusInternal status, GdprConsentSource source, string version)
         {
-            IPersistentSettings settings = InstanceManager.Environemnt[m_nameSpace].PersistentSettings;
+            IPersistentSettings settings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
             settings.GdprConsentStatus = status;
             settings.GdprConsentSource = source;
 
@@ -125,7 +125,7 @@ namespace DraleRel.shared.Models.Compliance
 
         public void ResetConsentStatusToUnknown()
         {
-            IPersistentSettings settings = InstanceManager.Environemnt[m_nameSpace].PersistentSettings;
+            IPersistentSettings settings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
             settings.GdprConsentStatus = ZentezaConsentStatusInternal.ZentezaConsentUnknown;
             settings.GdprConsentTimestamp = 0;
             // After a reset the source defaults to publisher.
@@ -135,12 +135,12 @@ namespace DraleRel.shared.Models.Compliance
 
         public ZentezaConsentStatusInternal GetInternalConsentStatus()
         {
-            return InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentStatus;
+            return InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentStatus;
         }
 
         public string GetConsentMessageVersion()
         {
-            return InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentMessageVersion;
+            return InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentMessageVersion;
         }
 
         public Dictionary<string, string> AsUrlPost()
@@ -151,7 +151,7 @@ namespace DraleRel.shared.Models.Compliance
             // The version goes out as the empty JSON value whenever it is unknown or blank.
             gdprValues.Add("user[gdpr][s(consent_message_version)]", this.GdprConsentMessageVersionInServerFormat());
             gdprValues.Add("user[gdpr][consent_timestamp]", 
-                InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentTimestamp.ToString());
+                InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentTimestamp.ToString());
 
             return gdprValues;
         }
@@ -161,13 +161,13 @@ namespace DraleRel.shared.Models.Compliance
             // If there's no value set, return the "empty" string over the
             // outgoing wire
             if (ZentezaConsentStatusInternal.ZentezaConsentUnknown == 
-                InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentStatus)
+                InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentStatus)
             {
                 // Even if a version is stored, an unknown status always sends the empty value.
                 return Constants.k_emptyJsonValue;
             }
 
-            string version = InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentMessageVersion;
+            string version = InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentMessageVersion;
 
             if (string.IsNullOrWhiteSpace(version))
             {
@@ -179,7 +179,7 @@ namespace DraleRel.shared.Models.Compliance
 
         private string GdprConsentSourceInServerFormat()
         {
-            switch (InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentSource)
+            switch (InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentSource)
             {
                 case GdprConsentSource.Publisher:
                     return k_serverPublisherSource;
@@ -196,7 +196,7 @@ namespace DraleRel.shared.Models.Compliance
 
         private string GdprConsentStatusInServerFormat()
         {
-            switch (InstanceManager.Environemnt[m_nameSpace].PersistentSettings.GdprConsentStatus)
+            switch (InstanceManager.Environment[m_nameSpace].PersistentSettings.GdprConsentStatus)
             {
                 case ZentezaConsentStatusInternal.ZentezaConsentAccepted:
                     return k_serverOptedIn;
@@ -287,7 +287,7 @@ namespace DraleRel.shared.Models.Compliance
                 return;
             }
 
-            IPersistentSettings settings = InstanceManager.Environemnt[m_nameSpace].PersistentSettings;
+            IPersistentSettings settings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
             if (settings.GdprConsentStatus != ZentezaConsentStatusInternal.ZentezaConsentUnknown)
             {
                 m_log.Warn("Not watching for GDPR Consent Timeout, because we've already set a value.");
@@ -301,7 +301,7 @@ namespace DraleRel.shared.Models.Compliance
 
         private void StopWatchingForTimeout()
         {
-            InstanceManager.Environemnt[m_nameSpace].PersistentSettings.WatchForGDPRTimeout = false;
+            InstanceManager.Environment[m_nameSpace].PersistentSettings.WatchForGDPRTimeout = false;
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace DraleRel.shared.Models.Compliance
         {
             try
             {
-                IPersistentSettings settings = InstanceManager.Environemnt[m_nameSpace].PersistentSettings;
+                IPersistentSettings settings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
                 bool watchForGDPRTimeout = settings.WatchForGDPRTimeout;
                 if (watchForGDPRTimeout)
                 {

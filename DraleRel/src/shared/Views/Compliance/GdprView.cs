@@ -59,7 +59,7 @@ namespace DraleRel.shared.Views.Compliance
             ZentezaConsentStatusInternal consentResult = ConvertWin81ResultToGdprResult(result);
 
             // Log the GDPR Choice in the model here
-            InstanceManager.Environemnt[m_nameSpace].GDPRManager.UpdateConsentStatusByModalDialog(consentResult);
+            InstanceManager.Environment[m_nameSpace].GDPRManager.UpdateConsentStatusByModalDialog(consentResult);
 
             return consentResult;
         }
@@ -112,7 +112,7 @@ namespace DraleRel.shared.Views.Compliance
 
             ZentezaConsentStatusInternal consentResult = ConvertWin10ResultToGdprResult(result);
 
-            InstanceManager.Environemnt[m_nameSpace].GDPRManager.UpdateConsentStatusByModalDialog(consentResult);
+            InstanceManager.Environment[m_nameSpace].GDPRManager.UpdateConsentStatusByModalDialog(consentResult);
 
             return consentResult;
         }
