@@ -53,11 +53,11 @@ namespace DraleRel {
 		}
 
 		public bool IsVideoPartStreaming() {
-			return AdType == Constants.Ad_TYPE_STREAMING;
+			return AdType == Constants.AD_TYPE_STREAMING;
 		}
 
 		public bool IsMraidAd() {
-			return AdType == Constants.Ad_TYPE_ZENTEZA_MRAID || AdType == Constants.Ad_TYPE_THIRD_PARTY_MRAID;
+			return AdType == Constants.AD_TYPE_ZENTEZA_MRAID || AdType == Constants.AD_TYPE_THIRD_PARTY_MRAID;
 		}
 
 		public JsonObject ToJsonObject() {

@@ -253,7 +253,7 @@ namespace DraleRel
 				// shown survives shutdown.
 				await CleanBundles(dust);
 			}
-			FireAddAvailabilityChanges ();
+			FireAdAvailabilityChanges ();
 		}
 						
 		public async Task<bool> isAdAvailableAsync()
@@ -627,7 +627,7 @@ namespace DraleRel
             }
 		}
 
-		public void FireAddAvailabilityChanges() {
+		public void FireAdAvailabilityChanges() {
 			try
 			{
 				var count = 0;
@@ -667,7 +667,7 @@ namespace DraleRel
 					    Log.Fatal(string.Format("There is not enough file system space on this device to request an ad for Placement {0}.", this.placement));
 
 					    netManager.Pause();
-					    FireAddAvailabilityChanges();
+					    FireAdAvailabilityChanges();
 					    return true;
 				    }
 				    else
@@ -715,7 +715,7 @@ namespace DraleRel
 								    // in the meantime.
 								    SleepUntil = req.When = DateTime.Now + sleep.Value;
 								    Log.Trace(string.Format("{0} postponing request ad to {1} seconds", this.placement, sleep.Value.TotalSeconds));
-								    FireAddAvailabilityChanges();
+								    FireAdAvailabilityChanges();
 								    await Task.Delay(sleep.Value);
 							    }
 							    // non-empty "Cid" property means " Schedule immediately "
@@ -791,7 +791,7 @@ namespace DraleRel
 						// listeners are then told the new count.
 						await MarkBundlesAsBad();
 
-						FireAddAvailabilityChanges();
+						FireAdAvailabilityChanges();
 					} else {
 						
 						netManager.Resume();
@@ -983,7 +983,7 @@ namespace DraleRel
                 Log.Fatal(string.Format("{0} can't mark corrupted bundle", this.placement), ee);
             }
 
-			FireAddAvailabilityChanges ();
+			FireAdAvailabilityChanges ();
             // try to  redownload parts 
             pingBundleParts();
         }
@@ -1009,7 +1009,7 @@ namespace DraleRel
                         if (dust.Count > 0)
                         {
                             await CleanBundles(dust);
-                            FireAddAvailabilityChanges();
+                            FireAdAvailabilityChanges();
 							// if user was in the middle of load - it can expire - we 
 							// need to recalculate expiration
 							PingBundleExpiration();
@@ -1172,7 +1172,7 @@ namespace DraleRel
                                         // Passing BestBefore lets the expiry check move earlier if
                                         // this ad expires before the one that is scheduled.
                                         PingBundleExpiration(ad.BestBefore);
-                                        FireAddAvailabilityChanges();
+                                        FireAdAvailabilityChanges();
                                     }
                                 }
                             }
@@ -1241,7 +1241,7 @@ namespace DraleRel
 								// bundles are left to the NetworkManager.
 								await ((NetworkManager)sender).RetainFileAsync(adpart.Id);
 								if ( ad.PartsReady.Count == ad.PartsUrls.Count ) {
-									FireAddAvailabilityChanges ();
+									FireAdAvailabilityChanges ();
 								}
 								pingStaleBundles();
 							}

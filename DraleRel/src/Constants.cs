@@ -24,9 +24,9 @@ namespace DraleRel
         internal const string ZENTEZA_PRIVACY = "https://www.zenteza.com/privacy/";
 
         internal const string AD_TYPE_LEGACY = "zenteza_local";
-        internal const string Ad_TYPE_ZENTEZA_MRAID = "zenteza_mraid";
-        internal const string Ad_TYPE_THIRD_PARTY_MRAID = "third_party_mraid";
-        internal const string Ad_TYPE_STREAMING = "zenteza_streaming";
+        internal const string AD_TYPE_ZENTEZA_MRAID = "zenteza_mraid";
+        internal const string AD_TYPE_THIRD_PARTY_MRAID = "third_party_mraid";
+        internal const string AD_TYPE_STREAMING = "zenteza_streaming";
 
         internal const string TEMPLATE_TYPE_FLEXVIEW = "flexview";
         internal const string TEMPLATE_TYPE_FLEXFEED = "flexfeed";
@@ -109,7 +109,7 @@ namespace DraleRel
         internal const string API_ERROR = "error";
         internal const string API_USECUSTOMCLOSE = "usecustomclose";
         internal const string API_USECUSTOMPRIVACY = "usecustomprivacy";
-        internal const string API_USERINTERFACTION = "action";
+        internal const string API_USERINTERACTION = "action";
         internal const string API_ACTIONWITHVALUE = "actionwithvalue";
         internal const string API_SUCCESSFULVIEW = "successfulview";
 
@@ -132,11 +132,7 @@ namespace DraleRel
         internal const string APIPARAM_VISIBLE = "visible";
         internal const string APIPARAM_GONE = "gone";
 
-        /// <summary>
-        /// The identifier is misspelled, but the value is the correct word "portrait". Renaming the
-        /// identifier does not change the wire value.
-        /// </summary>
-        internal const string APIPARAM_PORTARIT = "portrait";
+        internal const string APIPARAM_PORTRAIT = "portrait";
         internal const string APIPARAM_LANDSCAPE = "landscape";
         internal const string APIPARAM_NONE = "none";
         internal const string APIPARAM_UNDEFINED = "undefined";

@@ -1479,7 +1479,7 @@ namespace DraleRel
 					{
 						await SendAdReport(session);
 
-						InstanceManager.Environment[m_ns].AdManagers[placement].FireAddAvailabilityChanges();
+						InstanceManager.Environment[m_ns].AdManagers[placement].FireAdAvailabilityChanges();
 					}
 				}
 				catch(Exception ex)

@@ -236,7 +236,7 @@ namespace DraleRel.adplay {
                     Task.Run(async () => {
                         try
                         {
-                            await activeViewController(string.Empty);
+                            await activateViewController(string.Empty);
                         }
                         catch (Exception ex)
                         {
@@ -396,14 +396,14 @@ namespace DraleRel.adplay {
         /// </summary>
         /// <param name="tag"></param>
         /// <returns></returns>
-        private async Task<bool> activeViewController(string tag) {
+        private async Task<bool> activateViewController(string tag) {
             Log.Trace("Active view with tag: {0}", tag);
             bool result = true;
             // If same activeTag or new tag is not empty and it's not loaded successfully, do nothing
             if (activeControllerTag != tag && (tag == string.Empty || viewControllerState[tag])) {
                 await MiscUtils.ExecuteTaskInUIThreadAsync(async () => {
                     if (tag != activeControllerTag && activeControllerTag != string.Empty) {
-                        result &= await viewControllers[activeControllerTag].Deactive();
+                        result &= await viewControllers[activeControllerTag].Deactivate();
                     }
 
                     bool needShowVisuals = activeControllerTag != tag && tag == string.Empty;
@@ -413,14 +413,14 @@ namespace DraleRel.adplay {
                     if (activeControllerTag != string.Empty) {
                         result &= await viewControllers[activeControllerTag].GetCompletionTask();
                         if (result) {
-                            result = await viewControllers[activeControllerTag].Active();
+                            result = await viewControllers[activeControllerTag].Activate();
                         }
                     }
 
                     if (!result || needShowVisuals) {
                         var invokeList = OnStartEnd;
                         if (invokeList != null) {
-                            await viewControllers[WidgetViewController.WidgetViewControllerTag].Deactive();
+                            await viewControllers[WidgetViewController.WidgetViewControllerTag].Deactivate();
                             invokeList(this, new StartEndEvent(true));
                             adContext.APIMediator.SDKInterface = null;
                         }
@@ -446,7 +446,7 @@ namespace DraleRel.adplay {
         public async Task<bool> PlayAd() {
             await MiscUtils.ExecuteTaskInUIThreadAsync(activateWidgetAsync, Log);
             if (!checkAdViewPositionTimer.IsEnabled) { checkAdViewPositionTimer.Start(); }
-            return await activeViewController(initControllerTag);
+            return await activateViewController(initControllerTag);
         }
 
         private void CheckAdViewPositionTimer_Tick(object sender, object e)
@@ -659,7 +659,7 @@ namespace DraleRel.adplay {
                 }
             }
             else if (action == ClickEvent.Action.Replay) {
-                await (activeViewController(VideoViewController.VideoViewControllerTag));
+                await (activateViewController(VideoViewController.VideoViewControllerTag));
             } else if (action == ClickEvent.Action.Mute) {
                 adContext.AdConfig.SoundEnabled = false;
                 if (activeControllerTag == VideoViewController.VideoViewControllerTag) {
@@ -681,12 +681,12 @@ namespace DraleRel.adplay {
             if (activeControllerTag == VideoViewController.VideoViewControllerTag) {
                 tag = viewControllerState[WebViewController.WebViewControllerTag] ? WebViewController.WebViewControllerTag : String.Empty;
             }
-            await (activeViewController(tag));
+            await (activateViewController(tag));
         }
 
         public async Task<bool> closeAsync(bool forceClose) {
             if (forceClose) {
-                await (activeViewController(String.Empty));
+                await (activateViewController(String.Empty));
             } else {
                 await stopVideoOrEndAd();
             }
@@ -703,7 +703,7 @@ namespace DraleRel.adplay {
             if (adStatistics != null) {
                 adStatistics.ReportError(errorMessage);
             }
-            await activeViewController(String.Empty);
+            await activateViewController(String.Empty);
             return true;
         }
 
@@ -817,7 +817,7 @@ namespace DraleRel.adplay {
             }
             if (result) {
                 await MiscUtils.ExecuteTaskInUIThreadAsync(async () => {
-                    result = await activeViewController(viewControllerState[WebViewController.WebViewControllerTag] ? WebViewController.WebViewControllerTag : String.Empty);
+                    result = await activateViewController(viewControllerState[WebViewController.WebViewControllerTag] ? WebViewController.WebViewControllerTag : String.Empty);
                 }, Log);
             }
             return result;
@@ -972,7 +972,7 @@ namespace DraleRel.adplay {
 
             result = await this.loadViewController(VideoViewController.VideoViewControllerTag, TimeSpan.FromSeconds(5));
             if (result)
-                result = await this.activeViewController(VideoViewController.VideoViewControllerTag);
+                result = await this.activateViewController(VideoViewController.VideoViewControllerTag);
 
             return result;
         }
@@ -1030,7 +1030,7 @@ namespace DraleRel.adplay {
         #endregion
 
         private async Task activateWidgetAsync() {
-            await viewControllers[WidgetViewController.WidgetViewControllerTag].Active();
+            await viewControllers[WidgetViewController.WidgetViewControllerTag].Activate();
         }
 
         private async Task sendCtaRequestAsync() {

@@ -48,35 +48,35 @@ namespace DraleRel.adplay
 		/// <summary>
 		/// Shows the view first, then awaits each listener in turn so they run one after another,
 		/// not in parallel; a listener's bool result is ignored and the return value comes from
-		/// activeView().
+		/// activateView().
 		/// </summary>
-		public async Task<bool> Active()
+		public async Task<bool> Activate()
 		{
 			show();
 
 			if(ActiveStateChanged != null)
 				foreach(ActiveStateChangedDelegate  d in ActiveStateChanged.GetInvocationList())
 					await d(this, new ActiveState(true));
-			return activeView();
+			return activateView();
 		}
 		/// <summary>
-		/// Mirror of Active(): hides first, then awaits each listener in order with false.
+		/// Mirror of Activate(): hides first, then awaits each listener in order with false.
 		/// </summary>
-		public async Task<bool> Deactive()
+		public async Task<bool> Deactivate()
 		{
 			hide();
 			if (ActiveStateChanged != null)
 				foreach (ActiveStateChangedDelegate d in ActiveStateChanged.GetInvocationList())
 					await d(this, new ActiveState(false));
-			return deactiveView();
+			return deactivateView();
 		}
 		public abstract string Tag();
 		public abstract Task<bool>  RequestClose();
 		public abstract Task<bool> Load(AdBundle ad, TimeSpan timeout);
 
 		
-		protected virtual bool		deactiveView() { return true; }
-		protected virtual bool		activeView() { return true; }
+		protected virtual bool		deactivateView() { return true; }
+		protected virtual bool		activateView() { return true; }
 		public virtual bool			Pause() { return true; }
 		public virtual bool			ContinuePlay() { return true; }
 

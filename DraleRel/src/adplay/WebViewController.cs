@@ -116,7 +116,7 @@ namespace DraleRel.adplay
             }
         }
 
-        protected override bool deactiveView()
+        protected override bool deactivateView()
         {
             // The publisher view is moved into the no-focus grid while the ad is active and taken
             // out again when it deactivates. activeView and deactivateView should stay paired so
@@ -129,7 +129,7 @@ namespace DraleRel.adplay
             return true;
         }
 
-        protected override bool activeView()
+        protected override bool activateView()
         {
             Windows.UI.Xaml.UIElement childGrid = this.getAdContext().PublisherView;
             if (childGrid != null)

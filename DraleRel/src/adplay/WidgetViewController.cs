@@ -390,13 +390,13 @@ namespace DraleRel.adplay
             page.Visibility = Windows.UI.Xaml.Visibility.Collapsed;
         }
 
-        protected override bool activeView()
+        protected override bool activateView()
         {
             page.IsTapEnabled = true;
             return true;
         }
 
-        protected override bool deactiveView()
+        protected override bool deactivateView()
         {
             page.IsTapEnabled = false;
             return true;
