@@ -85,8 +85,8 @@ namespace DraleRel
             // same app on later calls.
             var sAppID = String.IsNullOrEmpty(appID) ? "zentezaTest" : appID.Trim();
 
-            //SetupMiniumDiskSpaceRequirements
-            SetupMiniumDiskSpaceRequirements(cfg);
+            //SetupMinimumDiskSpaceRequirements
+            SetupMinimumDiskSpaceRequirements(cfg);
 
             // Only the first successful call configures the environment; the checks below must
             // finish before s_instance is assigned, or a failure would leave a half-built
@@ -133,7 +133,7 @@ namespace DraleRel
             return s_instance;
         }
 
-        static void SetupMiniumDiskSpaceRequirements(DraleRelConfig cfg)
+        static void SetupMinimumDiskSpaceRequirements(DraleRelConfig cfg)
         {
             // Only values that are set override the controller limits; unset ones keep their
             // current values.
@@ -155,25 +155,25 @@ namespace DraleRel
         internal static async Task<int> ClearZentezaData(string nameSpace)
         {
             int fileNotDeleted = 0;
-            var tmp = await Windows.Storage.ApplicationData.Current.LocalFolder.GetFolderAsync( nameSpace );
-            if( tmp != null )
+            var namespaceFolder = await Windows.Storage.ApplicationData.Current.LocalFolder.GetFolderAsync( nameSpace );
+            if( namespaceFolder != null )
             {
-                Windows.Storage.StorageFolder cach = null;
+                Windows.Storage.StorageFolder cacheFolder = null;
                 try
                 {
                     // The nested cache folder is optional, so a failed lookup is ignored.
-                    cach = await tmp.GetFolderAsync( nameSpace );
+                    cacheFolder = await namespaceFolder.GetFolderAsync( nameSpace );
                 }
                 catch{}
 
-                if( cach != null )
+                if( cacheFolder != null )
                 {
-                    await cach.DeleteAsync();
+                    await cacheFolder.DeleteAsync();
                 }
 
                 // Listed after the cache delete, so the folder that was just removed does not show
                 // up again.
-                var assetsDir = await tmp.GetFoldersAsync();
+                var assetsDir = await namespaceFolder.GetFoldersAsync();
 
                 foreach( var dir in assetsDir )
                 {

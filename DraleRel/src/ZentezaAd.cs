@@ -106,7 +106,7 @@ namespace DraleRel
 
 		object playLock = new object();
 		object initializedLock = new object();
-		SemaphoreSlim configSheduleLock = new SemaphoreSlim(1);
+		SemaphoreSlim configScheduleLock = new SemaphoreSlim(1);
 
 		// Class to notify
 		//
@@ -599,9 +599,9 @@ namespace DraleRel
 			{
 				MiscUtils.TaskScheduler_UnobservedTaskException(Log, sender, e);
 			}
-			catch(Exception ex2)
+			catch(Exception ex)
 			{
-                Log?.Error(ex2.ToString());
+                Log?.Error(ex.ToString());
 			}
 		}
 
@@ -615,16 +615,16 @@ namespace DraleRel
 			// IsFirstStart is cleared only when that request returns DONE.
 			if(InstanceManager.Environment[m_ns].IsFirstStart && not_submitted)
 			{
-				var r2 = InstanceManager.Environment[m_ns].NetworkRequest;
+				var request = InstanceManager.Environment[m_ns].NetworkRequest;
 
-				MiscUtils.Merge(r2.Query, InstanceManager.Environment[m_ns].DeviceId.AsQuery());
+				MiscUtils.Merge(request.Query, InstanceManager.Environment[m_ns].DeviceId.AsQuery());
 
-                r2.Method = NetworkRequestMethod.POSTJSON;
-				r2.Url = InstanceManager.Environment[m_ns].Config.EndpointNew;
-				r2.RetryCount = 5;
-				r2.Group = nsNewRequest;
-				r2.ExpectedContentType = NetworkResultContentType.JSON;
-				await netManager.AddRequestAsync(r2);
+                request.Method = NetworkRequestMethod.POSTJSON;
+				request.Url = InstanceManager.Environment[m_ns].Config.EndpointNew;
+				request.RetryCount = 5;
+				request.Group = nsNewRequest;
+				request.ExpectedContentType = NetworkResultContentType.JSON;
+				await netManager.AddRequestAsync(request);
 			}
 
 			return;
@@ -665,10 +665,7 @@ namespace DraleRel
 
                         var managers = InstanceManager.Environment[m_ns].AdManagers;
 
-                        var val = m_adPlayable;
-                        var placement = e.Placement;
-                        var bit = await managers[e.Placement].isAdAvailableAsync();
-                        val[placement] = bit;
+                        m_adPlayable[e.Placement] = await managers[e.Placement].isAdAvailableAsync();
                     }
                     else
                     {
@@ -804,22 +801,22 @@ namespace DraleRel
 
                 InstanceManager.Environment[m_ns].GDPRManager.CheckWatchForTimeout();
 
-                Windows.Graphics.Display.DisplayOrientations curOrienation = Windows.Graphics.Display.DisplayOrientations.None, origOrienation = Windows.Graphics.Display.DisplayOrientations.None;
+                Windows.Graphics.Display.DisplayOrientations currentOrientation = Windows.Graphics.Display.DisplayOrientations.None, originalOrientation = Windows.Graphics.Display.DisplayOrientations.None;
 
                 DraleRel.adplay.IAdViewPlay player = null;
 
                 Func<DraleRel.adplay.IAdViewPlay> getPlayer = () =>
                 {
-                    DraleRel.adplay.IAdViewPlay apg = InstanceManager.Environment[m_ns].AdPlayer;
+                    DraleRel.adplay.IAdViewPlay newPlayer = InstanceManager.Environment[m_ns].AdPlayer;
 
                     // With no container, the player is placed in the current window content.
                     var container = config.AdContainer == null ? MiscUtils.CurrentContent : config.AdContainer.Content;
 
-                    apg.Initialize(config.Clone(), container, placement);
+                    newPlayer.Initialize(config.Clone(), container, placement);
 
-                    m_adPlayers[placement] = apg as DraleRel.adplay.AdViewContainer;
+                    m_adPlayers[placement] = newPlayer as DraleRel.adplay.AdViewContainer;
 
-                    return apg;
+                    return newPlayer;
                 };
 
                 Func<Task> disposePlayer = async() =>
@@ -836,8 +833,8 @@ namespace DraleRel
 
                         // The current orientation is restored first, then the caller's original
                         // rotation preferences, so the rotation lock taken for the ad is released.
-                        DisplayInformation.AutoRotationPreferences = curOrienation;
-                        DisplayInformation.AutoRotationPreferences = origOrienation;
+                        DisplayInformation.AutoRotationPreferences = currentOrientation;
+                        DisplayInformation.AutoRotationPreferences = originalOrientation;
 
                         GC.Collect();
 
@@ -853,8 +850,8 @@ namespace DraleRel
 
                 Action prepareWindow = () =>
                 {
-                    curOrienation = DisplayInformation.GetForCurrentView().CurrentOrientation;
-                    origOrienation = DisplayInformation.AutoRotationPreferences;
+                    currentOrientation = DisplayInformation.GetForCurrentView().CurrentOrientation;
+                    originalOrientation = DisplayInformation.AutoRotationPreferences;
 
                     player = getPlayer();
                 };
@@ -950,10 +947,7 @@ namespace DraleRel
                             await adManager[placement].NotifyAdIsBad(ad.Id);
                         }
 
-                        var playable = m_adPlayable;
-                        var plc = placement;
-                        var isAvailable = await adManager[placement].isAdAvailableAsync();
-                        playable[plc] = isAvailable;
+                        m_adPlayable[placement] = await adManager[placement].isAdAvailableAsync();
                     };
 
                     await MiscUtils.ExecuteActionInUIThreadAsync(prepareWindow, Log);
@@ -991,9 +985,7 @@ namespace DraleRel
 
                     try
                     {
-                        var check1 = await am.isAdAvailableAsync();
-
-                        if(check1)
+                        if(await am.isAdAvailableAsync())
                         {
                             ad = await am.GetBundleToPlayAsync();
                         }
@@ -1056,7 +1048,7 @@ namespace DraleRel
                         req.Cid = Guid.NewGuid().ToString();
                         req.ExpectedContentType = NetworkResultContentType.JSON;
 
-                        var stremingrequest = new TaskCompletionSource<NetworkResult>();
+                        var streamingRequest = new TaskCompletionSource<NetworkResult>();
 
                         // This completes only on the result for this exact request. The Cid is a
                         // fresh GUID, so results of other plays are ignored.
@@ -1064,7 +1056,7 @@ namespace DraleRel
                         {
                             if(e.Group == nsRequestStreamingAd && e.Cid == req.Cid)
                             {
-                                stremingrequest.SetResult(e);
+                                streamingRequest.SetResult(e);
                             }
                         };
 
@@ -1078,9 +1070,9 @@ namespace DraleRel
 
                                 await netManager.AddRequestAsync(req);
 
-                                await stremingrequest.Task;
+                                await streamingRequest.Task;
 
-                                NetworkResult streamingResult = stremingrequest.Task.Result;
+                                NetworkResult streamingResult = streamingRequest.Task.Result;
 
                                 if(streamingResult.Result == NetworkResultStatus.DONE)
                                 {
@@ -1139,7 +1131,7 @@ namespace DraleRel
 
                     if(!streamed)
                     {
-                        bool showHasSucceded = false;
+                        bool showHasSucceeded = false;
 
                         if(ad != null)
                         {
@@ -1147,18 +1139,18 @@ namespace DraleRel
                             await loaded();
                             try
                             {
-                                showHasSucceded = await player.LoadAdAsync(ad, session);
+                                showHasSucceeded = await player.LoadAdAsync(ad, session);
                             }
-                            catch(Exception ex2)
+                            catch(Exception ex)
                             {
-                                Log?.Error(ex2.ToString());
-                                showHasSucceded = false;
+                                Log?.Error(ex.ToString());
+                                showHasSucceeded = false;
                             }
                         }
 
                         // If the cached load fails, the window content is restored, the ad is
                         // reported bad, and the placement's playability is rechecked.
-                        if(!showHasSucceded)
+                        if(!showHasSucceeded)
                         {
                             Log.Trace("No valid ads are available, can't play");
 
@@ -1275,29 +1267,29 @@ namespace DraleRel
         {
             try
             {
-				ZentezaConsentStatusInternal status2;
+				ZentezaConsentStatusInternal internalStatus;
 
                 switch(status)
                 {
                 case ConsentStatus.ZentezaConsentAccepted:
-                    status2 = ZentezaConsentStatusInternal.ZentezaConsentAccepted;
+                    internalStatus = ZentezaConsentStatusInternal.ZentezaConsentAccepted;
                     break;
 
                 case ConsentStatus.ZentezaConsentDenied:
-                    status2 = ZentezaConsentStatusInternal.ZentezaConsentDenied;
+                    internalStatus = ZentezaConsentStatusInternal.ZentezaConsentDenied;
                     break;
 
                 case ConsentStatus.ZentezaDeniedByTimeout:
-                    status2 = ZentezaConsentStatusInternal.VungledDeniedByTimeout;
+                    internalStatus = ZentezaConsentStatusInternal.VungledDeniedByTimeout;
                     break;
 
                 // Any unrecognised status is passed on as unknown.
                 default:
-                    status2 = ZentezaConsentStatusInternal.ZentezaConsentUnknown;
+                    internalStatus = ZentezaConsentStatusInternal.ZentezaConsentUnknown;
                     break;
                 }
 
-                InstanceManager.Environment[m_ns].GDPRManager.UpdateConsentStatusByPublisher(status2, version);
+                InstanceManager.Environment[m_ns].GDPRManager.UpdateConsentStatusByPublisher(internalStatus, version);
             }
             catch(Exception ex)
             {
@@ -1318,7 +1310,7 @@ namespace DraleRel
             }
         }
 
-        internal void ResetConsentStatusToUnkown()
+        internal void ResetConsentStatusToUnknown()
         {
             try
             {
@@ -1608,11 +1600,10 @@ namespace DraleRel
 						{
 							// Apply config
 							//
-							var task = ApplyConfig(e.Data);
 							// This blocks the network callback until the config has been applied,
 							// so a later config result cannot run while this one is still being
 							// applied.
-							task.GetAwaiter().GetResult();
+							ApplyConfig(e.Data).GetAwaiter().GetResult();
 
 							prevConfig = e.Data;
 						}
@@ -1649,11 +1640,10 @@ namespace DraleRel
 								{
 									// Apply already received config
 									//
-									var task = ApplyConfig(m_lastConfigResponse);
 									// This blocks the same way as the fresh-config path. The
 									// cached response is cleared in the finally block whether it
 									// applied or not, so it is only ever retried once.
-									task.GetAwaiter().GetResult();
+									ApplyConfig(m_lastConfigResponse).GetAwaiter().GetResult();
 
 									prevConfig = m_lastConfigResponse;
 
@@ -1697,9 +1687,9 @@ namespace DraleRel
 
 									todel(this, new ConfigEventArgs("400 - bad request - " + e.Data));
 								}
-								catch(Exception ex3)
+								catch(Exception ex)
 								{
-									Log.Error(ex3.ToString());
+									Log.Error(ex.ToString());
 								}
 							}
 						}
@@ -1716,9 +1706,9 @@ namespace DraleRel
 
 								todel?.Invoke(this, new ConfigEventArgs("Can't fetch config - " + e.Data));
 							}
-							catch(Exception ex3)
+							catch(Exception ex)
 							{
-								Log.Error(ex3.ToString());
+								Log.Error(ex.ToString());
 							}
 						}
 					}
@@ -1749,7 +1739,7 @@ namespace DraleRel
 		{
 			// Decrease panic per call
 			//
-			await configSheduleLock.WaitAsync();
+			await configScheduleLock.WaitAsync();
 
 			try
 			{
@@ -1757,7 +1747,7 @@ namespace DraleRel
 
 				if(changes.Count > 0)
 				{
-					int n = await netManager.CancelNewRequestByGroup(nsConfig, DateTime.Now);
+					await netManager.CancelNewRequestByGroup(nsConfig, DateTime.Now);
 				}
 
 				TimeSpan delay;
@@ -1777,7 +1767,7 @@ namespace DraleRel
 			}
 			finally
 			{
-				configSheduleLock.Release();
+				configScheduleLock.Release();
 			}
 		}
 
@@ -1907,7 +1897,7 @@ namespace DraleRel
 					// Duplicates must be removed before plc_len is read, because the Placements
 					// array, the PlacementConfig array and the loop bound all come from the
 					// trimmed count.
-					RemoveUnknownPlacements(_ja_plc);
+					RemoveDuplicatePlacements(_ja_plc);
 
 					int plc_len = _ja_plc.Count;
 
@@ -1958,7 +1948,7 @@ namespace DraleRel
 
                 GetGDPRSettings(_jo_config);
 
-                // The old placement list must be captured before it is overwritten at line 1763,
+                // The old placement list must be captured before it is overwritten,
                 // because the cleanup compares the new list against the old one.
                 await CleanupObsoletedAdManagers(sharedConfig.Placements, prev_placements);
 
@@ -2038,9 +2028,9 @@ namespace DraleRel
 
 								todel2(this, new ConfigEventArgs(true, placementListConfig));
 							}
-							catch(Exception ex3)
+							catch(Exception ex)
 							{
-								Log.Error(ex3.ToString());
+								Log.Error(ex.ToString());
 							}
 						}
 					}
@@ -2050,10 +2040,7 @@ namespace DraleRel
 					// PlayableAd setter.
 					foreach(var item in placementListConfig ?? new PlacementConfig[0])
 					{
-						var adpl = m_adPlayable;
-						var placement = item.ReferenceId;
-						var isAvailable = await adManagers[item.ReferenceId].isAdAvailableAsync();
-						adpl[placement] = isAvailable;
+						m_adPlayable[item.ReferenceId] = await adManagers[item.ReferenceId].isAdAvailableAsync();
 					}
 
 					InstanceManager.Environment[m_ns].NetworkManager.Resume();
@@ -2085,7 +2072,6 @@ namespace DraleRel
                     InstanceManager.Environment[m_ns].GDPRManager.GDPREnabled = gdprSettings.GetNamedValue<bool>("is_country_data_protected");
                     InstanceManager.Environment[m_ns].GDPRManager.ConsentTitle = gdprSettings.GetStringValue("consent_title", Log);
                     InstanceManager.Environment[m_ns].GDPRManager.ConsentMessage = gdprSettings.GetStringValue("consent_message", Log);
-                    // No comment was requested here beyond the GDPR block note at 1866.
                     InstanceManager.Environment[m_ns].GDPRManager.ConsentAcceptButtonText = gdprSettings.GetStringValue("button_accept", Log);
                     InstanceManager.Environment[m_ns].GDPRManager.ConsentDenyButtonText = gdprSettings.GetStringValue("button_deny", Log);
                     // A missing consent_message_version is handled on its own, so the rest of the
@@ -2097,9 +2083,9 @@ namespace DraleRel
                         InstanceManager.Environment[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = version;
                         Log.Trace(string.Format("Setting to Consent Message Version to {0}", version));
                     }
-                    catch(Exception ex2)
+                    catch(Exception ex)
                     {
-                        Log.Error(string.Format("Expect this to fail until 2018-05-25 {0}", ex2.ToString()));
+                        Log.Error(string.Format("Expect this to fail until 2018-05-25 {0}", ex.ToString()));
                         InstanceManager.Environment[m_ns].PersistentSettings.GdprLastConsentMessageVersionFromServer = null;
                         Log.Trace("Didn't get GDPR Consent Message Version from server!");
                     }
@@ -2119,7 +2105,7 @@ namespace DraleRel
             }
         }
 
-		void RemoveUnknownPlacements(JsonArray arr)
+		void RemoveDuplicatePlacements(JsonArray arr)
 		{
 			List<string> plcs = new List<string>();
 
@@ -2151,30 +2137,30 @@ namespace DraleRel
 		{
 			Task.Run(async () =>
 			                   {
-                                   var r2 = InstanceManager.Environment[m_ns].NetworkRequest;
+                                   var request = InstanceManager.Environment[m_ns].NetworkRequest;
 
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].DeviceId.AsUrlPost()); 
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].DeviceInfo.AsUrlPost());
-					               MiscUtils.Merge(r2.Data, InstanceManager.Environment[m_ns].GDPRManager.AsUrlPost());
+					               MiscUtils.Merge(request.Data, InstanceManager.Environment[m_ns].DeviceId.AsUrlPost()); 
+					               MiscUtils.Merge(request.Data, InstanceManager.Environment[m_ns].DeviceInfo.AsUrlPost());
+					               MiscUtils.Merge(request.Data, InstanceManager.Environment[m_ns].GDPRManager.AsUrlPost());
                                    
-					               r2.Url = MiscUtils.UriCombine(InstanceManager.Environment[m_ns].EndPoint, "/config", Log);
-					               r2.Method = NetworkRequestMethod.POSTJSON;
-					               r2.RetryCount = InstanceManager.Environment[m_ns].RetryAttemptsNormal;
-					               r2.RetryPeriod = InstanceManager.Environment[m_ns].DelayForSoftError;
-					               r2.Group = nsConfig;
-					               r2.ExpectedContentType = NetworkResultContentType.JSON;
+					               request.Url = MiscUtils.UriCombine(InstanceManager.Environment[m_ns].EndPoint, "/config", Log);
+					               request.Method = NetworkRequestMethod.POSTJSON;
+					               request.RetryCount = InstanceManager.Environment[m_ns].RetryAttemptsNormal;
+					               request.RetryPeriod = InstanceManager.Environment[m_ns].DelayForSoftError;
+					               request.Group = nsConfig;
+					               request.ExpectedContentType = NetworkResultContentType.JSON;
 
 					               if(!string.IsNullOrWhiteSpace(previous))
                                    {
-                                       r2.Cid2 = previous;
+                                       request.Cid2 = previous;
                                    }
 
 					               // The request is stored with a due time, not a timer, so it
 					               // stays pending in the network queue across restarts.
 					               // GetNewConfigOrApplyOldConfig finds it there on the next
 					               // start.
-					               r2.When = DateTime.Now + delay;
-					               await netManager.AddRequestAsync(r2);
+					               request.When = DateTime.Now + delay;
+					               await netManager.AddRequestAsync(request);
                                });
 		}
 
@@ -2186,12 +2172,12 @@ namespace DraleRel
 				// db is flushed either way.
 				Suspending = true;
 
-				Windows.ApplicationModel.SuspendingDeferral deferal = null;
+				Windows.ApplicationModel.SuspendingDeferral deferral = null;
 
 				if(e != null)
 				{
 					Log.Info("Suspending sdk");
-					deferal = e.SuspendingOperation.GetDeferral();
+					deferral = e.SuspendingOperation.GetDeferral();
 				}
 
 				Task.Run( async () =>
@@ -2204,7 +2190,7 @@ namespace DraleRel
 						           {
 							           // The deferral is completed even when startup failed, so
 							           // suspension is never held open.
-							           deferal?.Complete();
+							           deferral?.Complete();
 							           return;
 						           }
 
@@ -2223,9 +2209,9 @@ namespace DraleRel
                                    
 						           db.Flush();
 
-						           if(deferal != null)
+						           if(deferral != null)
 						           {
-							           deferal.Complete();
+							           deferral.Complete();
 						           }
 					           }
 					           catch(Exception ex)
