@@ -242,9 +242,9 @@ namespace DraleRel
 						dust = all.GetRange(0, count);
 					}
 				}
-				catch (Exception cc)
+				catch (Exception ex)
 				{
-					Log.Error("Shutdown and cleanup", cc);
+					Log.Error("Shutdown and cleanup", ex);
 				}
 			});
 			if (dust != null && dust.Count > 0)
@@ -488,9 +488,9 @@ namespace DraleRel
 						}
                     }
                 }
-                catch (Exception cc)
+                catch (Exception ex)
                 {
-                    Log.Error("PingStaleBundles Async", cc);
+                    Log.Error("PingStaleBundles Async", ex);
                 }
             });
 			if ( dust != null && dust.Count > 0 ) {
@@ -501,8 +501,8 @@ namespace DraleRel
 					// started again.
 					pingBundle();
 				}
-				catch ( Exception cc ) {
-					Log.Error ("pingstalebundles", cc);
+				catch ( Exception ex ) {
+					Log.Error ("pingstalebundles", ex);
 				}
 			}
         }
@@ -532,8 +532,8 @@ namespace DraleRel
 			try {
 				Windows.Storage.StorageFile file = await Windows.Storage.StorageFile.GetFileFromApplicationUriAsync(new Uri(ad.PartsReady[partid]));
 
-				BasicProperties basicPropertiesTuple = await file.GetBasicPropertiesAsync();
-				var timestamp = basicPropertiesTuple.DateModified;
+				BasicProperties basicProperties = await file.GetBasicPropertiesAsync();
+				var timestamp = basicProperties.DateModified;
 				// The MD5 is computed only when the modification time differs from the one saved
 				// at download, so unchanged files skip hashing.
 				if ( timestamp != ad.PartsDate[partid] ) {
@@ -691,8 +691,8 @@ namespace DraleRel
 
 					    if (needToSendMore)
 					    {
-						    var noAtivieRequest = (await netManager.FindActiveRequestsByCidsAsync(nsRequestAd)).Count == 0;
-						    if (noAtivieRequest)
+						    var noActiveRequest = (await netManager.FindActiveRequestsByCidsAsync(nsRequestAd)).Count == 0;
+						    if (noActiveRequest)
 						    {
 							    var req = InstanceManager.Environment[ns].NetworkRequest;
 							    req.Data.Merge(InstanceManager.Environment[ns].DeviceInfo.AsUrlPost());
@@ -1050,7 +1050,6 @@ namespace DraleRel
                                 if (requestlist != null)
                                 {
                                     // Only the first ad in the reply is used.
-                                    var crid = requestlist.First().Key;
                                     request = requestlist.First().Value;
 
                                     String sleepCode;

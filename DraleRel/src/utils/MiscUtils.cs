@@ -79,8 +79,7 @@ namespace DraleRel.utils
             System.Buffer.BlockCopy(str.ToCharArray(), 0, bytes, 0, bytes.Length);
 
             IBuffer buffer = bytes.AsBuffer();
-            string algorithmName = HashAlgorithmNames.Md5;
-            HashAlgorithmProvider alg = HashAlgorithmProvider.OpenAlgorithm(algorithmName);
+            HashAlgorithmProvider alg = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5);
 
             var hashedData = alg.HashData(buffer);
             return CryptographicBuffer.EncodeToHexString(hashedData);
@@ -90,8 +89,7 @@ namespace DraleRel.utils
         {
             IBuffer buffer = await FileIO.ReadBufferAsync(file);
 
-            string algorithmName = HashAlgorithmNames.Md5;
-            HashAlgorithmProvider alg = HashAlgorithmProvider.OpenAlgorithm(algorithmName);
+            HashAlgorithmProvider alg = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5);
 
             var hashedData = alg.HashData(buffer);
             return CryptographicBuffer.EncodeToHexString(hashedData);
@@ -110,22 +108,22 @@ namespace DraleRel.utils
             }
         }
 
-        public static BitmapImage LoadImgeFromResource(string name, string ns = "DraleRel")
+        public static BitmapImage LoadImageFromResource(string name, string ns = "DraleRel")
         {
             using (var stream = typeof(ZentezaAd).GetTypeInfo().Assembly.GetManifestResourceStream(ns + "." + name))
             {
-                var bitmapImage = new InMemoryRandomAccessStream();
+                var randomAccessStream = new InMemoryRandomAccessStream();
                 using (MemoryStream ms = new MemoryStream())
                 {
                     stream.CopyTo(ms);
                     byte[] result = ms.ToArray();
-                    var imgStream = bitmapImage.AsStreamForWrite();
+                    var imgStream = randomAccessStream.AsStreamForWrite();
                     imgStream.Write(result, 0, result.Length);
                     imgStream.Flush();
                     imgStream.Seek(0, SeekOrigin.Begin);
                 }
                 BitmapImage image = new BitmapImage();
-                image.SetSource(bitmapImage);
+                image.SetSource(randomAccessStream);
                 return image;
             }
         }
@@ -356,7 +354,7 @@ namespace DraleRel.utils
 
             bool isIndexed = true;
             List<int> index = new List<int>();
-            int num = 0;
+            int keyIndex = 0;
             var obj = root.GetObject();
 
             // We need to keep ref in a separate list because we'll be modifying the dictionary inside of
@@ -393,9 +391,9 @@ namespace DraleRel.utils
 
                 // If remains true, we know the key we're iterating over is a number from our check, so
                 // we can add it to our indices list.
-                if (isIndexed && int.TryParse(key, out num))
+                if (isIndexed && int.TryParse(key, out keyIndex))
                 {
-                    index.Add(num);
+                    index.Add(keyIndex);
                 }
                 else
                 {
@@ -434,7 +432,7 @@ namespace DraleRel.utils
                 // whatever the device culture. It happens before the boolean check, so a numeric
                 // string never reaches the later branches unless a string is forced.
                 if (double.TryParse(value,
-                            System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.Number,
+                            System.Globalization.NumberStyles.Number,
                             new System.Globalization.CultureInfo("en-US"), out d) && !forceStringType)
                 {
                     // NaN or Infinity falls through without adding anything, so that key is
@@ -499,7 +497,7 @@ namespace DraleRel.utils
         {
             volume = MakeSureVolumeInRange(volume, log);
 
-            var cssCommand =
+            var script =
                 @"  var videos = document.querySelectorAll('video'),
                             audios = document.querySelectorAll('audio');
                             [].forEach.call(videos, function(video) {{ video.volume = {0:0.##}; }});
@@ -507,7 +505,7 @@ namespace DraleRel.utils
 
             // The number is written with a decimal point whatever the device culture, as the script
             // needs.
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, cssCommand, volume);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, script, volume);
         }
 
         internal static string GetHowlerVolumeJavaScript(double volume, IDiagnosticLog log)
@@ -750,7 +748,7 @@ namespace DraleRel.utils
             using (var ms = new InMemoryRandomAccessStream())
             {
                 // The write operation is waited for before the stream is read back.
-                var task = ms.WriteAsync(buffer.AsBuffer()).GetAwaiter().GetResult();
+                ms.WriteAsync(buffer.AsBuffer()).GetAwaiter().GetResult();
                 ms.Seek(0);
 
                 BitmapImage imgSrc = new BitmapImage();
@@ -950,16 +948,16 @@ namespace DraleRel.utils
 
             result.Add("request[app_id]", adMarkup.GetNamedString("app_id"));
 
-            // maxEventsPerCategory is one counter shared by user actions, errors and clicks, so
+            // reportedEvents is one counter shared by user actions, errors and clicks, so
             // MaxEventsInReportAd caps their combined total. For example, with a cap of 5 and 4
             // user actions, only 1 error and no clicks are reported.
-            var maxEventsPerCategory = 0;
+            var reportedEvents = 0;
 
             var maxTotal = InstanceManager.Environment[ns].MaxEventsInReportAd;
 
             // Plays without a matching PlaysStart entry are skipped entirely, including their user
             // actions.
-            for (int i = 0; (i < session.PlaysDuration.Count) && (maxEventsPerCategory < maxTotal); i++)
+            for (int i = 0; (i < session.PlaysDuration.Count) && (reportedEvents < maxTotal); i++)
             {
                 // DateTime must be converted to timestamp
                 if (i < session.PlaysStart.Count)
@@ -976,7 +974,7 @@ namespace DraleRel.utils
 
                     if (session.UserActions.ContainsKey(i))
                     {
-                        for (int j = 0; (j < session.UserActions[i].Count) && (maxEventsPerCategory < maxTotal); ++maxEventsPerCategory, j++)
+                        for (int j = 0; (j < session.UserActions[i].Count) && (reportedEvents < maxTotal); ++reportedEvents, j++)
                         {
                             result.Add(
                                 string.Format("request[plays][{0}][userActions][{1}][action]", i, j),
@@ -1006,13 +1004,13 @@ namespace DraleRel.utils
 
             if (session.ErrorList.Count > 0)
             {
-                for (int i = 0; (i < session.ErrorList.Count) && (maxEventsPerCategory < maxTotal); ++maxEventsPerCategory, i++)
+                for (int i = 0; (i < session.ErrorList.Count) && (reportedEvents < maxTotal); ++reportedEvents, i++)
                 {
                     result.Add(string.Format("request[errors][{0}]", i), session.ErrorList[i]);
                 }
             }
 
-            for (int i = 0; (i < session.Clicks.Count) && (maxEventsPerCategory < maxTotal); ++maxEventsPerCategory, i++)
+            for (int i = 0; (i < session.Clicks.Count) && (reportedEvents < maxTotal); ++reportedEvents, i++)
             {
                 result.Add(string.Format("request[clickedThrough][{0}]", i), session.Clicks[i]);
             }
@@ -1094,9 +1092,9 @@ namespace DraleRel.utils
             {
                 // WaitAsync(0) does not wait. If the semaphore is taken, action is skipped
                 // silently.
-                var needExexute = await mutex.WaitAsync(0);
+                var needExecute = await mutex.WaitAsync(0);
 
-                if (needExexute)
+                if (needExecute)
                 {
                     try
                     {
@@ -1115,11 +1113,11 @@ namespace DraleRel.utils
         {
             try
             {
-                var needExexute = await mutex.WaitAsync(0);
+                var needExecute = await mutex.WaitAsync(0);
 
                 T result = default(T);
 
-                if (needExexute)
+                if (needExecute)
                 {
                     try
                     {
@@ -1166,9 +1164,7 @@ namespace DraleRel.utils
 
         public static string GetBatteryState()
         {
-            String level = "";
-
-            return level;
+            return "";
         }
 
         public static string IsBatterySaverEnabled()
@@ -1189,9 +1185,7 @@ namespace DraleRel.utils
 
         public static string GetBatteryLevel()
         {
-            String level = "";
-
-            return level;
+            return "";
         }
 
         public static double GetSleepError(String adsStr, IDiagnosticLog log = null)
@@ -1459,9 +1453,9 @@ namespace DraleRel.utils
                 return ("DraleRel".Equals(exception.Source) ||
                     (!String.IsNullOrWhiteSpace(exception.StackTrace) && exception.StackTrace.Contains("DraleRel")));
             }
-            catch (Exception sendException)
+            catch (Exception ex)
             {
-                log.Error("Couldn't determine if exception was an SDK Exception", sendException);
+                log.Error("Couldn't determine if exception was an SDK Exception", ex);
                 // If classification itself throws, the exception is treated as the toolkit's, so
                 // the unhandled and unobserved handlers will swallow it rather than let it crash
                 // the app.
