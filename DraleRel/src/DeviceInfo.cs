@@ -68,16 +68,12 @@ namespace DraleRel
                     // settings, so later instances skip the WebView and version lookup.
                     if (String.IsNullOrWhiteSpace(pSettings.DefaultUserAgent))
                     {
-                        IPersistentSettings set = pSettings;
-                        var userAgent = await DeviceInfo.GetDefaultUserAgentString();
-                        set.DefaultUserAgent = userAgent;
+                        pSettings.DefaultUserAgent = await DeviceInfo.GetDefaultUserAgentString();
                     }
 
                     if (String.IsNullOrWhiteSpace(pSettings.WindowsVersion))
                     {
-                        IPersistentSettings set = pSettings;
-                        var windowsVersion = await DeviceInfo.GetWindowsVersion();
-                        set.WindowsVersion = windowsVersion;
+                        pSettings.WindowsVersion = await DeviceInfo.GetWindowsVersion();
                     }
 
                     UserAgent = pSettings.DefaultUserAgent;
@@ -227,8 +223,7 @@ namespace DraleRel
                             string optype = "UNKNOWN";
                             // Each data class is mapped to a fixed label; any class not listed
                             // here, LTE included, becomes "UNKNOWN".
-                            var cell = conn.WwanConnectionProfileDetails.GetCurrentDataClass();
-                            switch (cell)
+                            switch (conn.WwanConnectionProfileDetails.GetCurrentDataClass())
                             {
                                 case WwanDataClass.Edge:
                                     optype = "EDGE";
@@ -277,9 +272,9 @@ namespace DraleRel
                         }
                     }
                 }
-                catch (Exception exp)
+                catch (Exception ex)
                 {
-                    m_log.Error(exp.ToString());
+                    m_log.Error(ex.ToString());
                 }
 
                 return new ConnectionInfo("mobile", "UNKNOWN");
@@ -364,10 +359,10 @@ namespace DraleRel
 
                 // lmt follows the form convention: "1" means tracking is limited and "0" means it
                 // is allowed.
-                string adTrackingEnabledString = "1"; //limited
+                string limitAdTracking = "1"; //limited
                 if (PrivacyIds.AdTrackingEnabled)
                 {
-                    adTrackingEnabledString = "0";
+                    limitAdTracking = "0";
                 }
 
                 var device = new Dictionary<string, string>
@@ -380,7 +375,7 @@ namespace DraleRel
                     { "device[ua]", UserAgent },
                     { "device[model]", Model },
                     { "device[ifa]", PrivacyIds.SafelyGetRealAdvertisingId() },
-                    { "device[lmt]",  adTrackingEnabledString},
+                    { "device[lmt]",  limitAdTracking},
                     { "device[make]", Manufacturer },
 
                     { "device[ext][zenteza][windows][locale]", CultureInfo.CurrentCulture.Name },
@@ -404,9 +399,9 @@ namespace DraleRel
 
                 return device;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                m_log.Error(x.ToString());
+                m_log.Error(ex.ToString());
 
                 return null;
             }

@@ -582,11 +582,9 @@ namespace DraleRel {
             await db.BulkWriteAsync(() => {
                 // The query takes requests whose BestBefore is at or before now. DONE ones are
                 // skipped, because they already reported and are only waiting to be cleaned.
-                var q = table
+                expiredReqs = table
                     .IndexQuery<DateTime>("BestBefore")
-                    .LessThan(now, true);
-
-                expiredReqs = q.ToList().Where(
+                    .LessThan(now, true).ToList().Where(
                     request => request.State != NetworkRequestState.DONE)
                     .ToList();
 
@@ -660,11 +658,11 @@ namespace DraleRel {
                             continue;
                         }
 
-                        StorageFolder nsFolder =
+                        StorageFolder localFolder =
                             ApplicationData.Current.LocalFolder;
                         try {
-                            StorageFolder ettingsFolder =
-                                await nsFolder.CreateFolderAsync(this.ns,
+                            StorageFolder nsFolder =
+                                await localFolder.CreateFolderAsync(this.ns,
                                     CreationCollisionOption.OpenIfExists);
 
                             String fileFolderName = "";
@@ -672,8 +670,8 @@ namespace DraleRel {
                             // finds the same file name.
                             if (req.LocalCacheFileFolderName != String.Empty) {
                                 // Use default subfolder path, where downloaded files are stored
-                                StorageFolder subEttingsFolder =
-                                    await ettingsFolder.CreateFolderAsync(
+                                StorageFolder subFolder =
+                                    await nsFolder.CreateFolderAsync(
                                         req.LocalCacheFileFolderName,
                                         CreationCollisionOption.OpenIfExists);
 
@@ -681,18 +679,18 @@ namespace DraleRel {
                                     req.LocalCacheFileFolderName +
                                     System.IO.Path.DirectorySeparatorChar;
 
-                                ettingsFolder = subEttingsFolder;
+                                nsFolder = subFolder;
                             }
-                            string ettingsFile =
+                            string fileName =
                                 fileFolderName + req.Id +
                                 Path.GetExtension(req.Url);
 
                             // Filename can contain bad characters when using absolute
                             // file url, so we need to remove those
-                            ettingsFile = MiscUtils.FixBadFilenameChars(ettingsFile);
+                            fileName = MiscUtils.FixBadFilenameChars(fileName);
 
                             StorageFile file =
-                                await ettingsFolder.GetFileAsync(ettingsFile);
+                                await nsFolder.GetFileAsync(fileName);
                             await file.DeleteAsync();
                         }
                         catch (FileNotFoundException e) {
@@ -815,53 +813,53 @@ namespace DraleRel {
                     }
 
                     // by default we assume network request and not a file request
-                    StorageFolder ettingsFolder = null;
+                    StorageFolder nsFolder = null;
 
                     StorageFolder parentStorageFolder = null;
-                    StorageFile ettingsFile = null;
+                    StorageFile cacheFile = null;
 
                     if (request.AsFile) {
                         // Request as file
                         // Get standard folder for all requests
-                        StorageFolder nsFolder =
+                        StorageFolder localFolder =
                             ApplicationData.Current.LocalFolder;
-                        ettingsFolder =
-                            await nsFolder.CreateFolderAsync(this.ns,
+                        nsFolder =
+                            await localFolder.CreateFolderAsync(this.ns,
                                 CreationCollisionOption.OpenIfExists);
-                        parentStorageFolder = ettingsFolder;
+                        parentStorageFolder = nsFolder;
 
                         string fileFolderName = string.Empty;
                         // A folder name of String.Empty means the file sits directly in the
                         // namespace folder. A null folder name would still take this branch.
                         if (request.LocalCacheFileFolderName != string.Empty) {
                             // Use default subfolder path, where downloaded files are stored
-                            StorageFolder subEttingsFolder =
-                                await ettingsFolder.CreateFolderAsync(
+                            StorageFolder subFolder =
+                                await nsFolder.CreateFolderAsync(
                                     request.LocalCacheFileFolderName,
                                     CreationCollisionOption.OpenIfExists);
 
                             fileFolderName =
                                 request.LocalCacheFileFolderName +
                                 System.IO.Path.DirectorySeparatorChar;
-                            parentStorageFolder = subEttingsFolder;
+                            parentStorageFolder = subFolder;
                         }
 
                         // If download of the file was interrupted, there should be something.
-                        string ettingsFilePath = fileFolderName + request.Id +
+                        string filePath = fileFolderName + request.Id +
                             Path.GetExtension(request.Url);
 
                         // Filename can contain bad characters when using absolute
                         // file url, so we need to remove those
-                        ettingsFilePath = MiscUtils.FixBadFilenameChars(ettingsFilePath);
+                        filePath = MiscUtils.FixBadFilenameChars(filePath);
 
-                        ettingsFile =
+                        cacheFile =
                             await parentStorageFolder.CreateFileAsync(
-                                ettingsFilePath,
+                                filePath,
                                 CreationCollisionOption.OpenIfExists);
 
                         // If previous download crashed, we won't have the full file on disk (thus removing bytes count)
                         BasicProperties basicProperties =
-                            await ettingsFile.GetBasicPropertiesAsync();
+                            await cacheFile.GetBasicPropertiesAsync();
                         // A non-empty existing file means an earlier download was cut off. The
                         // request asks only for the bytes from its current size onward.
                         if (basicProperties.Size > 0) {
@@ -873,14 +871,14 @@ namespace DraleRel {
                     }
 
                     // Find out if any request data has been set
-                    string jsonData = "";
+                    string requestBody = "";
 
                     // Setup request method
                     if (request.Method ==
                         NetworkRequestMethod.POST) {
                         foreach (string key in request.Data.Keys) {
-                            jsonData =
-                                jsonData + (jsonData.Length > 0 ? "&" : "")
+                            requestBody =
+                                requestBody + (requestBody.Length > 0 ? "&" : "")
                                 + Uri.EscapeDataString(key) + "=" +
                                 Uri.EscapeDataString(request.Data[key]);
                         }
@@ -889,7 +887,7 @@ namespace DraleRel {
                     if (request.Method ==
                             NetworkRequestMethod.POSTJSON
                             && request.Data.Count > 0) {
-                        jsonData =
+                        requestBody =
                             MiscUtils.DictionaryToJson(request.Data).Stringify();
                     }
 
@@ -898,16 +896,16 @@ namespace DraleRel {
                             "Content-Encoding", "gzip");
                     }
 
-                    if (jsonData.Length > 0) {
-                        var bodyAsBytes = Encoding.UTF8.GetBytes(jsonData);
+                    if (requestBody.Length > 0) {
+                        var bodyAsBytes = Encoding.UTF8.GetBytes(requestBody);
                         if (request.UseGzip) {
                             using (var outStream = new MemoryStream()) {
                                 using (
-                                    GZipStream tinyStream =
+                                    GZipStream gzipStream =
                                         new GZipStream(
                                             outStream,
                                             CompressionMode.Compress)) {
-                                    tinyStream.Write(bodyAsBytes, 0,
+                                    gzipStream.Write(bodyAsBytes, 0,
                                         bodyAsBytes.Length);
                                 }
 
@@ -1007,7 +1005,7 @@ namespace DraleRel {
                             if (request.AsFile) {
                                 using (
                                     Stream outStream =
-                                        await ettingsFile.OpenStreamForWriteAsync
+                                        await cacheFile.OpenStreamForWriteAsync
                                             ()
                                 ) {
                                     // Some servers respond with a range header indicating how much of the file needs to be served.
@@ -1036,9 +1034,9 @@ namespace DraleRel {
 
                                 netResult.Data =
                                     "ms-appdata:///local/" +
-                                    ettingsFolder.Name +
-                                    (parentStorageFolder == ettingsFolder ? "" : "\\" + parentStorageFolder.Name) + "\\" +
-                                    ettingsFile
+                                    nsFolder.Name +
+                                    (parentStorageFolder == nsFolder ? "" : "\\" + parentStorageFolder.Name) + "\\" +
+                                    cacheFile
                                         .Name; // To download file and return a file URI
                                 netResult.IsFile = true;
                             }
@@ -1060,7 +1058,7 @@ namespace DraleRel {
                                 }
                             }
                         }
-                        DebugOutputRequestAndResponse(request, httpRequest, httpResponse, jsonData, netResult.Data);
+                        DebugOutputRequestAndResponse(request, httpRequest, httpResponse, requestBody, netResult.Data);
 
                         // ContentLength counts only this response's body, so a resumed download is
                         // checked against the bytes received now, not the whole file.
@@ -1069,8 +1067,7 @@ namespace DraleRel {
                         }
 
                         if (request.ExpectedContentType == NetworkResultContentType.JSON) {
-                            Windows.Data.Json.JsonObject result = null;
-                            if (!Windows.Data.Json.JsonObject.TryParse(netResult.Data, out result)) {
+                            if (!Windows.Data.Json.JsonObject.TryParse(netResult.Data, out _)) {
                                 throw new Exception("Request contains invalid JSON");
                             }
                         }

@@ -41,7 +41,7 @@ namespace DraleRel
                     var read = new Dictionary<object, DbRow>();
                     if (File.Exists(file))
                     {
-                        var reader = Open(out long length);
+                        var reader = Open(out _);
                         for (int n = reader.ReadInt32(); n > 0; n--)
                         {
                             byte[] data = reader.ReadBytes(reader.ReadInt32());
