@@ -66,7 +66,7 @@ namespace DraleRel.adplay
             this.makeTpatUrlsMap(ad);
             // Must run after makeTpatUrlsMap: the dedup map gets one unfired entry per key in
             // tpatUrls, and doReportTPAT treats a key missing from it as having no url.
-            this.makeTaptDedupMap();
+            this.makeTpatDedupMap();
         }
 
         private void makeTpatUrlsMap(AdBundle ad)
@@ -93,7 +93,7 @@ namespace DraleRel.adplay
             }
         }
 
-        private void makeTaptDedupMap()
+        private void makeTpatDedupMap()
         {
             tpatDedupMap = new ConcurrentDictionary<string, bool>();
             foreach (string tpatKey in tpatUrls.Keys) {
@@ -274,8 +274,7 @@ namespace DraleRel.adplay
         {
             CheckDisposed();
 
-            bool toRet = await doReportTPAT(tpatKey);
-            return toRet;
+            return await doReportTPAT(tpatKey);
         }
 
         private async Task<bool> doReportTPAT(string tpatKey)
@@ -354,8 +353,7 @@ namespace DraleRel.adplay
         {
             CheckDisposed();
 
-            bool toRet = await doReportUserInteraction(actionEvent, actionValue, registerToClicks);
-            return toRet;
+            return await doReportUserInteraction(actionEvent, actionValue, registerToClicks);
         }
 
         private async Task<bool> doReportUserInteraction(string actionEvent, string actionValue, bool registerToClicks)
@@ -403,8 +401,7 @@ namespace DraleRel.adplay
         public async Task<bool> ReportAction(ClickEvent.Action action)
         {
             CheckDisposed();
-            bool toRet = await doReportAction(action);
-            return toRet;
+            return await doReportAction(action);
         }
 
         private async Task<bool> doReportAction(ClickEvent.Action action)
@@ -463,9 +460,7 @@ namespace DraleRel.adplay
         {
             if (db == null)
             {
-                DbInstance dbLocal;
-                dbLocal = db;
-                db = (dbLocal) ?? await InstanceManager.Environment[nameSpace].GetDbSafeAsync();
+                db = await InstanceManager.Environment[nameSpace].GetDbSafeAsync();
                 sessions = InstanceManager.Environment[nameSpace].GetTableSafe<AdSession>("", false);
             }
         }
@@ -474,8 +469,7 @@ namespace DraleRel.adplay
         {
             CheckDisposed();
 
-            bool toRet = await doStartPlay();
-            return toRet;
+            return await doStartPlay();
         }
 
         private async Task<bool> doStartPlay()
@@ -505,8 +499,7 @@ namespace DraleRel.adplay
         {
             CheckDisposed();
 
-            bool toRet = await doContinuePlay();
-            return toRet;
+            return await doContinuePlay();
         }
 
         private async Task<bool> doContinuePlay()
@@ -537,16 +530,14 @@ namespace DraleRel.adplay
         {
             CheckDisposed();
 
-            bool toRet = await doEndPlay(endTime);
-            return toRet;
+            return await doEndPlay(endTime);
         }
 
         public async Task<bool> EndPlay(TimeSpan videoDuration)
         {
             CheckDisposed();
 
-            bool toRet = await doEndPlay(videoDuration);
-            return toRet;
+            return await doEndPlay(videoDuration);
         }
 
         private async Task<bool> doEndPlay(DateTime timeEnd)

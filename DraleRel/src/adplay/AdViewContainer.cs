@@ -70,7 +70,7 @@ namespace DraleRel.adplay {
 
         private DispatcherTimer checkAdViewPositionTimer;
 
-        private TaskCompletionSource<bool> initilized;
+        private TaskCompletionSource<bool> initialized;
 
         public int DialogResult { get; set; }
         public System.Threading.CancellationTokenSource CancelDialogSource { get; set; }
@@ -121,7 +121,7 @@ namespace DraleRel.adplay {
 
             Window.Current.CoreWindow.Activated += CoreWindow_Activated;
 
-            initilized = new TaskCompletionSource<bool>();
+            initialized = new TaskCompletionSource<bool>();
 
             checkAdViewPositionTimer = new DispatcherTimer();
             checkAdViewPositionTimer.Interval = TimeSpan.FromMilliseconds(500);
@@ -216,7 +216,7 @@ namespace DraleRel.adplay {
             await createViewController(VideoViewController.VideoViewControllerTag);
             await createViewController(WebViewController.WebViewControllerTag);
             await createViewController(WidgetViewController.WidgetViewControllerTag);
-            initilized.SetResult(true);
+            initialized.SetResult(true);
         }
 
         private void RootGrid_Tapped(object sender, TappedRoutedEventArgs e) {
@@ -307,7 +307,7 @@ namespace DraleRel.adplay {
         /// <returns></returns>
         public async Task<bool> LoadAdAsync(AdBundle ad, AdSession session, TimeSpan? timeout = null) {
             bool result = false;
-            await initilized.Task;
+            await initialized.Task;
             result = true;
             await MiscUtils.ExecuteTaskInUIThreadAsync(async () => {
                 result = await doLoadAdAsync(ad, session, (timeout == null) ? TimeSpan.FromSeconds(30) : timeout.Value);
@@ -356,9 +356,7 @@ namespace DraleRel.adplay {
                 await removeViewController(viewControllerTag);
                 await createViewController(viewControllerTag);
             }
-            var viewControllerLoadResult = viewControllerState;
-            var currentTag = viewControllerTag;
-            viewControllerLoadResult[currentTag] = await viewControllers[viewControllerTag].Load(currentAd, timeout);
+            viewControllerState[viewControllerTag] = await viewControllers[viewControllerTag].Load(currentAd, timeout);
             return viewControllerState[viewControllerTag];
         }
 
@@ -638,7 +636,6 @@ namespace DraleRel.adplay {
 
         public async Task<bool> actionAsync(ClickEvent.Action action) {
             Log.Trace("button click handled: " + action);
-            bool ret = true;
 
             if (action == ClickEvent.Action.CTA || action == ClickEvent.Action.Download) {
                 Uri openUri = ctaURLResolved != null ? ctaURLResolved : ctaURL != null ? ctaURL : null;
@@ -673,7 +670,7 @@ namespace DraleRel.adplay {
             }
 
             await adStatistics.ReportAction(action);
-            return ret;
+            return true;
         }
 
         private async Task stopVideoOrEndAd() {
@@ -713,15 +710,13 @@ namespace DraleRel.adplay {
         /// <param name="url"></param>
         /// <returns></returns>
         public async Task<bool> openAsync(string url) {
-            bool result = false;
             var openUri = new Uri(Uri.UnescapeDataString(url));
             String productId;
             if (MiscUtils.GetWindowsProductID(ns, openUri, out productId)) {
                 // We got a `ms-windows-store://` or `://itunes.apple.com/*/{id}` URL and they want to go to a product page in the store
                 openUri = new Uri("ms-windows-store://pdp/?ProductId=" + productId);
             }
-            result = await AdViewContainer.doOpenUriAsync(openUri, Log);
-            return result;
+            return await AdViewContainer.doOpenUriAsync(openUri, Log);
         }
 
         /// <summary>
@@ -730,11 +725,9 @@ namespace DraleRel.adplay {
         /// <param name="url"></param>
         /// <returns></returns>
         public async Task<bool> openPrivacyAsync(string url) {
-            bool result = false;
             if (url == null)
                 url = "https://www.privacy-policy.example/privacy/";
-            result = await AdViewContainer.doOpenUriAsync(new Uri(Uri.UnescapeDataString(url)), Log);
-            return result;
+            return await AdViewContainer.doOpenUriAsync(new Uri(Uri.UnescapeDataString(url)), Log);
         }
 
 

@@ -13,7 +13,7 @@ namespace DraleRel.adplay
         private AdSession m_session;
         private AdContext m_adContext;
 
-        private bool m_earlyRewardEnabledInCofig;
+        private bool m_earlyRewardEnabledInConfig;
         private bool m_placementIsIncentivized; 
         private Boolean m_alreadySentEarlyRewardMessage;
         private double m_videoProgress;
@@ -38,7 +38,7 @@ namespace DraleRel.adplay
             {
                 m_adContext = adContext;
                 m_nameSpace = adContext.Namespace;
-                m_earlyRewardEnabledInCofig = InstanceManager.Environment[m_nameSpace].Config.EnableEarlyReward;
+                m_earlyRewardEnabledInConfig = InstanceManager.Environment[m_nameSpace].Config.EnableEarlyReward;
                 m_placementIsIncentivized = m_adContext.AdConfig.Incentivized;
                 m_log = InstanceManager.Environment[adContext.Namespace].GetLogger<EarlyRewardManager>();
             }
@@ -151,7 +151,7 @@ namespace DraleRel.adplay
         {
             // Monitoring requires early reward enabled in config, an incentivized placement, and
             // no notification sent yet.
-            get { return ((m_earlyRewardEnabledInCofig == true) && (m_placementIsIncentivized == true) && (m_alreadySentEarlyRewardMessage == false)); }
+            get { return ((m_earlyRewardEnabledInConfig == true) && (m_placementIsIncentivized == true) && (m_alreadySentEarlyRewardMessage == false)); }
         }
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace DraleRel.adplay{
         /// press.
         /// </summary>
         private XinputState oldState;
-        private readonly uint ERROR_SUCCESS = (uint) 0;
+        private readonly uint ERROR_SUCCESS = 0;
 
         private readonly ushort DIRECT_POSITIVE = 1;
         private readonly ushort DIRECT_NEGATIVE = 2;

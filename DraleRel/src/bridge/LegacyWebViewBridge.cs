@@ -82,11 +82,11 @@ namespace DraleRel.bridge
                 // AdConfig.
                 await TurnSoundsOff();
 
-                string result = await MiscUtils.InvokeScriptAsync(Log, webView, "if(typeof zentezaInit == 'function'){zentezaInit({\"privacyPolicyEnabled\":true})}");
+                await MiscUtils.InvokeScriptAsync(Log, webView, "if(typeof zentezaInit == 'function'){zentezaInit({\"privacyPolicyEnabled\":true})}");
 
                 // Page actions call window.actionClicked, which forwards the name through
                 // window.external.notify into WebView_ScriptNotify.
-                result = await MiscUtils.InvokeScriptAsync(Log, webView, "(function(){window.actionClicked = function(e){window.external.notify(e)}})()");
+                await MiscUtils.InvokeScriptAsync(Log, webView, "(function(){window.actionClicked = function(e){window.external.notify(e)}})()");
 
                 if (WebViewBridge.s_injectAutomationIdsIntoHtml)
                 {
@@ -188,7 +188,7 @@ namespace DraleRel.bridge
 
         public override void HandleKeyEvent(int key)
         {
-            if (key == 1) //enter
+            if (key == KeyInputEvent.VK_A) //enter
             {
                 try
                 {

@@ -16,17 +16,17 @@ namespace DraleRel.bridge
     /// </summary>
     class LocalStreamUriResolver : IUriToStreamResolver
     {
-        private InMemoryZipHelper zipStream;
+        private InMemoryZipHelper zipHelper;
         private string thirdPartyMraidContent;
         private string zentezaMRAIDMinJSContent;
 
         protected IDiagnosticLog m_log;
         protected string m_indexFileLocation;
 
-        public LocalStreamUriResolver(InMemoryZipHelper zipStream, string thridPartyMraidConent, string zentezaMRAIDMinJSContent, string indexFileLocation = null)
+        public LocalStreamUriResolver(InMemoryZipHelper zipHelper, string thirdPartyMraidContent, string zentezaMRAIDMinJSContent, string indexFileLocation = null)
         {
-            this.zipStream = zipStream;
-            this.thirdPartyMraidContent = thridPartyMraidConent;
+            this.zipHelper = zipHelper;
+            this.thirdPartyMraidContent = thirdPartyMraidContent;
             this.zentezaMRAIDMinJSContent = zentezaMRAIDMinJSContent;
             this.m_log = InstanceManager.Environment[InstanceManager.GetDefaultNameSpace()].GetLogger<LocalStreamUriResolver>();
             this.m_indexFileLocation = indexFileLocation;
@@ -76,7 +76,7 @@ namespace DraleRel.bridge
                 }
                      
                 // Any path not matched above is looked up in the in-memory archive.
-                return await zipStream.getFileAsync(path);
+                return await zipHelper.getFileAsync(path);
             }
             catch (Exception e)
             {

@@ -468,7 +468,7 @@ namespace DraleRel.bridge
         {
             switch (key)
             {
-                case 1:
+                case KeyInputEvent.VK_A:
                     clickFocusedElement();
                     break;
                 case 3:
@@ -512,16 +512,16 @@ namespace DraleRel.bridge
         /// </summary>
         private int newIndex(int v)
         {
-            int scratchIndex = 3;
-            int zeroIndex = 1;
+            int maxIndex = 3;
+            int minIndex = 1;
             currentIndex = v;
-            if (currentIndex > scratchIndex)
+            if (currentIndex > maxIndex)
             {
-                currentIndex = zeroIndex;
+                currentIndex = minIndex;
             }
-            if (currentIndex < zeroIndex)
+            if (currentIndex < minIndex)
             {
-                currentIndex = scratchIndex;
+                currentIndex = maxIndex;
             }
             return currentIndex;
         }

@@ -19,8 +19,8 @@ namespace DraleRel.shared.Controllers
         /// 50 * 1024 * 1024 = 52,428,800 bytes; the comparison with the ulong free space is done as
         /// a double.
         /// </summary>
-        internal static double MinimumDiskSpaceForInit { get; set; } = 50 * 1024 * 1024; // 50MB
-        internal static double MinimumDiskSpaceForAd { get; set; } = 50 * 1024 * 1024; // 50MB
+        internal static double MinimumDiskSpaceForInit { get; set; } = Constants.MINIMUM_BYTES_FOR_INIT; // 50MB
+        internal static double MinimumDiskSpaceForAd { get; set; } = Constants.MINIMUM_BYTES_FOR_AD; // 50MB
 
         #endregion
 

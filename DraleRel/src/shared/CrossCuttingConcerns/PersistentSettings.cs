@@ -104,7 +104,7 @@ namespace DraleRel.shared.CrossCuttingConcerns
                         var status = s_localSettings.Values[k_gdprConsent].ToString();
                         // The enum is stored by name, so renaming a member makes old stored values
                         // fail to parse; the catch then reports Unknown.
-                        return (ZentezaConsentStatusInternal)Enum.Parse(typeof(ZentezaConsentStatusInternal), status.ToString());
+                        return (ZentezaConsentStatusInternal)Enum.Parse(typeof(ZentezaConsentStatusInternal), status);
                     }
                 }
                 catch (Exception ex)
@@ -139,7 +139,7 @@ namespace DraleRel.shared.CrossCuttingConcerns
                             return GdprConsentSource.Publisher;
                         }
                         var source = s_localSettings.Values[k_gdprSource].ToString();
-                        return (GdprConsentSource)Enum.Parse(typeof(GdprConsentSource), source.ToString());
+                        return (GdprConsentSource)Enum.Parse(typeof(GdprConsentSource), source);
                     }
                 }
                 catch (Exception ex)

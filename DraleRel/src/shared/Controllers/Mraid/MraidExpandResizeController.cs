@@ -35,7 +35,7 @@ namespace DraleRel.shared.Controllers.Mraid
 
             if (adViewPlay != null)
             {
-                var myPanelCast = ((FrameworkElement) adViewPlay.Page).Parent as UserControl;
+                var myPanelCast = adViewPlay.Page.Parent as UserControl;
 
                 // A null AdContainer means the ad already runs full screen, and Expand sets it to
                 // null itself below, so a second Expand on the same ad is refused here.
@@ -87,19 +87,19 @@ namespace DraleRel.shared.Controllers.Mraid
 
             if (adViewPlay != null)
             {
-                var p = ((FrameworkElement) adViewPlay.Page).Parent;
+                var p = adViewPlay.Page.Parent;
 
                 // Resize only succeeds when the page sits directly in an ZentezaAdControl; returns
                 // true even when that control has no Panel parent and no size is set.
                 if (p is UI.ZentezaAdControl)
                 {
-                    var placement = p as UI.ZentezaAdControl;
+                    var adControl = p as UI.ZentezaAdControl;
 
-                    var parent = ((FrameworkElement) placement).Parent as Panel;
+                    var parent = adControl.Parent as Panel;
                     if (parent != null)
                     {
-                        ((FrameworkElement) placement).Width = 400.0;
-                        ((FrameworkElement) placement).Height = 400.0;
+                        adControl.Width = 400.0;
+                        adControl.Height = 400.0;
                     }
 
                     return true;

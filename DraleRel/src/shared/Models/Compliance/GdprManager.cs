@@ -313,8 +313,7 @@ namespace DraleRel.shared.Models.Compliance
             try
             {
                 IPersistentSettings settings = InstanceManager.Environment[m_nameSpace].PersistentSettings;
-                bool watchForGDPRTimeout = settings.WatchForGDPRTimeout;
-                if (watchForGDPRTimeout)
+                if (settings.WatchForGDPRTimeout)
                 {
                     // The flag is cleared before the status is written so the timeout is recorded
                     // at most once per watch.
