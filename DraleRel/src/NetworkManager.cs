@@ -582,9 +582,11 @@ namespace DraleRel {
             await db.BulkWriteAsync(() => {
                 // The query takes requests whose BestBefore is at or before now. DONE ones are
                 // skipped, because they already reported and are only waiting to be cleaned.
-                expiredReqs = table
+                var q = table
                     .IndexQuery<DateTime>("BestBefore")
-                    .LessThan(now, true).ToList().Where(
+                    .LessThan(now, true);
+
+                expiredReqs = q.ToList().Where(
                     request => request.State != NetworkRequestState.DONE)
                     .ToList();
 
