@@ -9,7 +9,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 6: an ad plays inside the control, and the app may close a flexview ad.
+    /// An ad plays inside the control, and the app may close a flexview ad.
     /// </summary>
     public class FlexViewTests
     {

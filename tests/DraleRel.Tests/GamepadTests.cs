@@ -10,7 +10,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 9: the gamepad, through the XInput stand-in beside the tests (stubs/xinput): B closes,
+    /// The gamepad, through the XInput stand-in beside the tests (stubs/xinput): B closes,
     /// the D-pad moves the focus and A clicks on the end card.
     /// </summary>
     public class GamepadTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 5: GDPR consent, asked at play where the server says the country protects data, and
+    /// GDPR consent, asked at play where the server says the country protects data, and
     /// set by the publisher.
     /// </summary>
     public class GdprTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 1: the app starts the library, which posts /config and reports OnInitCompleted.
+    /// The app starts the library, which posts /config and reports OnInitCompleted.
     /// </summary>
     public class InitializeTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 2: an ad is requested, its parts downloaded, and the placement becomes playable.
+    /// An ad is requested, its parts downloaded, and the placement becomes playable.
     /// </summary>
     public class LoadTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 4: an MRAID creative plays in the WebView and its commands reach the library.
+    /// An MRAID creative plays in the WebView and its commands reach the library.
     /// </summary>
     public class MraidTests
     {

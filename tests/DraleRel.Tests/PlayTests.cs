@@ -9,7 +9,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 3: a cached ad plays (video, end card), the user closes it and the play is reported.
+    /// A cached ad plays (video, end card), the user closes it and the play is reported.
     /// </summary>
     public class PlayTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 7: a streamed ad asked for at play (will_play_ad), and the early reward (ri).
+    /// A streamed ad asked for at play (will_play_ad), and the early reward (ri).
     /// </summary>
     public class StreamingTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace DraleRel.Tests
 {
     /// <summary>
-    /// Job 8: restart and upkeep, grouped by part: unsent reports and the queued /config, clean
+    /// Restart and upkeep, grouped by part: unsent reports and the queued /config, clean
     /// start, expiry and cleanup of bundles, DumpContent, Diagnostic, suspend and resume, low disk.
     /// </summary>
     public class UpkeepTests
